@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Text;
+using System.Linq;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using ViewerControl.Contracts;
+
+namespace ViewerControl.Desktop
+{
+    internal sealed partial class MainWindow : Form
+    {
+        private sealed partial class bn
+        {
+            public void aim(object s, EventArgs e)
+            {
+                try
+                {
+                    // Custom flags decide whether the spinner values or the preferred values are
+                    // saved.
+                    int a = customAmount ? (int)amount.Value : preferredAmount;
+                    int b = customInterval ? (int)interval.Value : preferredInterval;
+                    ahz.webViewer.Sparks.Save(new SparksPreferences
+                    {
+                        StartingSparks = a,
+                        RefillEnabled = enabled.Checked,
+                        RefillAmount = a,
+                        IntervalMinutes = b,
+                        Mode = "add"
+                    });
+                    // These run only if Save did not throw, so a failed save leaves the
+                    // preferences untouched.
+                    preferredAmount = a;
+                    preferredInterval = b;
+                    // Re-read after saving so the policy key matches what storage actually holds.
+                    saved = ahz.webViewer.Sparks.Read();
+                    savedPolicyKey = SparksPolicyKey(saved);
+                    status.ForeColor = RalmevelUi.Green;
+                    status.Text = planKnown
+                        ? "Saved. Starting claims and refills each add " + amount.Value + " Sparks. Current deadlines stay; interval changes apply after the next claim."
+                        : "Saved preferences. Connect to verify your plan allowance. Current refill deadlines stay unchanged.";
+                }
+                catch (Exception ex)
+                {
+                    status.ForeColor = RalmevelUi.CoralText;
+                    status.Text = "Not saved. " + ex.Message;
+                }
+            }
+
+            public void ain(object s, EventArgs e)
+            {
+                if (page.IsDisposed) return;
+                // The root height is clamped to 660–740. For example, a client height of 800 with
+                // 40 of vertical padding gives 760, which becomes 740.
+                int a = Math.Max(660, Math.Min(740, page.ClientSize.Height - page.Padding.Vertical));
+                if (root.Height != a) root.Height = a;
+                // Below 900 px of usable width, the right column collapses to 0 and is hidden. At
+                // 900 or more it is 330 wide.
+                float b = page.ClientSize.Width - page.Padding.Horizontal < 900 ? 0 : 330;
+                // Column visibility and the left margin are only touched when the width actually
+                // changes, so ordinary resizes do not force a relayout.
+                if (body.ColumnStyles[1].Width != b)
+                {
+                    body.ColumnStyles[1].Width = b;
+                    right.Visible = b > 0;
+                    left.Margin = new Padding(0, 0, b > 0 ? 16 : 0, 0);
+                }
+            }
+
+            public void aio()
+            {
+                SparksPreferences a = ahz.webViewer.Sparks.Read();
+                // If the stored settings have the same policy key as the last known saved ones,
+                // nothing changed elsewhere.
+                if (SparksPolicyKey(a) == savedPolicyKey) return;
+                // With a draft open, saved and savedPolicyKey stay stale on purpose. Later checks
+                // keep warning until the user saves or the draft is cleared.
+                if (sparksDraft())
+                {
+                    status.ForeColor = RalmevelUi.CoralText;
+                    status.Text = "Saved settings changed on another PC. Your draft is kept; save to replace them.";
+                    return;
+                }
+                saved = a;
+                savedPolicyKey = SparksPolicyKey(a);
+                preferredAmount = a.StartingSparks;
+                preferredInterval = a.IntervalMinutes;
+                // The custom flags are cleared so the stored values, not the spinners, count as
+                // the current choice.
+                customAmount = customInterval = false;
+                planKey = null;
+                amount.Value = Fit(amount, preferredAmount);
+                enabled.Checked = a.RefillEnabled;
+                interval.Value = Fit(interval, preferredInterval);
+                status.Text = "Saved account settings loaded.";
+                status.ForeColor = RalmevelUi.Muted;
+                ahz.sparksPlanChanged();
+            }
+        }
+
+        private sealed class bo
+        {
+            public bn aip;
+            public int v;
+
+            public void aiq(object s, EventArgs e) { aip.amount.Value = Fit(aip.amount, v); }
+        }
+
+        private sealed class bp
+        {
+            public bn air;
+            public int m;
+
+            public void ais(object s, EventArgs e) { air.interval.Value = Fit(air.interval, m); }
+        }
+
+        private sealed class bx
+        {
+            public Dictionary<string, EffectPreferences> changes;
+
+            public bool ajg(EffectDefinition e) { return changes.ContainsKey(e.EffectId); }
+        }
+
+        private sealed class ds
+        {
+            public PlanPopup popup;
+            public MainWindow aoc;
+
+            public void aod(string action, string tier) { aoc.PlanRequest(popup, action, tier); }
+            /// <summary>
+            /// Only close if this popup is still the current one. A replaced popup's close event is
+            /// ignored.
+            /// </summary>
+            public void aoe(object s, EventArgs e) { if ((object)aoc.planPopup == (object)popup) aoc.ClosePlanPopup(); }
+        }
+    }
+
+    internal class FlatCombo : ComboBox
+    {
+        public FlatCombo()
+        {
+            DropDownStyle = ComboBoxStyle.DropDownList;
+        }
+
+        protected override void WndProc(ref Message m)
+        {
+            base.WndProc(ref m);
+            // Message 15 is WM_PAINT. The overlay is drawn after base.WndProc so it paints over
+            // the native drop-down button rather than being painted over by it.
+            if (m.Msg != 15 || !IsHandleCreated) return;
+            using (Graphics g = Graphics.FromHwnd(Handle))
+            {
+                Rectangle rect = ClientRectangle;
+                int buttonWidth = SystemInformation.VerticalScrollBarWidth + 2;
+                Rectangle buttons = new Rectangle(rect.Right - buttonWidth - 1, rect.Y + 1, buttonWidth, rect.Height - 2);
+                // Fill the native button area with BackColor so only the custom chevron and border
+                // show.
+                using (SolidBrush mask = new SolidBrush(BackColor)) g.FillRectangle(mask, buttons);
+                float cx = buttons.X + buttons.Width / 2f;
+                float cy = rect.Height / 2f;
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                using (Pen pen = new Pen(Enabled ? RalmevelUi.Soft : RalmevelUi.Gray, 1.8f) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+                {
+                    g.DrawLines(pen, new[] { new PointF(cx - 4, cy - 2), new PointF(cx, cy + 2), new PointF(cx + 4, cy - 2) });
+                }
+                g.SmoothingMode = SmoothingMode.Default;
+                using (Pen line = new Pen(Focused || DroppedDown ? RalmevelUi.Green : RalmevelUi.ButtonLine)) g.DrawRectangle(line, 0, 0, rect.Width - 1, rect.Height - 1);
+            }
+        }
+    }
+}

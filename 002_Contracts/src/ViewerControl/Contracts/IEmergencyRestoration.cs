@@ -1,0 +1,1 @@
+namespace ViewerControl.Contracts { public interface IEmergencyRestoration { bool TryRestoreNormalGameplay(EffectRequest request, out string reason); } }

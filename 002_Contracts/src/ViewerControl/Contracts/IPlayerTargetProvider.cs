@@ -1,0 +1,2 @@
+using System.Collections.Generic;
+namespace ViewerControl.Contracts { public interface IPlayerTargetProvider { IList<PlayerTarget> GetConnectedPlayers(); } }
