@@ -193,7 +193,7 @@ namespace ViewerControl.Desktop
             // has connected; the "stopped" message appears only when this changes from connected
             // to not connected.
             bool connected = core.ConnectionEnabled && value != null &&
-                value.Phase == ConnectionPhase.ExtensionConnected;
+                value.Phase == ConnectionPhase.Connected;
             bool wasConnected = connectionGlow.Connected;
             connectionGlow.Connected = connected;
             if (connected)

@@ -587,7 +587,7 @@ namespace ViewerControl.Desktop
 
         void UpdateConnection(Contracts.ConnectionInfo value)
         {
-            if (value == null) value = new Contracts.ConnectionInfo { GameId = selectedGameId, Phase = Contracts.ConnectionPhase.Off };
+            if (value == null) value = new Contracts.ConnectionInfo { GameId = selectedGameId, Phase = Contracts.ConnectionPhase.Disconnected };
             // Updates for a game other than the selected one are ignored, including late callbacks
             // from a previous connector.
             if (value.GameId != selectedGameId || core.Connector == null || core.Connector.Descriptor.GameId != selectedGameId) return;
