@@ -320,7 +320,7 @@ namespace ViewerControl.Desktop
                 Theme.Lock(this);
             }
 
-            public void Set(string tier, int active, int? limit, bool blocked, bool known)
+            public void Set(string tier, int active, int? limit = null, bool blocked = false, bool known = false)
             {
                 tier = tier ?? "";
                 // An unchanged state returns early so repeated updates do not trigger repaints.

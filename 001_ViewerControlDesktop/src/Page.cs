@@ -15,7 +15,7 @@ namespace ViewerControl.Desktop
 
 internal static class PageKit
 {
-    public static RalmevelButton Button(string text, RalmevelButton.Kind kind, string icon)
+    public static RalmevelButton Button(string text, RalmevelButton.Kind kind, string icon = null)
     {
         RalmevelButton button = new RalmevelButton(text, kind, icon);
         button.TextPx = 13;
@@ -43,7 +43,7 @@ internal static class PageKit
     }
 
     // A wrapping paragraph that lives INSIDE a card and sizes to it.
-    public static Label Text(string text, Color ink, float px)
+    public static Label Text(string text, Color ink, float px = 13f)
     {
         Label label = new Label();
         label.Text = text;

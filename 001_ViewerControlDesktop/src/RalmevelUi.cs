@@ -214,7 +214,7 @@ internal class RoundCard : Panel
 
 internal sealed class RalmevelButton : Button
 {
-    public enum Kind { Primary, Ghost, Warn, Danger, DarkCircle, Outline }
+    public enum Kind { Primary, Ghost, Warn, Danger, DarkCircle, Outline, Secondary = Ghost }
 
     public int IconSize = 16;
     public int Gap;               // 0 takes 9px for Primary, 8px for the other variants
@@ -231,7 +231,7 @@ internal sealed class RalmevelButton : Button
     private bool hover;
     private bool pressed;
 
-    public RalmevelButton(string text, Kind kind, string icon)
+    public RalmevelButton(string text, Kind kind, string icon = null)
     {
         SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
         variant = kind;
@@ -466,7 +466,7 @@ internal sealed class RalmevelField : Panel
     private readonly bool light;
     private string chip;
 
-    public RalmevelField(TextBox box, string icon, string chip, bool light)
+    public RalmevelField(TextBox box, string icon, string chip = null, bool light = false)
     {
         SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
         this.box = box;
