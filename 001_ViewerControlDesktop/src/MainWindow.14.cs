@@ -9,7 +9,6 @@ using System.Threading;
 using System.Windows.Forms;
 using ViewerControl.Contracts;
 using ViewerControl.Core;
-using ViewerControl.Desktop.Design;
 
 namespace ViewerControl.Desktop
 {

@@ -754,7 +754,5 @@ namespace ViewerControl.Desktop
                 if (ContainsTriggerEditor(child)) return true;
             return false;
         }
-        private void OpenGamePickerClick(object s, EventArgs e) { OpenGamePicker(); }
-        private void OpenGamePickerFromCardClick(object s, EventArgs e) { OpenGamePicker(); }
     }
 }

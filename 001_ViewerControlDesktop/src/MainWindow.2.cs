@@ -166,7 +166,7 @@ namespace ViewerControl.Desktop
             gameCard = new GameCard { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 0, 18) };
             gameCard.CoverClicked += delegate { OpenGamePicker(); };
             gameCard.SwitchButton.Click += delegate { OpenGamePicker(); };
-            TableLayoutPanel activityRow = RalmevelUi.Buffered(new TableLayoutPanel
+            activityRow = RalmevelUi.Buffered(new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,
                 ColumnCount = 2,
@@ -179,7 +179,7 @@ namespace ViewerControl.Desktop
             activityRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 282f));
             activityRow.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             activityRow.Layout += new System.Windows.Forms.LayoutEventHandler(activityRow_Layout);
-            RoundCard dashboard = new RoundCard { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 18, 0), Heading = "Live activity" };
+            dashboard = new RoundCard { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 18, 0), Heading = "Live activity" };
             activitySources = new ChipBar { AccessibleName = "Activity source filter" };
             activitySources.SetLabels(new[] { "All", "TikTok", "Viewer page", "Local tests" });
             dashboardRows = new DashboardRows(redemptions, viewerImages) {
@@ -197,7 +197,7 @@ namespace ViewerControl.Desktop
             dashboard.Controls.Add(activitySources);
             dashboard.Controls.Add(dashboardRows);
             dashboard.Arrange += (s, a) => ArrangeDashboard();
-            RoundCard activeCard = new RoundCard { Dock = DockStyle.Fill, Heading = "Active effects" };
+            activeCard = new RoundCard { Dock = DockStyle.Fill, Heading = "Active effects" };
             activeChip = new Pill { Tracking = 0f };
             activeChip.Set("None", RalmevelUi.Edge, RalmevelUi.Soft);
             liveTimerList.Dock = DockStyle.None;
@@ -215,7 +215,7 @@ namespace ViewerControl.Desktop
             activityRow.Controls.Add(activeCard, 1, 0);
             RoundCard testCard = new RoundCard { Dock = DockStyle.Fill, Margin = Padding.Empty };
             effectsCard = testCard;
-            TrackLabel testLabel = new TrackLabel(RalmevelFace.DisplaySemi, 16f, RalmevelUi.Cream, 0f) { Text = "Test an effect" };
+            testLabel = new TrackLabel(RalmevelFace.DisplaySemi, 16f, RalmevelUi.Cream, 0f) { Text = "Test an effect" };
             effectPicker = new EffectPicker { Current = SelectedEffect, Icon = EffectIcon };
             EffectPicker picker = effectPicker;
             picker.Click += delegate { OpenEffectPicker(); };
@@ -268,7 +268,7 @@ namespace ViewerControl.Desktop
             sideColumn.RowStyles.Add(new RowStyle(SizeType.Absolute, 236f));
             sideColumn.RowStyles.Add(new RowStyle(SizeType.Absolute, 312f));
             sideColumn.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-            RoundCard buddy = new RoundCard { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 0, 18) };
+            buddy = new RoundCard { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 0, 18) };
             ralmevelStage = new RalmevelStage();
             buddy.Controls.Add(ralmevelStage);
             buddy.Arrange += (s, a) => ArrangeBuddy();
@@ -367,10 +367,10 @@ namespace ViewerControl.Desktop
                 secondaryTab.Padding = Padding.Empty;
                 Theme.Lock(secondaryTab);
             }
-            RoundCard logCard = new RoundCard { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 14, 0) };
-            TabStrip tabBar = new TabStrip();
+            logCard = new RoundCard { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 14, 0) };
+            tabBar = new TabStrip();
             lastRequest = new TrackLabel(RalmevelFace.DisplaySemi, 12f, RalmevelUi.Muted, 0.72f) { AlignRight = true };
-            var diagnosticsHost = Theme.ClipTabs(tabs);
+            diagnosticsHost = Theme.ClipTabs(tabs);
             diagnosticsHost.Dock = DockStyle.None;
             diagnosticsHost.BackColor = RalmevelUi.Card;
             Theme.Lock(diagnosticsHost);
@@ -509,7 +509,7 @@ namespace ViewerControl.Desktop
                 pause,
                 clearSpawns
             });
-            sessionCard.Arrange += (s, a) => ArrangeSession();
+            sessionCard.Arrange += (s, a) => ArrangeSession(sessionCard);
             BuildGameOwnerControls(brandTools);
             BuildSidebar();
             webStart.Click += (s, e) => StartSession();
@@ -522,12 +522,7 @@ namespace ViewerControl.Desktop
                     webStatus.Text = "Viewer link copied.";
                 }
             };
-            openPage.Click += delegate {
-                if (!string.IsNullOrEmpty(webViewer.ViewerUrl))
-                {
-                    System.Diagnostics.Process.Start(webViewer.ViewerUrl);
-                }
-            };
+            openPage.Click += OpenViewerPage;
             qrCode.Click += delegate {
                 if (!string.IsNullOrEmpty(webViewer.QrUrl))
                 {

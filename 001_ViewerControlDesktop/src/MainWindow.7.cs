@@ -11,38 +11,6 @@ namespace ViewerControl.Desktop
 {
     internal sealed partial class MainWindow : Form
     {
-        private readonly WebViewerClient webViewer;
-        private readonly ListView redemptions;
-        private readonly List<EffectDefinition> allEffects;
-        private readonly ListBox effectSelector;
-        private readonly FlowLayoutPanel parametersPanel;
-        private readonly Label selectionDescription;
-        private readonly Dictionary<string, NumericUpDown> integerEditors;
-        private readonly ToolTip hints;
-        private string selectedGameId;
-        private TabControl managerTabs;
-        private readonly ListBox liveTimerList;
-        private readonly Timer liveTimerRefresh;
-        private Panel managerPage;
-        private readonly FlowLayoutPanel localAmountRow;
-        private readonly NumericUpDown localAmount;
-        private bool syncingAmount;
-        private EffectManagerGrid managerGrid;
-        private string[] managerEditTargets;
-        private bool managerEditing;
-        private string managerAppliedValue;
-        private readonly ImageList viewerImages;
-        private readonly Timer avatarRetryTimer;
-        private Panel parkedManager;
-        private EffectManagerGrid parkedManagerGrid;
-        private TabControl parkedManagerTabs;
-        private string parkedManagerGame;
-        private EffectDefinition[] parkedManagerEffects;
-        private StreamerSettings parkedManagerSettings;
-        private int parkedManagerRevision;
-        private StreamerSettings managerEntrySettings;
-        private int managerEntryRevision;
-
         private void BuildSessionDashboard(RoundCard browser, TableLayoutPanel oldSettings, TabControl diagnostics,
             TabPage redemptionTab, Panel models)
         {
