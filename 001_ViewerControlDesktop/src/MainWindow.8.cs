@@ -92,6 +92,14 @@ namespace ViewerControl.Desktop {
             };
             tool("Export","Save this game's prices, timers, cooldowns and on/off settings to a file.",ExportEffectProfile);
             tool("Import","Load prices and settings from a saved profile.",ImportEffectProfile);
+            // Selection, on/off and price changes for many effects at once; each change is
+            // reviewed before it is saved.
+            tool("Select shown","Select every effect the filters show.",()=>SelectManagerRows(true));
+            tool("Clear selection","Deselect every effect, including hidden ones.",()=>SelectManagerRows(false));
+            tool("Enable shown","Turn on every effect the filters show.",()=>SetShownEnabled(true));
+            tool("Disable shown","Turn off every effect the filters show.",()=>SetShownEnabled(false));
+            tool("Price shown","Change the price of every effect the filters show.",OpenBulkPrices);
+            tool("Price selected","Change the price of the selected effects, including hidden ones.",OpenSelectedPrices);
             stack.Controls.Add(tools,0,2);
             managerGrid=new EffectManagerGrid { Dock=DockStyle.None, AllowUserToAddRows=false, AllowUserToDeleteRows=false, AllowUserToResizeRows=false, RowHeadersVisible=false, AutoGenerateColumns=false, SelectionMode=DataGridViewSelectionMode.FullRowSelect, MultiSelect=true, EditMode=DataGridViewEditMode.EditOnKeystrokeOrF2, AccessibleName="Effect prices and durations", AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill };
             PageKit.Grid(managerGrid);
