@@ -8,7 +8,7 @@ using System.Windows.Forms;
 namespace ViewerControl.Desktop {
     internal sealed partial class MainWindow : Form {
         // The TikTok rule list: the event and test controls and the handlers behind them. Status, enabling and removal run on one worker at a time, so two requests cannot reorder each other.
-        private sealed partial class TikTokDock {
+        private sealed partial class TikProducts {
             public void StopChoosingGift(object s, EventArgs e) {
                 choosingGift = false;
                 updateBundle();
@@ -88,7 +88,7 @@ namespace ViewerControl.Desktop {
                 busy = true; statusGeneration++; updateDisable();
                 // The account is captured on the UI thread, so the worker can compare against it
                 // before each step.
-                batch.requestContext = adp.CurrentPageAccountContext();
+                batch.requestContext = owner.CurrentPageAccountContext();
                 ThreadPool.QueueUserWorkItem(batch.Run);
             }
 
@@ -113,7 +113,7 @@ namespace ViewerControl.Desktop {
                     // even if the plan would also block it.
                     var problem = Convert.ToString(rule["gameId"]) != game ? "select that game in Viewer Link to switch it on"
                         : !planKnown || !allowedKinds.Contains(ruleKind) ? TikTokTriggerName(ruleKind) + " triggers need " + (ruleKind == "likes" ? "Pro or Ultimate" : "Ultimate")
-                        : ReadTikTokEffects(rule).Count > adp.tikTokEffectsPerTrigger ? "it sends more than one effect, which needs Ultimate; edit it down to one effect first" : null;
+                        : ReadTikTokEffects(rule).Count > owner.tikTokEffectsPerTrigger ? "it sends more than one effect, which needs Ultimate; edit it down to one effect first" : null;
                     // With one trigger selected its title already leads the message, so the reason
                     // goes without a prefix.
                     if (problem != null) { skipped.Add((single != null ? "" : describe(rule).Title + ": ") + problem); continue; }
@@ -145,7 +145,7 @@ namespace ViewerControl.Desktop {
                 var chosen = selectedRules();
                 if (busy || chosen.Count == 0) { return; }
                 string title = chosen.Count == 1 ? "“" + describe(chosen[0]).Title + "”" : chosen.Count + " triggers";
-                if (MessageBox.Show(adp, "Remove " + title + "? Saved effects are deleted. To keep " + (chosen.Count == 1 ? "it" : "them") + " for later, use Turn off instead.", "Remove TikTok trigger", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) { return; }
+                if (MessageBox.Show(owner, "Remove " + title + "? Saved effects are deleted. To keep " + (chosen.Count == 1 ? "it" : "them") + " for later, use Turn off instead.", "Remove TikTok trigger", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) { return; }
                 RunBatch(chosen.Select(rule => new KeyValuePair<string, Dictionary<string, object>>("remove", new Dictionary<string, object> { { "id", rule["id"] } })).ToList(), delegate(int completed, string error) {
                     if (error != null) { status.ForeColor = RalmevelUi.CoralText; status.Text = error; return; }
                     report("Removed " + title + ".");
@@ -189,7 +189,7 @@ namespace ViewerControl.Desktop {
             public void StatusTimerTicked(object s, EventArgs e) {
                 // The timer only reads status while the page can be seen, so a hidden or minimized
                 // window sends no requests.
-                if (page.Visible && adp.WindowState != FormWindowState.Minimized) {
+                if (page.Visible && owner.WindowState != FormWindowState.Minimized) {
                     call("status", null, showStatus);
                 }
             }
@@ -244,7 +244,7 @@ namespace ViewerControl.Desktop {
 
             public void EditorSaved(Dictionary<string, object> rule, Dictionary<string, object> data) {
                 // A save answered under another account is not shown; the editor stays open.
-                if (data != null && !object.Equals(PlanValue(data, "_tiktokProfileContext"), adp.CurrentPageAccountContext())) { report("Account changed. Reopen the effect manager to refresh your triggers."); return; }
+                if (data != null && !object.Equals(PlanValue(data, "_tiktokProfileContext"), owner.CurrentPageAccountContext())) { report("Account changed. Reopen the effect manager to refresh your triggers."); return; }
                 var ruleKind = Convert.ToString(rule["kind"]);
                 var triggerName = Convert.ToString(rule["triggerName"]);
                 var effects = ReadTikTokEffects(rule).Count;
@@ -272,7 +272,7 @@ namespace ViewerControl.Desktop {
             }
 
             internal sealed class GiftMatch {
-                public TikTokDock dock;
+                public TikProducts dock;
                 public string giftKey;
 
                 public bool Matches(Dictionary<string, object> gift) {
@@ -281,7 +281,7 @@ namespace ViewerControl.Desktop {
             }
 
             internal sealed class RowPainter {
-                public TikTokDock dock;
+                public TikProducts dock;
                 public Func<DataGridViewRow, string> idOf;
 
                 public void Paint(DataGridViewRow row, Dictionary<string, object> rule) {
@@ -309,7 +309,7 @@ namespace ViewerControl.Desktop {
 
             internal sealed class CurrentRowMatch {
                 public RowPainter painter;
-                public TikTokDock dock;
+                public TikProducts dock;
                 public string currentId;
 
                 public bool Matches(DataGridViewRow row) {
@@ -319,7 +319,7 @@ namespace ViewerControl.Desktop {
 
             // One request and its answer. A status read keeps the page locked until its own answer arrives; any other request frees the worker when it lands.
             internal sealed class CommandRequest {
-                public TikTokDock dock;
+                public TikProducts dock;
                 public bool statusRead;
                 public int generation;
                 public string requestContext;
@@ -329,7 +329,7 @@ namespace ViewerControl.Desktop {
 
                 public void Run(object state) {
                     var answer = new CommandAnswer { request = this, dock = dock };
-                    try { answer.result = dock.adp.webViewer.TikTokCommand(command, data); }
+                    try { answer.result = dock.owner.webViewer.TikTokCommand(command, data); }
                     catch (Exception ex) { answer.error = ex.Message; }
                     // A page closed while the worker ran gets no answer; BeginInvoke can still
                     // throw if the handle goes away in between, which is caught and ignored.
@@ -340,7 +340,7 @@ namespace ViewerControl.Desktop {
 
                 internal sealed class CommandAnswer {
                     public CommandRequest request;
-                    public TikTokDock dock;
+                    public TikProducts dock;
                     public Dictionary<string, object> result;
                     public string error;
 
@@ -358,8 +358,8 @@ namespace ViewerControl.Desktop {
                         // An answer taken under a different account than the page now shows is
                         // dropped and the plan forgotten, so triggers from the old account are
                         // never shown or edited under the new one.
-                        if (request.requestContext == null || request.requestContext != dock.adp.CurrentPageAccountContext()) {
-                            dock.adp.ApplyTikTokStatus(null); dock.status.ForeColor = RalmevelUi.CoralText; dock.status.Text = "Account changed. Reopen the effect manager to refresh your triggers."; dock.planKnown = false; dock.allowedKinds.Clear(); dock.updateKind(); dock.updateDisable(); return;
+                        if (request.requestContext == null || request.requestContext != dock.owner.CurrentPageAccountContext()) {
+                            dock.owner.ApplyTikTokStatus(null); dock.status.ForeColor = RalmevelUi.CoralText; dock.status.Text = "Account changed. Reopen the effect manager to refresh your triggers."; dock.planKnown = false; dock.allowedKinds.Clear(); dock.updateKind(); dock.updateDisable(); return;
                         }
                         if (error != null) {
                             if (dock.status.Text != error) { dock.status.ForeColor = RalmevelUi.CoralText; dock.status.Text = error; }
@@ -378,7 +378,7 @@ namespace ViewerControl.Desktop {
             }
 
             internal sealed class BatchRequest {
-                public TikTokDock dock;
+                public TikProducts dock;
                 public string requestContext;
                 public List<KeyValuePair<string, Dictionary<string, object>>> steps;
                 public Action<int, string> finished;
@@ -389,8 +389,8 @@ namespace ViewerControl.Desktop {
                         try {
                             // Checked before every step, so an account switch halfway through a
                             // batch stops the remaining steps and the count shows how many ran.
-                            if (requestContext == null || requestContext != dock.adp.CurrentPageAccountContext()) { throw new InvalidOperationException("Account changed. Reopen the effect manager."); }
-                            answer.last = dock.adp.webViewer.TikTokCommand(step.Key, step.Value); answer.completed++;
+                            if (requestContext == null || requestContext != dock.owner.CurrentPageAccountContext()) { throw new InvalidOperationException("Account changed. Reopen the effect manager."); }
+                            answer.last = dock.owner.webViewer.TikTokCommand(step.Key, step.Value); answer.completed++;
                         }
                         catch (Exception ex) { answer.error = ex.Message; break; }
                     }
@@ -403,7 +403,7 @@ namespace ViewerControl.Desktop {
 
                 internal sealed class BatchAnswer {
                     public BatchRequest batch;
-                    public TikTokDock dock;
+                    public TikProducts dock;
                     public Dictionary<string, object> last;
                     public string error;
                     public int completed;
@@ -412,8 +412,8 @@ namespace ViewerControl.Desktop {
                         // A batch always holds the worker, so it is freed first, even when the
                         // account check below bails out.
                         dock.busy = false;
-                        if (batch.requestContext == null || batch.requestContext != dock.adp.CurrentPageAccountContext()) {
-                            dock.adp.ApplyTikTokStatus(null); dock.report("Account changed. Reopen the effect manager to refresh your triggers."); dock.updateDisable(); return;
+                        if (batch.requestContext == null || batch.requestContext != dock.owner.CurrentPageAccountContext()) {
+                            dock.owner.ApplyTikTokStatus(null); dock.report("Account changed. Reopen the effect manager to refresh your triggers."); dock.updateDisable(); return;
                         }
                         // Only the last successful answer is shown, since each step's answer
                         // carries the whole current status.
