@@ -337,8 +337,7 @@ namespace ViewerControl.Desktop
         }
 
         /// <summary>
-        /// The TikTok tab's contents are built lazily on first visit, seeded with the effect
-        /// selected in the grid or null when no row is current.
+        /// The TikTok tab's contents are built lazily on first visit.
         /// </summary>
         private void PrepareManagerTab(int index)
         {
@@ -349,8 +348,7 @@ namespace ViewerControl.Desktop
             TabPage tikTok = managerTabs.TabPages[1];
             if (tikTok.Controls.Count == 0)
             {
-                EffectDefinition current = managerGrid.CurrentRow == null ? null : managerGrid.CurrentRow.Tag as EffectDefinition;
-                tikTok.Controls.Add(BuildTikTokSettings(current == null ? null : current.EffectId));
+                tikTok.Controls.Add(new TikProducts { owner = this }.Build());
             }
             // The page is sized to the tab display area by hand, since a page built late may not
             // have been laid out yet.
