@@ -358,6 +358,59 @@ namespace ViewerControl.Desktop { internal sealed partial class MainWindow : For
             // moves that exact instance back on screen.
             tiktokAccountPage = null; parkedTikTokAccountPage = page; page.Visible = false; SyncNav();
         }
+        /// <summary>
+        /// A TikTok page header shows the account's LIVE presence as its pill, kept current by
+        /// ApplyTikTokStatus. A disposed header leaves the list.
+        /// </summary>
+        private void RegisterTikTokHeader(PageHeader header) {
+            tiktokHeaders.Add(header);
+            header.Disposed += delegate { tiktokHeaders.Remove(header); };
+            UpdateTikTokHeader(header);
+        }
+        private void UpdateTikTokHeader(PageHeader header) {
+            header.SetPill(tiktokPresence, tiktokConnected ? RalmevelUi.SelectFill : RalmevelUi.DangerFill, tiktokConnected ? RalmevelUi.SelectText : RalmevelUi.CoralText);
+            header.AccessibleDescription = "TikTok " + tiktokPresence;
+        }
+        /// <summary>
+        /// Loads the linked TikTok account's avatar into the sidebar's TikTok card. Only an address on
+        /// TikTok's image hosts is fetched. A new account or address starts a new generation, so a load
+        /// still in flight for the old one is dropped when it returns; a finished load, even a failed
+        /// one, is not asked for again for a minute.
+        /// </summary>
+        private void RefreshTikTokAccountPhoto() {
+            if (tiktokStatusCard == null) return;
+            Dictionary<string, object> status = currentTikTokStatus;
+            Uri uri = TikFlag(status, "linked") ? StreamerIdentity.TrustedAvatar("tiktok", Convert.ToString(PlanValue(status, "avatar"))) : null;
+            string key = uri == null ? null : Convert.ToString(PlanValue(status, "username")) + "\n" + uri.AbsoluteUri;
+            if (key != tiktokPhotoKey) {
+                tiktokPhotoKey = key; tiktokPhotoGeneration++; tiktokPhotoPending = false; tiktokPhotoRetry = DateTime.MinValue;
+                tiktokStatusCard.Photo = null;
+                if (tiktokAccountPhoto != null) { tiktokAccountPhoto.Dispose(); tiktokAccountPhoto = null; }
+            }
+            if (uri == null || tiktokAccountPhoto != null || tiktokPhotoPending || DateTime.UtcNow < tiktokPhotoRetry || closing) return;
+            tiktokPhotoPending = true;
+            int requested = tiktokPhotoGeneration;
+            ThreadPool.QueueUserWorkItem(delegate {
+                Bitmap image = null;
+                avatarSlots.Wait();
+                try { image = viewerAvatarLoader(uri); } catch { } finally { avatarSlots.Release(); }
+                if (IsDisposed || closing) { if (image != null) image.Dispose(); return; }
+                try {
+                    BeginInvoke((Action)delegate {
+                        if (requested != tiktokPhotoGeneration || tiktokStatusCard == null) {
+                            if (image != null) image.Dispose();
+                            if (requested == tiktokPhotoGeneration) tiktokPhotoPending = false;
+                            return;
+                        }
+                        tiktokPhotoPending = false;
+                        tiktokPhotoRetry = DateTime.UtcNow.AddSeconds(60);
+                        tiktokAccountPhoto = image;
+                        tiktokStatusCard.Photo = image;
+                    });
+                }
+                catch (InvalidOperationException) { if (image != null) image.Dispose(); }
+            });
+        }
         private void BuildGameOwnerControls(FlowLayoutPanel footer) {
             RalmevelButton controls = new RalmevelButton("GAME CONTROLS", RalmevelButton.Kind.Ghost, "pad") { AutoSize = true, FaceHeight = 40, Height = 44, IconSize = 18, Margin = new Padding(TikTokGiftEffectLimit, 0, 0, 0), Visible = false, Surface = RalmevelUi.Ink };
             ContextMenuStrip menu = new ContextMenuStrip();
