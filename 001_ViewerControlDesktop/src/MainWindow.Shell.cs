@@ -118,24 +118,20 @@ namespace ViewerControl.Desktop
             noticeCard.Dismissed += delegate { HideNotice(); };
             noticeTimer.Tick += delegate { HideNotice(); };
 
-            // The account card follows the signed-in profile; the timer asks the service for it
-            // again (WebViewerClient keeps that to once every 30 seconds) and Changed repaints it.
+            // The account card follows the signed-in profile: the timer asks the service for it
+            // again (WebViewerClient keeps that to once every 30 seconds), and Changed repaints it.
             streamerAccountCard = new SideStatusCard { Caption = "Viewer Link account", ActionText = "Settings" };
             streamerAccountCard.Action.Click += delegate { ShowPage("settings"); };
-            Action showAccount = delegate
+            streamerAccountCard.Disposed += delegate
             {
-                StreamerAccountProfile account = webViewer.StreamerAccount;
-                bool signedIn = webViewer.HasStreamerCredentials;
-                streamerAccountCard.Title = signedIn && account.Verified ? account.DisplayName : null;
-                if (!signedIn) streamerAccountCard.SetStatus("Signed out", RalmevelUi.Coral, RalmevelUi.CoralText);
-                else if (account.Verified && account.Available) streamerAccountCard.SetStatus("Profile connected", RalmevelUi.Green, RalmevelUi.Green);
-                else streamerAccountCard.SetStatus(account.Verified ? "Last known" : "Checking account...", RalmevelUi.Yellow, RalmevelUi.Yellow);
+                streamerAccountDisposed = true;
+                if (streamerAccountPhoto != null) { streamerAccountPhoto.Dispose(); streamerAccountPhoto = null; }
             };
-            webViewer.Changed += delegate { Ui(showAccount); };
+            webViewer.Changed += delegate { Ui(RefreshStreamerAccountCard); };
             streamerAccountTimer.Tick += delegate
             {
                 if (webViewer.HasStreamerCredentials) webViewer.RefreshStreamerAccount();
-                showAccount();
+                RefreshStreamerAccountCard();
             };
             streamerAccountTimer.Start();
             FormClosed += delegate
@@ -143,8 +139,59 @@ namespace ViewerControl.Desktop
                 streamerAccountTimer.Dispose();
                 noticeTimer.Dispose();
             };
-            showAccount();
+            RefreshStreamerAccountCard();
             SyncNav();
+        }
+
+        /// <summary>
+        /// The sidebar's account card: the signed-in profile's name, state and photo. The photo
+        /// loads once per account and address; a load that returns after the account changed is
+        /// dropped, and a failed one is tried again a minute later.
+        /// </summary>
+        private void RefreshStreamerAccountCard()
+        {
+            if (streamerAccountCard == null || streamerAccountDisposed) return;
+            StreamerAccountProfile account = webViewer.StreamerAccount;
+            bool signedIn = webViewer.HasStreamerCredentials;
+            streamerAccountCard.Title = signedIn && account.Verified ? account.DisplayName : null;
+            if (!signedIn) streamerAccountCard.SetStatus("Signed out", RalmevelUi.Coral, RalmevelUi.CoralText);
+            else if (account.Verified && account.Available) streamerAccountCard.SetStatus("Profile connected", RalmevelUi.Green, RalmevelUi.Green);
+            else streamerAccountCard.SetStatus(account.Verified ? "Last known" : "Checking account...", RalmevelUi.Yellow, RalmevelUi.Yellow);
+            Uri uri = signedIn && account.Verified ? StreamerIdentity.TrustedAvatar(account.Provider, account.Avatar) : null;
+            string key = uri == null ? null : account.StreamerId + ":" + account.Provider + ":" + account.ChannelId + "\n" + uri.AbsoluteUri;
+            if (key != streamerPhotoKey)
+            {
+                streamerPhotoKey = key;
+                streamerPhotoGeneration++;
+                streamerPhotoPending = false;
+                streamerPhotoRetry = DateTime.MinValue;
+                streamerAccountCard.Photo = null;
+                if (streamerAccountPhoto != null) { streamerAccountPhoto.Dispose(); streamerAccountPhoto = null; }
+            }
+            if (uri == null || streamerAccountPhoto != null || streamerPhotoPending || DateTime.UtcNow < streamerPhotoRetry) return;
+            streamerPhotoPending = true;
+            int requested = streamerPhotoGeneration;
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                Bitmap image = null;
+                avatarSlots.Wait();
+                try { image = viewerAvatarLoader(uri); }
+                catch (Exception) { }
+                finally { avatarSlots.Release(); }
+                Ui(delegate
+                {
+                    if (requested != streamerPhotoGeneration || streamerAccountDisposed)
+                    {
+                        if (image != null) image.Dispose();
+                        if (requested == streamerPhotoGeneration) streamerPhotoPending = false;
+                        return;
+                    }
+                    streamerPhotoPending = false;
+                    if (image == null) { streamerPhotoRetry = DateTime.UtcNow.AddMinutes(1); return; }
+                    streamerAccountPhoto = image;
+                    streamerAccountCard.Photo = image;
+                });
+            });
         }
 
         /// <summary>
