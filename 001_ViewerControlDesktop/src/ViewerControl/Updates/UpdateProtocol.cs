@@ -52,7 +52,7 @@ namespace ViewerControl.Updates
         {
             // Each part is 0 or up to five digits with no leading zeros, so "1.02.3" fails and
             // every accepted string has a single spelling.
-            if (text == null || !Regex.IsMatch(text, @"^(0|[1-9][0-9]{0,4})\.(0|[1-9][0-9]{0,4})\.(0|[1-9][0-9]{0,4})$"))
+            if (text == null || !Regex.IsMatch(text, @"^(0|[1-9][0-9]{0,4})\.(0|[1-9][0-9]{0,4})\.(0|[1-9][0-9]{0,4})\z"))
                 throw new InvalidDataException("Invalid release version.");
             return new Version(text);
         }
@@ -78,7 +78,7 @@ namespace ViewerControl.Updates
             // trailing dots or spaces are rejected because Windows would strip or resolve them
             // into another name.
             if (string.IsNullOrEmpty(path) || path.Length > 180 || path.Contains("\\") || path.StartsWith("/") || path.Contains(":") || path.Split('/').Any(p => p == "" || p == "." || p == ".." || p.EndsWith(".") || p.EndsWith(" "))) return false;
-            if (!Regex.IsMatch(path, @"^[A-Za-z0-9_./ -]+$")) return false;
+            if (!Regex.IsMatch(path, @"^[A-Za-z0-9_./ -]+\z")) return false;
             // Reserved device names are refused in any segment, with or without an extension, e.g.
             // "nul.txt".
             if (path.Split('/').Any(p => Regex.IsMatch(p, @"^(con|prn|aux|nul|com[1-9]|lpt[1-9])(\.|$)", RegexOptions.IgnoreCase))) return false;
