@@ -42,7 +42,7 @@ namespace ViewerControl.Desktop
             Font number = RalmevelUi.FontOf(RalmevelFace.DisplayBold, 44);
             string text = value.ToString("N0", CultureInfo.InvariantCulture);
             int width = Math.Min(Width, RalmevelUi.Width(text, number, 0.5f));
-            RalmevelUi.DrawIcon(g, "spark", new Rectangle(0, 16, 26, 26), RalmevelUi.Yellow);
+            RalmevelUi.DrawIcon(g, "sparks", new Rectangle(0, 16, 26, 26), RalmevelUi.Yellow);
             RalmevelUi.Line(g, text, number, locked ? RalmevelUi.Soft : RalmevelUi.Cream, new Rectangle(34, 0, Math.Max(10, Width - 34), 56), 0.5f);
             int after = Math.Min(Width - 10, 34 + width + 10);
             RalmevelUi.Line(g, "SPARKS", RalmevelUi.FontOf(RalmevelFace.BodyExtra, 12), RalmevelUi.Muted, new Rectangle(after, 24, Math.Max(10, Width - after), 24), 0.96f);
