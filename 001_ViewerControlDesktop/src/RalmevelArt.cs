@@ -171,19 +171,6 @@ internal static partial class RalmevelUi
         g.Restore(state);
     }
 
-    /// <summary>An image at its own size with rounded corners.</summary>
-    public static void RoundedImage(Graphics g, Image image, int x, int y)
-    {
-        if (image == null) return;
-        GraphicsState state = g.Save();
-        using (GraphicsPath clip = Round(new RectangleF(x, y, image.Width, image.Height), Math.Min(image.Width, image.Height) / 4f))
-        {
-            g.SetClip(clip, CombineMode.Intersect);
-            g.DrawImage(image, x, y, image.Width, image.Height);
-        }
-        g.Restore(state);
-    }
-
     // One 24px tile of the dot grid, painted as a texture.
     private static TextureBrush dots;
 

@@ -208,7 +208,6 @@ namespace ViewerControl.Desktop
             Size = new Size(400, 46);
         }
 
-        public Pill Message { get { return message; } }
         public RalmevelButton Compare { get { return compare; } }
 
         protected override void OnLayout(LayoutEventArgs e)
