@@ -335,7 +335,7 @@ namespace ViewerControl.Desktop
             }
             else if (page == "sparks")
             {
-                OpenSparksSettings();
+                OpenSparksPage();
             }
             else if (page == "overlay")
             {

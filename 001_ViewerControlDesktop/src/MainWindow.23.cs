@@ -12,7 +12,7 @@ namespace ViewerControl.Desktop
 {
     internal sealed partial class MainWindow : Form
     {
-        private sealed partial class bn
+        private sealed partial class SparksPage
         {
             public void aim(object s, EventArgs e)
             {
@@ -22,7 +22,7 @@ namespace ViewerControl.Desktop
                     // saved.
                     int a = customAmount ? (int)amount.Value : preferredAmount;
                     int b = customInterval ? (int)interval.Value : preferredInterval;
-                    ahz.webViewer.Sparks.Save(new SparksPreferences
+                    form.webViewer.Sparks.Save(new SparksPreferences
                     {
                         StartingSparks = a,
                         RefillEnabled = enabled.Checked,
@@ -35,7 +35,7 @@ namespace ViewerControl.Desktop
                     preferredAmount = a;
                     preferredInterval = b;
                     // Re-read after saving so the policy key matches what storage actually holds.
-                    saved = ahz.webViewer.Sparks.Read();
+                    saved = form.webViewer.Sparks.Read();
                     savedPolicyKey = SparksPolicyKey(saved);
                     status.ForeColor = RalmevelUi.Green;
                     status.Text = planKnown
@@ -71,7 +71,7 @@ namespace ViewerControl.Desktop
 
             public void aio()
             {
-                SparksPreferences a = ahz.webViewer.Sparks.Read();
+                SparksPreferences a = form.webViewer.Sparks.Read();
                 // If the stored settings have the same policy key as the last known saved ones,
                 // nothing changed elsewhere.
                 if (SparksPolicyKey(a) == savedPolicyKey) return;
@@ -96,44 +96,8 @@ namespace ViewerControl.Desktop
                 interval.Value = Fit(interval, preferredInterval);
                 status.Text = "Saved account settings loaded.";
                 status.ForeColor = RalmevelUi.Muted;
-                ahz.sparksPlanChanged();
+                form.sparksPlanChanged();
             }
-        }
-
-        private sealed class bo
-        {
-            public bn aip;
-            public int v;
-
-            public void aiq(object s, EventArgs e) { aip.amount.Value = Fit(aip.amount, v); }
-        }
-
-        private sealed class bp
-        {
-            public bn air;
-            public int m;
-
-            public void ais(object s, EventArgs e) { air.interval.Value = Fit(air.interval, m); }
-        }
-
-        private sealed class bx
-        {
-            public Dictionary<string, EffectPreferences> changes;
-
-            public bool ajg(EffectDefinition e) { return changes.ContainsKey(e.EffectId); }
-        }
-
-        private sealed class ds
-        {
-            public PlanPopup popup;
-            public MainWindow aoc;
-
-            public void aod(string action, string tier) { aoc.PlanRequest(popup, action, tier); }
-            /// <summary>
-            /// Only close if this popup is still the current one. A replaced popup's close event is
-            /// ignored.
-            /// </summary>
-            public void aoe(object s, EventArgs e) { if ((object)aoc.planPopup == (object)popup) aoc.ClosePlanPopup(); }
         }
     }
 
