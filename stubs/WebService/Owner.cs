@@ -44,21 +44,18 @@ namespace ViewerLink.WebService
 
         static object Profile(Streamer s)
         {
-            bool linked = s.Provider != null;
-            var accounts = new List<object>();
-            if (linked) accounts.Add(new { provider = s.Provider, linked = true, primary = true, displayName = s.DisplayName, subject = s.Subject, avatar = (string)null });
-            if (s.YouTubeChannel != null && s.Provider != "youtube")
-                accounts.Add(new { provider = "youtube", linked = true, primary = false, displayName = s.YouTubeName, subject = s.YouTubeChannel, avatar = (string)null });
-            if (s.TikTokLinked && s.Provider != "tiktok")
-                accounts.Add(new { provider = "tiktok", linked = true, primary = false, displayName = s.TikTokUser, subject = s.TikTokUser, avatar = (string)null });
-            return new { streamerId = s.Id, linked, ambiguous = false, verified = linked, displayName = s.DisplayName,
-                channelId = s.Provider == "tiktok" ? null : s.Subject, provider = s.Provider ?? "twitch", subject = s.Subject, avatar = (string)null, accounts };
+            var main = s.Provider == null ? null : s.Linked[s.Provider];
+            var accounts = s.Linked.Select(p => new { provider = p.Key, linked = true, primary = p.Key == s.Provider, displayName = p.Value.Name, subject = p.Value.Subject, avatar = (string)null })
+                .OrderByDescending(a => a.primary).ToArray();
+            return new { streamerId = s.Id, linked = main != null, ambiguous = false, verified = main != null, displayName = main?.Name,
+                channelId = s.Provider == "tiktok" ? null : main?.Subject, provider = s.Provider ?? "twitch", subject = main?.Subject, avatar = (string)null, accounts };
         }
 
         static object Accounts(Streamer s)
         {
-            return new { accounts = new[] { new { provider = "youtube", configured = true, linked = s.YouTubeChannel != null,
-                displayName = s.YouTubeName, channelId = s.YouTubeChannel, avatar = (string)null } } };
+            var channel = s.Linked.GetValueOrDefault("youtube");
+            return new { accounts = new[] { new { provider = "youtube", configured = true, linked = channel != null,
+                displayName = channel?.Name, channelId = channel?.Subject, avatar = (string)null } } };
         }
 
         (int, object) AccountLink(Streamer s, JsonObject body, string origin)
@@ -227,6 +224,7 @@ namespace ViewerLink.WebService
             var enabled = s.Rules.Where(r => Bool(r, "enabled") == true).ToList();
             var unsupported = enabled.Select(r => Str(r, "kind")).Where(k => k != "gift").ToList();
             int multi = enabled.Count(r => (r["effects"] as JsonArray)?.Count > 1);
+            var tiktok = s.Linked.GetValueOrDefault("tiktok");
             var plan = new Dictionary<string, object>
             {
                 { "tier", "free" }, { "state", "active" }, { "triggerLimit", FreeTriggers }, { "activeTriggers", enabled.Count },
@@ -236,8 +234,8 @@ namespace ViewerLink.WebService
             };
             return new Dictionary<string, object>
             {
-                { "configured", true }, { "linked", s.TikTokLinked }, { "running", s.TikTokRunning }, { "connected", false },
-                { "username", s.TikTokUser ?? "" }, { "displayName", s.TikTokUser ?? "" }, { "avatar", null }, { "state", s.TikTokState },
+                { "configured", true }, { "linked", tiktok != null }, { "running", s.TikTokRunning }, { "connected", false },
+                { "username", tiktok?.Name ?? "" }, { "displayName", tiktok?.Name ?? "" }, { "avatar", null }, { "state", s.TikTokState },
                 { "plan", plan }, { "rules", new JsonArray(s.Rules.Select(r => r.DeepClone()).ToArray()) }, { "gifts", Gifts }
             };
         }
@@ -268,13 +266,16 @@ namespace ViewerLink.WebService
                 case "status": case "catalog": case "refresh": case "gifts": break;
                 case "link": return (200, new { url = origin + "/auth/tiktok/start?ticket=" + NewTicket(s, "tiktok", 10) });
                 case "start":
-                    if (!s.TikTokLinked) return Fail(409, "Log in to TikTok first.");
+                    if (!s.Linked.ContainsKey("tiktok")) return Fail(409, "Log in to TikTok first.");
                     if (PlanProblem(s.Rules) is string blocked) return Fail(403, "LIVE connection blocked: " + blocked);
                     // There is no TikTok LIVE behind the stand-in: the connection waits for one.
-                    s.TikTokRunning = true; s.TikTokState = "Connecting to @" + s.TikTokUser + "…";
+                    s.TikTokRunning = true; s.TikTokState = "Connecting to @" + s.Linked["tiktok"].Name + "…";
                     break;
                 case "stop": s.TikTokRunning = false; s.TikTokState = "Disconnected."; break;
-                case "unlink": s.TikTokLinked = s.TikTokRunning = false; s.TikTokUser = null; s.TikTokState = "Not connected."; break;
+                case "unlink":
+                    if (s.Provider == "tiktok") return Fail(409, "You sign in with this TikTok account; it stays linked.");
+                    s.Linked.Remove("tiktok"); s.TikTokRunning = false; s.TikTokState = "Not connected.";
+                    break;
                 case "save":
                 {
                     var rule = (body["rule"] as JsonObject)?.DeepClone() as JsonObject;

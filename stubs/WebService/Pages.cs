@@ -45,8 +45,9 @@ namespace ViewerLink.WebService
                     return (200, Html("Overlay editor", "<form method=\"post\"><input type=\"hidden\" name=\"editor\" id=\"editor\"><textarea name=\"settings\" id=\"settings\" rows=\"30\" cols=\"100\"></textarea>" +
                         "<p><button>Save</button></p></form><script>var t=location.hash.replace('#editor=','');document.getElementById('editor').value=t;" +
                         "fetch('/overlay/feed?editor='+t).then(r=>r.json()).then(d=>{document.getElementById('settings').value=JSON.stringify(d.settings,null,2)})</script>"));
-                case "/auth/tiktok/start": return Link(post, field, "tiktok", "TikTok username", "^[A-Za-z0-9_.]{2,24}$");
-                case "/auth/accounts/start": return Link(post, field, "youtube", "YouTube channel name", "^[^\\r\\n<>]{1,100}$");
+                case "/auth/tiktok/start": return Link(post, field, "tiktok");
+                case "/auth/accounts/start": return Link(post, field, "youtube");
+                case "/auth/desktop/start": return SignInPage(post, field);
                 case "/purchases":
                     return (200, Html("Plans and billing", "<p>This stand-in service takes no payments. Your plan stays Free; no checkout or subscription can be made here.</p>"));
                 case "/live":
@@ -61,29 +62,22 @@ namespace ViewerLink.WebService
         }
 
         /// <summary>Links a TikTok account or a YouTube channel from a ticket the app asked for.</summary>
-        (int, string) Link(bool post, Func<string, string> field, string kind, string label, string pattern)
+        (int, string) Link(bool post, Func<string, string> field, string kind)
         {
             string ticket = field("ticket");
             var s = ByTicket(ticket, kind);
             if (s == null) return (410, Html("Link account", "<p>This sign-in link has expired. Start again from Viewer Link.</p>"));
             string name = (field("name") ?? "").Trim();
-            if (post && Regex.IsMatch(name, pattern))
+            if (post && Regex.IsMatch(name, Names[kind].Pattern))
             {
                 tickets.Remove(ticket);
-                if (kind == "tiktok") { s.TikTokLinked = true; s.TikTokUser = name; s.TikTokRunning = false; s.TikTokState = "Not connected."; }
-                else { s.YouTubeName = name; s.YouTubeChannel = "UC" + Subject(s.Id + name, 22); }
+                if (kind == "tiktok") { s.TikTokRunning = false; s.TikTokState = "Not connected."; }
+                s.Linked[kind] = NewIdentity(kind, name);
                 return (200, Html("Link account", "<p>Linked " + E(name) + ". Return to Viewer Link.</p>"));
             }
-            return (post ? 400 : 200, Html("Link account", (post ? "<p>Enter a valid " + E(label) + ".</p>" : "") +
-                "<form method=\"post\"><input type=\"hidden\" name=\"ticket\" value=\"" + E(ticket) + "\"><p>" + E(label) +
+            return (post ? 400 : 200, Html("Link account", (post ? "<p>Enter a valid " + E(Names[kind].Label) + ".</p>" : "") +
+                "<form method=\"post\"><input type=\"hidden\" name=\"ticket\" value=\"" + E(ticket) + "\"><p>" + E(Names[kind].Label) +
                 " <input name=\"name\"> <button>Link</button></p></form>"));
-        }
-
-        /// <summary>A stable URL-safe identifier of the given length derived from a seed.</summary>
-        static string Subject(string seed, int length)
-        {
-            var hash = System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(seed));
-            return Convert.ToBase64String(hash).Replace('+', '-').Replace('/', '_').Substring(0, length);
         }
 
         (int, string) SaveFromEditor(Func<string, string> field)

@@ -38,18 +38,24 @@ namespace ViewerLink.WebService
     sealed class Streamer
     {
         public string Id, Key;
-        // The account the streamer signed in with (null until a sign-in completes).
-        public string Provider, DisplayName, Subject;
-        public string YouTubeName, YouTubeChannel;
+        // The platform the streamer signs in with (null until a sign-in completes) and every
+        // platform account linked to the profile, by provider.
+        public string Provider;
+        public readonly Dictionary<string, Identity> Linked = new();
+        public string DisplayName => Provider == null ? null : Linked[Provider].Name;
         public Session Session;
         public readonly Dictionary<string, Wallet> Wallets = new(StringComparer.OrdinalIgnoreCase);
         public JsonObject Settings; public int SettingsRevision;
         public readonly Dictionary<string, OverlayProfile> Overlays = new();
         public readonly List<JsonObject> Alerts = new();
         public readonly List<JsonObject> Rules = new();
-        public bool TikTokLinked, TikTokRunning; public string TikTokUser, TikTokState = "Not connected.";
+        public bool TikTokRunning; public string TikTokState = "Not connected.";
         public bool Listed;
     }
+
+    /// <summary>A platform account: its name and its id there (Twitch user id, YouTube channel
+    /// id, TikTok username).</summary>
+    sealed record Identity(string Name, string Subject);
 
     sealed class Wallet { public int Balance; public DateTime LastRefill; }
 
@@ -66,6 +72,11 @@ namespace ViewerLink.WebService
         {
             string path = ctx.Request.Path.Value ?? "/";
             string origin = ctx.Request.Scheme + "://" + ctx.Request.Host;
+            if (path.StartsWith("/api/v1/desktop-signin/") && HttpMethods.IsPost(ctx.Request.Method) && !path.EndsWith("/start"))
+            {
+                await SignInPoll(ctx, origin);
+                return;
+            }
             if (path.StartsWith("/api/v1/desktop/") && ctx.WebSockets.IsWebSocketRequest)
             {
                 await DesktopSocket(ctx, path.Substring("/api/v1/desktop/".Length));
@@ -105,6 +116,8 @@ namespace ViewerLink.WebService
             string auth = ctx.Request.Headers.Authorization.ToString();
             string key = auth.StartsWith("Bearer ") ? auth.Substring(7) : "";
             string id = Str(body, "streamerId");
+            // Starting a sign-in needs no account; linking another platform to one does.
+            if (path == "desktop-signin/start" && Bool(body, "link") != true) lock (gate) return SignInStart(null, body, origin);
             if (id == null || !Regex.IsMatch(id, "\\A[a-f0-9]{32}\\z") || !Regex.IsMatch(key, "\\A[A-Za-z0-9_-]{32,256}\\z"))
                 return Fail(401, "Sign in to your streamer account again.");
             var outbox = new List<(Session, object)>();
@@ -127,6 +140,7 @@ namespace ViewerLink.WebService
             switch (path)
             {
                 case "sessions": return CreateSession(s, body, origin);
+                case "desktop-signin/start": return SignInStart(s, body, origin);
                 case "desktop/access":
                     // The licence server's stand-in: online access is never granted here.
                     return (200, new Dictionary<string, object> { { "streamerId", s.Id }, { "allowed", false },
@@ -141,7 +155,8 @@ namespace ViewerLink.WebService
                 case "accounts/link": return AccountLink(s, body, origin);
                 case "accounts/unlink":
                     if (Str(body, "provider") != "youtube") return Fail(400, "Only YouTube can be unlinked here.");
-                    s.YouTubeName = s.YouTubeChannel = null;
+                    if (s.Provider == "youtube") return Fail(409, "You sign in with this YouTube channel; it stays linked.");
+                    s.Linked.Remove("youtube");
                     return (200, Accounts(s));
                 case "admin/availability":
                     return (200, new { available = owner != null && owner == s.Id, url = origin + "/admin" });
