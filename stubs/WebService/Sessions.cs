@@ -275,6 +275,7 @@ namespace ViewerLink.WebService
             var state = session?.State;
             if (!Live(session))
                 return (code, Html("Viewer Link", html + "<p>This streamer is not live right now.</p>"));
+            if (Closed(session) is string reason) html.Append("<p>").Append(E(reason)).Append("</p>");
             html.Append("<p>").Append(E(session.Name)).Append(" is playing ").Append(E(Str(state, "gameName"))).Append(" · session ").Append(E(session.Code)).Append("</p>");
             if (viewer.Length > 0 && s.Wallets.TryGetValue(viewer, out var mine))
                 html.Append("<p>").Append(E(viewer)).Append(": <span id=\"sparks\">").Append(mine.Balance).Append("</span> Sparks</p>");
