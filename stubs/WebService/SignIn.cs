@@ -1,7 +1,7 @@
-// Stand-in of the Viewer Link sign-in service: the calls DesktopSignIn makes
-// (POST /api/v1/desktop-signin/start and /poll, as DesktopSignIn.Start and Poll make them) and a plain browser
-// page (/auth/desktop/start) where the streamer types the name of the Twitch, YouTube or TikTok
-// account to sign in with or link. Nothing is checked with those platforms.
+// Stand-in of the Viewer Link web and account service: sign-in, as DesktopSignIn.Start and Poll
+// call it (POST /api/v1/desktop-signin/start and /poll), and a plain browser page
+// (/auth/desktop/start) where the streamer types the name of the Twitch, YouTube or TikTok account
+// to sign in with or link. Nothing is checked with those platforms.
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
