@@ -48,8 +48,10 @@ namespace ViewerControl.Tests
             {
                 int port; var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
                 service = Process.Start(new ProcessStartInfo("dotnet", "\"" + ServiceDll() + "\" --port " + port) { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true });
-                Task<string> ready = service.StandardOutput.ReadLineAsync();
-                Assert.True(ready.Wait(30000) && ready.Result != null && ready.Result.StartsWith("Listening"), "The web service stand-in did not start.");
+                Stopwatch started = Stopwatch.StartNew(); Task<string> line;
+                do line = service.StandardOutput.ReadLineAsync();
+                while (line.Wait(Math.Max(0, 30000 - (int)started.ElapsedMilliseconds)) && line.Result != null && !line.Result.StartsWith("Listening"));
+                Assert.True(line.IsCompleted && line.Result != null, "The web service stand-in did not start.");
                 serviceUrl = "http://127.0.0.1:" + port + "/";
                 File.WriteAllText(config, "{\"serviceUrl\":\"" + serviceUrl + "\",\"streamerId\":\"" + StreamerId +
                     "\",\"streamerKey\":\"test-key-0123456789abcdefghijklmnopqrstuv\",\"streamerName\":\"Dusk Tester\"}");
