@@ -13,6 +13,7 @@ using ViewerControl.Core;
 using ViewerControl.Desktop;
 using ViewerControl.Dusklight;
 using Xunit;
+using static ViewerControl.Tests.MainWindowHarness;
 
 namespace ViewerControl.Tests
 {
@@ -24,68 +25,6 @@ namespace ViewerControl.Tests
     [Collection("web-viewer.json")]
     public class SparksAndPlanTests
     {
-        private const BindingFlags Members = BindingFlags.Instance | BindingFlags.NonPublic;
-
-        private static object Field(object target, string name) { return target.GetType().GetField(name, Members).GetValue(target); }
-
-        private static object Call(object target, string name, params object[] args)
-        {
-            return target.GetType().GetMethod(name, Members, null, args.Select(a => a.GetType()).ToArray(), null).Invoke(target, args);
-        }
-
-        private static T Find<T>(Control root, Func<T, bool> match) where T : Control
-        {
-            foreach (Control child in root.Controls)
-            {
-                T found = child as T;
-                if (found != null && match(found)) return found;
-                found = Find(child, match);
-                if (found != null) return found;
-            }
-            return null;
-        }
-
-        private static T Named<T>(Control root, string name) where T : Control { return Find<T>(root, c => c.AccessibleName == name); }
-
-        /// <summary>Pumps the window's messages until the condition holds.</summary>
-        private static void WaitFor(Func<bool> condition)
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(watch.ElapsedMilliseconds < 15000, "Timed out waiting.");
-                Application.DoEvents();
-                Thread.Sleep(10);
-            }
-        }
-
-        /// <summary>Builds and shows MainWindow on an STA thread, behind the gates, and runs body there.</summary>
-        private static void OnWindow(Action<MainWindow> body)
-        {
-            Exception failure = null;
-            Thread thread = new Thread(() =>
-            {
-                try
-                {
-                    using (MainWindow window = new MainWindow())
-                    {
-                        EffectController core = (EffectController)Field(window, "core");
-                        core.SelectConnector(new DusklightConnector(), false);
-                        core.ApplyOnlineAccess(true, 30, null);
-                        window.Show();
-                        Application.DoEvents();
-                        body(window);
-                        window.Close();
-                    }
-                }
-                catch (Exception e) { failure = e; }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(60000), "The window did not finish.");
-            if (failure != null) throw new Exception("On the window's thread: " + failure.Message, failure);
-        }
-
         private static Dictionary<string, object> TikTokStatus(string tier, bool custom)
         {
             return new Dictionary<string, object> { { "configured", true }, { "linked", false }, { "plan", new Dictionary<string, object> {
@@ -174,19 +113,9 @@ namespace ViewerControl.Tests
         [Fact]
         public void ThePlanPopupShowsTheServicePlanAndCheckoutStaysUnpaid()
         {
-            string config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web-viewer.json");
-            Process service = null;
-            try
+            using (var service = new WebServiceStandIn("7c1d2e3f4a5b6c7d8e9f0a1b2c3d4e5f"))
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-                service = Process.Start(new ProcessStartInfo("dotnet", "\"" + ServiceDll() + "\" --port " + port) { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true });
-                string ready = null;
-                Thread reader = new Thread(() => ready = service.StandardOutput.ReadLine());
-                reader.Start();
-                Assert.True(reader.Join(30000) && ready != null && ready.StartsWith("Listening"), "The web service stand-in did not start.");
-                string serviceUrl = "http://127.0.0.1:" + port + "/";
-                File.WriteAllText(config, "{\"serviceUrl\":\"" + serviceUrl + "\",\"streamerId\":\"7c1d2e3f4a5b6c7d8e9f0a1b2c3d4e5f\",\"streamerKey\":\"test-key-0123456789abcdefghijklmnopqrstuv\"}");
+                string serviceUrl = service.Url;
                 OnWindow(window =>
                 {
                     // The plan arrives with the service's TikTok status.
@@ -230,11 +159,6 @@ namespace ViewerControl.Tests
                     Assert.Equal("Free", sidebar.PlanBadgeText);
                 });
             }
-            finally
-            {
-                if (service != null) { try { service.Kill(); service.WaitForExit(5000); } catch (InvalidOperationException) { } service.Dispose(); }
-                File.Delete(config);
-            }
         }
 
         [Fact]
@@ -271,18 +195,6 @@ namespace ViewerControl.Tests
                 File.Delete(config);
                 try { Directory.Delete(data, true); } catch (IOException) { }
             }
-        }
-
-        /// <summary>The web service stand-in built with the solution, in the test assembly's configuration.</summary>
-        private static string ServiceDll()
-        {
-            var bin = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            var dir = bin;
-            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "ViewerControl.slnx"))) dir = dir.Parent;
-            Assert.NotNull(dir);
-            string dll = Path.Combine(dir.FullName, "stubs", "WebService", "bin", bin.Parent.Name, "net10.0", "WebService.dll");
-            Assert.True(File.Exists(dll), "Build the solution first: " + dll);
-            return dll;
         }
     }
 }

@@ -18,10 +18,6 @@ using Xunit;
 
 namespace ViewerControl.Tests
 {
-    /// <summary>Tests that write the app's web-viewer.json beside the test assembly run one at a time.</summary>
-    [CollectionDefinition("web-viewer.json", DisableParallelization = true)]
-    public class WebViewerFile { }
-
     /// <summary>
     /// The viewer session of WebViewerClient against the web service's stand-in (stubs/WebService),
     /// started here on a free port. web-viewer.json points the client at it; as that is not the
@@ -33,8 +29,7 @@ namespace ViewerControl.Tests
     {
         private const string StreamerId = "5b0c1f3e9d2a4c6b8e7f0a1b2c3d4e5f";
         private readonly string root = Path.Combine(Path.GetTempPath(), "vc-web-" + Guid.NewGuid().ToString("N"));
-        private readonly string config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web-viewer.json");
-        private readonly Process service;
+        private readonly WebServiceStandIn service;
         private readonly string serviceUrl;
         private readonly EffectController core;
         private readonly DusklightConnector game = new DusklightConnector { StepMs = 20 };
@@ -46,15 +41,8 @@ namespace ViewerControl.Tests
         {
             try
             {
-                int port; var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-                service = Process.Start(new ProcessStartInfo("dotnet", "\"" + ServiceDll() + "\" --port " + port) { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true });
-                Stopwatch started = Stopwatch.StartNew(); Task<string> line;
-                do line = service.StandardOutput.ReadLineAsync();
-                while (line.Wait(Math.Max(0, 30000 - (int)started.ElapsedMilliseconds)) && line.Result != null && !line.Result.StartsWith("Listening"));
-                Assert.True(line.IsCompleted && line.Result != null, "The web service stand-in did not start.");
-                serviceUrl = "http://127.0.0.1:" + port + "/";
-                File.WriteAllText(config, "{\"serviceUrl\":\"" + serviceUrl + "\",\"streamerId\":\"" + StreamerId +
-                    "\",\"streamerKey\":\"test-key-0123456789abcdefghijklmnopqrstuv\",\"streamerName\":\"Dusk Tester\"}");
+                service = new WebServiceStandIn(StreamerId);
+                serviceUrl = service.Url;
 
                 core = new EffectController(Path.Combine(root, "logs"), false);
                 core.StatusChanged += (s, e) => statuses.Enqueue(e);
@@ -74,22 +62,8 @@ namespace ViewerControl.Tests
         {
             if (client != null) { client.End(); client.Dispose(); }
             if (core != null) core.Dispose();
-            if (service != null) { try { service.Kill(); service.WaitForExit(5000); } catch (InvalidOperationException) { } service.Dispose(); }
-            File.Delete(config);
+            if (service != null) service.Dispose();
             try { Directory.Delete(root, true); } catch (IOException) { }
-        }
-
-        /// <summary>The stand-in built with the solution, in the test assembly's configuration.</summary>
-        private static string ServiceDll()
-        {
-            var bin = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            string configuration = bin.Parent.Name;
-            var dir = bin;
-            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "ViewerControl.slnx"))) dir = dir.Parent;
-            Assert.NotNull(dir);
-            string dll = Path.Combine(dir.FullName, "stubs", "WebService", "bin", configuration, "net10.0", "WebService.dll");
-            Assert.True(File.Exists(dll), "Build the solution first: " + dll);
-            return dll;
         }
 
         private static void WaitFor(Func<bool> condition)

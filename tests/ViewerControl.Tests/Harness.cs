@@ -1,0 +1,142 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using ViewerControl.Core;
+using ViewerControl.Desktop;
+using ViewerControl.Dusklight;
+using Xunit;
+
+namespace ViewerControl.Tests
+{
+    /// <summary>Tests that write the app's web-viewer.json or data beside the test assembly run one at a time.</summary>
+    [CollectionDefinition("web-viewer.json", DisableParallelization = true)]
+    public class WebViewerFile { }
+
+    /// <summary>
+    /// The web service's stand-in (stubs/WebService) started on a free port, with the app's
+    /// web-viewer.json beside the test assembly pointing at it (removed again on Dispose).
+    /// </summary>
+    internal sealed class WebServiceStandIn : IDisposable
+    {
+        public readonly string Url;
+        public readonly string Config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web-viewer.json");
+        private readonly Process service;
+
+        public WebServiceStandIn(string streamerId, string extraArguments = "")
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            service = Process.Start(new ProcessStartInfo("dotnet", "\"" + ServiceDll() + "\" --port " + port + " " + extraArguments) { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true });
+            Stopwatch started = Stopwatch.StartNew(); Task<string> line;
+            do line = service.StandardOutput.ReadLineAsync();
+            while (line.Wait(Math.Max(0, 30000 - (int)started.ElapsedMilliseconds)) && line.Result != null && !line.Result.StartsWith("Listening"));
+            if (!line.IsCompleted || line.Result == null) { Dispose(); Assert.Fail("The web service stand-in did not start."); }
+            Url = "http://127.0.0.1:" + port + "/";
+            File.WriteAllText(Config, "{\"serviceUrl\":\"" + Url + "\",\"streamerId\":\"" + streamerId +
+                "\",\"streamerKey\":\"test-key-0123456789abcdefghijklmnopqrstuv\",\"streamerName\":\"Dusk Tester\"}");
+        }
+
+        public void Dispose()
+        {
+            try { service.Kill(); service.WaitForExit(5000); } catch (InvalidOperationException) { }
+            service.Dispose();
+            File.Delete(Config);
+        }
+
+        /// <summary>The stand-in built with the solution, in the test assembly's configuration.</summary>
+        private static string ServiceDll()
+        {
+            var bin = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            var dir = bin;
+            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "ViewerControl.slnx"))) dir = dir.Parent;
+            Assert.NotNull(dir);
+            string dll = Path.Combine(dir.FullName, "stubs", "WebService", "bin", bin.Parent.Name, "net10.0", "WebService.dll");
+            Assert.True(File.Exists(dll), "Build the solution first: " + dll);
+            return dll;
+        }
+    }
+
+    /// <summary>
+    /// MainWindow as the program builds it, shown on an STA thread of its own, behind the gates:
+    /// the test hands the stand-in connector to the core and grants the access lease itself. The
+    /// app keeps its data beside the exe, so each window starts with no data or logs folder.
+    /// </summary>
+    internal static class MainWindowHarness
+    {
+        public const BindingFlags Members = BindingFlags.Instance | BindingFlags.NonPublic;
+
+        public static object Field(object target, string name) { return target.GetType().GetField(name, Members).GetValue(target); }
+
+        public static void SetField(object target, string name, object value) { target.GetType().GetField(name, Members).SetValue(target, value); }
+
+        public static object Call(object target, string name, params object[] args)
+        {
+            return target.GetType().GetMethod(name, Members, null, args.Select(a => a.GetType()).ToArray(), null).Invoke(target, args);
+        }
+
+        public static T Find<T>(Control root, Func<T, bool> match) where T : Control
+        {
+            foreach (Control child in root.Controls)
+            {
+                T found = child as T;
+                if (found != null && match(found)) return found;
+                found = Find(child, match);
+                if (found != null) return found;
+            }
+            return null;
+        }
+
+        public static T Named<T>(Control root, string name) where T : Control { return Find<T>(root, c => c.AccessibleName == name); }
+
+        /// <summary>Pumps the window's messages until the condition holds.</summary>
+        public static void WaitFor(Func<bool> condition)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.ElapsedMilliseconds < 15000, "Timed out waiting.");
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        /// <summary>Builds and shows MainWindow behind the gates and runs body on its thread.</summary>
+        public static void OnWindow(Action<MainWindow> body, DusklightConnector game = null)
+        {
+            foreach (string folder in new[] { "data", "logs" })
+            {
+                string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, folder);
+                if (Directory.Exists(path)) Directory.Delete(path, true);
+            }
+            Exception failure = null;
+            Thread thread = new Thread(() =>
+            {
+                try
+                {
+                    using (MainWindow window = new MainWindow())
+                    {
+                        EffectController core = (EffectController)Field(window, "core");
+                        core.SelectConnector(game ?? new DusklightConnector { StepMs = 20 }, false);
+                        core.ApplyOnlineAccess(true, 30, null);
+                        window.Show();
+                        Application.DoEvents();
+                        body(window);
+                        window.Close();
+                    }
+                }
+                catch (Exception e) { failure = e; }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(60000), "The window did not finish.");
+            if (failure != null) throw new Exception("On the window's thread: " + failure.Message, failure);
+        }
+    }
+}
