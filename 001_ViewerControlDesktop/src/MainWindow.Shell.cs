@@ -103,7 +103,7 @@ namespace ViewerControl.Desktop
             foreach (string[] entry in pages)
             {
                 string page = entry[1];
-                NavItem item = sidebar.AddNav(entry[0], page, page, true);
+                NavItem item = sidebar.AddNav(entry[0], page, null, true);
                 item.Click += delegate { ShowPage(page); };
                 if (page == "logs") logsNav = item;
             }

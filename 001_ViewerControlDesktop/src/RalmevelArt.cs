@@ -79,45 +79,6 @@ internal static partial class RalmevelUi
                     g.DrawLine(pen, p(8, 9.5f), p(8, 11));
                     g.DrawLine(pen, p(16, 9.5f), p(16, 11));
                     break;
-                case "dashboard":
-                    g.DrawLines(pen, new[] { p(3.5f, 11), p(12, 4), p(20.5f, 11) });
-                    g.DrawLines(pen, new[] { p(6, 9.5f), p(6, 20), p(18, 20), p(18, 9.5f) });
-                    g.DrawLines(pen, new[] { p(10, 20), p(10, 14.5f), p(14, 14.5f), p(14, 20) });
-                    break;
-                case "effects":
-                    g.FillPolygon(brush, new[] { p(13.5f, 2.5f), p(5, 13.5f), p(11, 13.5f), p(10, 21.5f), p(19, 10), p(13, 10) });
-                    break;
-                case "tiktok":
-                    g.DrawRectangle(pen, ox + 4 * s, oy + 11 * s, 16 * s, 9.5f * s);
-                    g.DrawRectangle(pen, ox + 3 * s, oy + 7.5f * s, 18 * s, 3.5f * s);
-                    g.DrawLine(pen, p(12, 7.5f), p(12, 20.5f));
-                    g.DrawBezier(pen, p(12, 7.5f), p(9, 2.5f), p(5.5f, 5.5f), p(9, 7.5f));
-                    g.DrawBezier(pen, p(12, 7.5f), p(15, 2.5f), p(18.5f, 5.5f), p(15, 7.5f));
-                    break;
-                case "sparks":
-                    g.FillPolygon(brush, new[] { p(12, 2.5f), p(14.2f, 9.8f), p(21.5f, 12), p(14.2f, 14.2f), p(12, 21.5f), p(9.8f, 14.2f), p(2.5f, 12), p(9.8f, 9.8f) });
-                    break;
-                case "overlay":
-                    g.DrawPolygon(pen, new[] { p(12, 3.5f), p(21, 8.5f), p(12, 13.5f), p(3, 8.5f) });
-                    g.DrawLines(pen, new[] { p(3, 12.5f), p(12, 17.5f), p(21, 12.5f) });
-                    g.DrawLines(pen, new[] { p(3, 16.5f), p(12, 21.5f), p(21, 16.5f) });
-                    break;
-                case "logs":
-                    for (int i = 0; i < 3; i++)
-                    {
-                        g.FillEllipse(brush, r(3.5f, 5 + i * 6.5f, 2.6f, 2.6f));
-                        g.DrawLine(pen, p(9, 6.3f + i * 6.5f), p(20.5f, 6.3f + i * 6.5f));
-                    }
-                    break;
-                case "settings":
-                    for (int i = 0; i < 8; i++)
-                    {
-                        double a = i * Math.PI / 4;
-                        g.DrawLine(pen, p(12 + 7.5f * (float)Math.Cos(a), 12 + 7.5f * (float)Math.Sin(a)), p(12 + 9.5f * (float)Math.Cos(a), 12 + 9.5f * (float)Math.Sin(a)));
-                    }
-                    g.DrawEllipse(pen, r(5, 5, 14, 14));
-                    g.DrawEllipse(pen, r(9.5f, 9.5f, 5, 5));
-                    break;
             }
         }
         g.Restore(state);

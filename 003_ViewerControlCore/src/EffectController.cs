@@ -225,8 +225,7 @@ namespace ViewerControl.Core {
                     if (!ReferenceEquals(connector, current)) reason = "The game changed. Send the effect again.";
                     else {
                         try { queue.Enqueue(new PendingRequest { Request = request, FromViewer = fromViewer }); }
-                        catch (IOException ex) { reason = ex.Message; }
-                        catch (UnauthorizedAccessException ex) { reason = ex.Message; }
+                        catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is UnauthorizedAccessException) { reason = ex.Message; }
                         if (reason == null && !fromViewer) local[request.RequestId] = new LocalRequest { Request = request, State = "QUEUED" };
                     }
                 }
@@ -256,7 +255,7 @@ namespace ViewerControl.Core {
                         while (!disposed && (queue.Count == 0 || !announced.Contains(queue.Peek().Request.RequestId))) Monitor.Wait(gate);
                         if (disposed) return;
                         item = queue.Dequeue();
-                    } catch (IOException ex) {
+                    } catch (Exception ex) when (ex is IOException || ex is InvalidDataException) {
                         // A damaged queue is never replayed: it is dropped and effects pause.
                         try { queue.Clear(); } catch (IOException) { }
                         announced.Clear(); skipped.Clear();
@@ -288,7 +287,7 @@ namespace ViewerControl.Core {
         private List<EffectRequest> Drain() {
             List<EffectRequest> result = new List<EffectRequest>();
             try { foreach (PendingRequest item in queue) if (skipped.Add(item.Request.RequestId)) result.Add(item.Request); }
-            catch (IOException) { }
+            catch (Exception ex) when (ex is IOException || ex is InvalidDataException) { }
             return result;
         }
 
@@ -300,7 +299,7 @@ namespace ViewerControl.Core {
             List<EffectRequest> cancelled = new List<EffectRequest>();
             lock (gate) {
                 try { foreach (PendingRequest item in queue) if (item.FromViewer && skipped.Add(item.Request.RequestId)) cancelled.Add(item.Request); }
-                catch (IOException) { }
+                catch (Exception ex) when (ex is IOException || ex is InvalidDataException) { }
             }
             foreach (EffectRequest request in cancelled) Cancelled(request, "The viewer session ended before this effect was sent.");
         }

@@ -139,6 +139,17 @@ namespace ViewerControl.Tests
             core.ClearStorageFault(core.StorageFaultGeneration);
             Assert.Null(core.StorageFault);
             Assert.True(core.EnqueueRequest(ViewerRequest("tp_spawn_keese"), out reason), reason);
+
+            // A damaged pending queue is dropped and latches a storage fault; the app goes on.
+            EventHandler<RequestEvent> damage = (s, e) => {
+                foreach (string file in Directory.GetFiles(Path.Combine(logs, "pending"), "*.queue", SearchOption.AllDirectories))
+                    File.WriteAllBytes(file, new byte[] { 0xff, 0xff, 0xff, 0x7f, 0 });
+            };
+            core.RequestCreated += damage;
+            Assert.True(core.Enqueue("tp_spawn_keese", null, "manual_button", null, out id, out reason), reason);
+            core.RequestCreated -= damage;
+            WaitFor(() => core.StorageFault != null);
+            Assert.Contains("pending effects", core.StorageFault);
         }
 
         [Fact]
