@@ -429,7 +429,7 @@ namespace ViewerControl.Desktop
                 else if (integerEditors.TryGetValue(field.Name, out number)) parameters[field.Name] = (int)number.Value;
             }
             string requestId, error;
-            if (!core.Enqueue(effect.EffectId, parameters, "manual_button", null, out requestId, out error))
+            if (!core.Enqueue(effect.EffectId, parameters, "manual_button", null, out requestId, out error, selectedTarget))
             {
                 requestState.Text = "TEST NOT SENT";
                 requestState.ForeColor = Theme.RedText;

@@ -186,11 +186,11 @@ namespace ViewerControl.Core {
             Journal("storage", null);
         }
 
-        public bool Enqueue(string effectId, Dictionary<string, object> parameters, string source, Dictionary<string, object> viewer, out string requestId, out string reason) {
+        public bool Enqueue(string effectId, Dictionary<string, object> parameters, string source, Dictionary<string, object> viewer, out string requestId, out string reason, string targetPlayer = "host") {
             IGameConnector connector = current;
             EffectRequest request = new EffectRequest { RequestId = Guid.NewGuid().ToString("N"), GameId = connector == null ? null : connector.Descriptor.GameId,
                 EffectId = effectId, Parameters = parameters ?? new Dictionary<string, object>(), Source = source, Viewer = viewer,
-                Timestamp = DateTime.UtcNow.ToString("o"), TargetPlayer = "host" };
+                Timestamp = DateTime.UtcNow.ToString("o"), TargetPlayer = targetPlayer };
             bool admitted = Admit(request, false, out reason);
             requestId = admitted ? request.RequestId : null;
             return admitted;
