@@ -134,10 +134,15 @@ internal sealed partial class MainWindow : Form
             // Rows are built off-grid and added in one AddRange, so the grid does not relayout
             // once per row.
             var row=(DataGridViewRow)managerGrid.RowTemplate.Clone();
-            row.CreateCells(managerGrid,effect.DisplayName,settings.Price,
+            // Cells first, then values: under Mono a button cell's value comes from its column,
+            // which a row in no grid yet lacks, so setting it throws. The Test cell shows the
+            // column's text either way and is skipped.
+            row.CreateCells(managerGrid);
+            var values=new object[]{effect.DisplayName,settings.Price,
                 authoredDuration>0?((decimal)authoredDuration/1000m).ToString("0.###"):"N/A",
                 settings.Parameters.ContainsKey("amount")?Convert.ToString(settings.Parameters["amount"]):"N/A","TEST",
-                settings.Enabled,((decimal)settings.CooldownMs/1000m).ToString("0.###"));
+                settings.Enabled,((decimal)settings.CooldownMs/1000m).ToString("0.###")};
+            for(int i=0;i<values.Length;i++) if(!(row.Cells[i] is DataGridViewButtonCell)) row.Cells[i].Value=values[i];
             row.Tag=effect;
             row.Cells[0].ToolTipText=effect.Description;
             row.Cells[1].ToolTipText=settings.Parameters.ContainsKey("amount") ?

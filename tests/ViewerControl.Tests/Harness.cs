@@ -107,6 +107,50 @@ namespace ViewerControl.Tests
             }
         }
 
+        /// <summary>
+        /// Offers the stand-in connector in the game list and selects it, as DiscoverConnectors
+        /// does once the signed release admits the plug-in; the selection loads its catalogue and
+        /// hands a new connector to the core. The dashboard is then shown.
+        /// </summary>
+        public static void SelectGame(MainWindow window)
+        {
+            ComboBox games = (ComboBox)Field(window, "games");
+            using (DusklightConnector probe = new DusklightConnector())
+                games.Items.Add(new ConnectorEntry { Type = typeof(DusklightConnector), Descriptor = probe.Descriptor });
+            games.SelectedIndex = games.Items.Count - 1;
+            Call(window, "ShowPage", "dashboard");
+            Application.DoEvents();
+        }
+
+        /// <summary>
+        /// Answers the next window that opens on this thread (a modal dialog runs its own message
+        /// loop, in which this timer still ticks): answer gets the dialog once it is shown.
+        /// </summary>
+        public static void OnNextDialog(Action<Form> answer)
+        {
+            Form[] before = Application.OpenForms.Cast<Form>().ToArray();
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 20 };
+            timer.Tick += delegate
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !before.Contains(f));
+                if (dialog == null) return;
+                timer.Dispose();
+                answer(dialog);
+            };
+            timer.Start();
+        }
+
+        /// <summary>
+        /// Types a path into Mono's open or save file dialog and presses its Open/Save button, as
+        /// a user would; the code then reads the dialog's FileName.
+        /// </summary>
+        public static void ChooseFile(Form fileDialog, string path)
+        {
+            object dialog = fileDialog.GetType().GetField("owner", Members).GetValue(fileDialog);
+            ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", Members).GetValue(dialog)).Text = path;
+            ((Button)typeof(FileDialog).GetField("openSaveButton", Members).GetValue(dialog)).PerformClick();
+        }
+
         /// <summary>Builds and shows MainWindow behind the gates and runs body on its thread.</summary>
         public static void OnWindow(Action<MainWindow> body, DusklightConnector game = null)
         {
