@@ -66,9 +66,12 @@ namespace ViewerLink.WebService
 
         static object Directory(Streamer s)
         {
-            bool eligible = s.Provider != null;
-            return new { streamerId = s.Id, listed = s.Listed && eligible, eligible,
-                reason = eligible ? "" : "Sign in with Twitch, YouTube or TikTok to be listed in Live Streamers." };
+            // "eligible" is whether the stream shows in Live Streamers now: listed, and (with no
+            // platform broadcast behind the stand-in to check) while a viewer session runs.
+            bool signedIn = s.Provider != null, live = s.Session != null && !s.Session.Ended;
+            return new { streamerId = s.Id, listed = s.Listed && signedIn, eligible = s.Listed && signedIn && live,
+                reason = !signedIn ? "Sign in with Twitch, YouTube or TikTok to be listed in Live Streamers." :
+                    s.Listed && !live ? "Your stream shows while your viewer session runs." : "" };
         }
 
         static (int, object) SetListed(Streamer s, JsonObject body)
