@@ -73,7 +73,8 @@ namespace ViewerControl.Desktop
                     (core.ConnectionEnabled && connector.Connection != null && connector.Connection.Phase == ConnectionPhase.Connected
                         ? ", connected" : ", not connected")),
                 "Updates: " + DesktopUpdateMessage };
-            SetupFeedback("Checking your connection to Viewer Link...");
+            const string checking = "Checking your connection to Viewer Link...";
+            SetupFeedback(checking);
             ThreadPool.QueueUserWorkItem(delegate {
                 string access;
                 try
@@ -90,6 +91,8 @@ namespace ViewerControl.Desktop
                         : "could not be reached. Check your internet connection and try again.";
                 }
                 Ui(delegate {
+                    // A message given since the check began (a restore's result, say) stays.
+                    if (setupReport != checking) return;
                     lines.Insert(1, "Account service: " + access);
                     SetupFeedback(string.Join("\r\n", lines));
                 });
