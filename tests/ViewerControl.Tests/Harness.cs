@@ -107,10 +107,14 @@ namespace ViewerControl.Tests
             }
         }
 
-        /// <summary>Builds and shows MainWindow behind the gates and runs body on its thread.</summary>
-        public static void OnWindow(Action<MainWindow> body, DusklightConnector game = null)
+        /// <summary>
+        /// Builds and shows MainWindow behind the gates and runs body on its thread. keepData
+        /// starts it with the data an earlier window left, as the app's next start; beforeShow
+        /// runs on the built window just before it shows.
+        /// </summary>
+        public static void OnWindow(Action<MainWindow> body, DusklightConnector game = null, bool keepData = false, Action<MainWindow> beforeShow = null)
         {
-            foreach (string folder in new[] { "data", "logs" })
+            foreach (string folder in keepData ? new string[0] : new[] { "data", "logs" })
             {
                 string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, folder);
                 if (Directory.Exists(path)) Directory.Delete(path, true);
@@ -125,6 +129,7 @@ namespace ViewerControl.Tests
                         EffectController core = (EffectController)Field(window, "core");
                         core.SelectConnector(game ?? new DusklightConnector { StepMs = 20 }, false);
                         core.ApplyOnlineAccess(true, 30, null);
+                        if (beforeShow != null) beforeShow(window);
                         window.Show();
                         Application.DoEvents();
                         body(window);
