@@ -1,6 +1,6 @@
 // Stand-in of the Viewer Link web and account service: the streamer's own calls (profile
 // settings with revisions, overlay settings and links, TikTok rules and link state under the
-// Free plan's limits, Live Streamers listing, account profile and linked accounts, billing that
+// plan's limits, Live Streamers listing, account profile and linked accounts, billing that
 // answers unpaid). Every answer is built from what the streamer's app sent before.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -17,14 +17,21 @@ namespace ViewerLink.WebService
 
     sealed record Gift(string id, string name, int diamonds);
 
+    /// <summary>A plan's allowances: enabled triggers (null: unlimited), event kinds, effects per trigger, custom Sparks.</summary>
+    sealed record Plan(string Tier, string Name, int? Triggers, string[] Kinds, int Effects, bool CustomSparks);
+
     sealed partial class Service
     {
         readonly Dictionary<string, Ticket> tickets = new();
 
-        // The Free plan as the app shows it (PlanCard): 5 gift triggers, one effect each, and
-        // Sparks fixed at 50 per claim every 2 hours. The stand-in never takes a payment, so every
-        // account stays on it.
-        const int FreeTriggers = 5;
+        // The plans as the app shows them (PlanCard): Free has 5 gift triggers, one effect each,
+        // and Sparks fixed at 50 per claim every 2 hours; Pro 10 gift and likes triggers and custom
+        // Sparks; Ultimate unlimited triggers of every kind with up to 12 effects. The stand-in
+        // never takes a payment, so every account stays on Free unless the stand-in's own control
+        // sets another plan (Program.cs).
+        static readonly Plan[] Plans = {
+            new("free", "Free", 5, new[] { "gift" }, 1, false), new("pro", "Pro", 10, new[] { "gift", "likes" }, 1, true),
+            new("ultimate", "Ultimate", null, new[] { "gift", "likes", "follow", "share", "join", "comment" }, 12, true) };
         static readonly Gift[] Gifts = { new("5655", "Rose", 1), new("6064", "GG", 1), new("5827", "Ice Cream Cone", 1), new("5269", "TikTok", 1) };
         static readonly string[] Kinds = { "gift", "likes", "follow", "share", "join", "comment" };
 
@@ -210,33 +217,33 @@ namespace ViewerLink.WebService
 
         // ---- tiktok/* ----
 
-        static string PlanProblem(IEnumerable<JsonObject> rules)
+        string PlanProblem(IEnumerable<JsonObject> rules)
         {
             var enabled = rules.Where(r => Bool(r, "enabled") == true).ToList();
-            if (enabled.Any(r => Str(r, "kind") != "gift")) return "Your Free plan allows gift triggers only. Save it turned off, or upgrade your plan.";
-            if (enabled.Any(r => (r["effects"] as JsonArray)?.Count > 1)) return "Your Free plan sends one effect per trigger.";
-            if (enabled.Count > FreeTriggers) return "Your Free plan allows " + FreeTriggers + " enabled triggers. Turn one off first.";
+            if (enabled.Any(r => !plan.Kinds.Contains(Str(r, "kind")))) return "Your " + plan.Name + " plan allows " + string.Join(" and ", plan.Kinds) + " triggers only. Save it turned off, or upgrade your plan.";
+            if (enabled.Any(r => (r["effects"] as JsonArray)?.Count > plan.Effects)) return "Your " + plan.Name + " plan sends one effect per trigger.";
+            if (enabled.Count > plan.Triggers) return "Your " + plan.Name + " plan allows " + plan.Triggers + " enabled triggers. Turn one off first.";
             return null;
         }
 
-        static object TikTokStatus(Streamer s)
+        object TikTokStatus(Streamer s)
         {
             var enabled = s.Rules.Where(r => Bool(r, "enabled") == true).ToList();
-            var unsupported = enabled.Select(r => Str(r, "kind")).Where(k => k != "gift").ToList();
-            int multi = enabled.Count(r => (r["effects"] as JsonArray)?.Count > 1);
+            var unsupported = enabled.Select(r => Str(r, "kind")).Where(k => !plan.Kinds.Contains(k)).ToList();
+            int multi = enabled.Count(r => (r["effects"] as JsonArray)?.Count > plan.Effects);
             var tiktok = s.Linked.GetValueOrDefault("tiktok");
-            var plan = new Dictionary<string, object>
+            var allowances = new Dictionary<string, object>
             {
-                { "tier", "free" }, { "state", "active" }, { "triggerLimit", FreeTriggers }, { "activeTriggers", enabled.Count },
-                { "connectionBlocked", PlanProblem(s.Rules) != null }, { "allowedTikTokTriggerKinds", new[] { "gift" } }, { "effectsPerTrigger", 1 },
+                { "tier", plan.Tier }, { "state", "active" }, { "triggerLimit", plan.Triggers }, { "activeTriggers", enabled.Count },
+                { "connectionBlocked", PlanProblem(s.Rules) != null }, { "allowedTikTokTriggerKinds", plan.Kinds }, { "effectsPerTrigger", plan.Effects },
                 { "multiEffectEnabledTriggers", multi }, { "unsupportedEnabledMappings", unsupported.Count }, { "unsupportedEnabledKinds", unsupported.Distinct().ToArray() },
-                { "sparksCustomAmount", false }, { "sparksCustomInterval", false }, { "sparksFreeAmount", 50 }, { "sparksFreeIntervalMinutes", 120 }
+                { "sparksCustomAmount", plan.CustomSparks }, { "sparksCustomInterval", plan.CustomSparks }, { "sparksFreeAmount", 50 }, { "sparksFreeIntervalMinutes", 120 }
             };
             return new Dictionary<string, object>
             {
-                { "configured", true }, { "linked", tiktok != null }, { "running", s.TikTokRunning }, { "connected", false },
+                { "configured", true }, { "linked", tiktok != null }, { "running", s.TikTokRunning }, { "connected", s.TikTokRunning },
                 { "username", tiktok?.Name ?? "" }, { "displayName", tiktok?.Name ?? "" }, { "avatar", null }, { "state", s.TikTokState },
-                { "plan", plan }, { "rules", new JsonArray(s.Rules.Select(r => r.DeepClone()).ToArray()) }, { "gifts", Gifts }
+                { "plan", allowances }, { "rules", new JsonArray(s.Rules.Select(r => r.DeepClone()).ToArray()) }, { "gifts", Gifts }
             };
         }
 
@@ -268,8 +275,9 @@ namespace ViewerLink.WebService
                 case "start":
                     if (!s.Linked.ContainsKey("tiktok")) return Fail(409, "Log in to TikTok first.");
                     if (PlanProblem(s.Rules) is string blocked) return Fail(403, "LIVE connection blocked: " + blocked);
-                    // There is no TikTok LIVE behind the stand-in: the connection waits for one.
-                    s.TikTokRunning = true; s.TikTokState = "Connecting to @" + s.Linked["tiktok"].Name + "…";
+                    // TikTok LIVE can't be had here: the stand-in counts the linked account's LIVE as
+                    // connected at once. No gifts or events come from it.
+                    s.TikTokRunning = true; s.TikTokState = "Connected to @" + s.Linked["tiktok"].Name + "'s LIVE.";
                     break;
                 case "stop": s.TikTokRunning = false; s.TikTokState = "Disconnected."; break;
                 case "unlink":
@@ -313,7 +321,7 @@ namespace ViewerLink.WebService
 
         // ---- billing/* (unpaid) ----
 
-        static (int, object) Billing(string command, JsonObject body, string origin)
+        (int, object) Billing(string command, JsonObject body, string origin)
         {
             string tier = Str(body, "tier");
             switch (command)
@@ -322,7 +330,7 @@ namespace ViewerLink.WebService
                     if (tier != "pro" && tier != "ultimate") return Fail(400, "Choose Pro or Ultimate for checkout.");
                     return (200, new { url = origin + "/purchases#billing=" + Token() });
                 case "portal": return (200, new { url = origin + "/purchases#billing=" + Token() });
-                case "refresh": return (200, new { plan = new { tier = "free", state = "active" } });
+                case "refresh": return (200, new { plan = new { tier = plan.Tier, state = "active" } });
                 default: return Fail(404, "Unknown billing call.");
             }
         }

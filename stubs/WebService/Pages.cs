@@ -49,7 +49,7 @@ namespace ViewerLink.WebService
                 case "/auth/accounts/start": return Link(post, field, "youtube");
                 case "/auth/desktop/start": return SignInPage(post, field);
                 case "/purchases":
-                    return (200, Html("Plans and billing", "<p>This stand-in service takes no payments. Your plan stays Free; no checkout or subscription can be made here.</p>"));
+                    return (200, Html("Plans and billing", "<p>This stand-in service takes no payments: no checkout or subscription can be made here.</p>"));
                 case "/live":
                     var live = streamers.Values.Where(x => x.Listed && x.Provider != null && Live(x.Session)).ToList();
                     return (200, Html("Live Streamers", live.Count == 0 ? "<p>Nobody is live right now.</p>" : "<ul>" + string.Concat(live.Select(x =>

@@ -4,6 +4,9 @@
 //   dotnet WebService.dll --port <port> [--owner <streamerId>]
 // It listens on http://127.0.0.1:<port> only. Online access (desktop/access) always refuses, as the
 // licence server's stand-in; billing answers unpaid; sign-in and account linking are plain forms.
+// Every account is on the Free plan. As no payment can be taken, the stand-in's own control
+// POST /stand-in/plan?tier=free|pro|ultimate (no page of the service) sets the plan it reports,
+// so the paid plans' rules can be tried.
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -63,6 +66,7 @@ namespace ViewerLink.WebService
     {
         readonly object gate = new();
         readonly string owner;
+        Plan plan = Plans[0];
         readonly Dictionary<string, Streamer> streamers = new();
         static readonly JsonSerializerOptions Json = new();
 
@@ -91,6 +95,14 @@ namespace ViewerLink.WebService
                 return;
             }
             if (path == "/overlay/feed") { await Feed(ctx); return; }
+            if (path == "/stand-in/plan" && HttpMethods.IsPost(ctx.Request.Method))
+            {
+                var chosen = Plans.FirstOrDefault(p => p.Tier == ctx.Request.Query["tier"]);
+                if (chosen != null) lock (gate) plan = chosen;
+                ctx.Response.StatusCode = chosen == null ? 400 : 200;
+                await ctx.Response.WriteAsync(chosen == null ? "Choose free, pro or ultimate." : "Plan: " + chosen.Name);
+                return;
+            }
             var form = ctx.Request.HasFormContentType ? await ctx.Request.ReadFormAsync() : null;
             Func<string, string> field = name => form != null ? (string)form[name] : (string)ctx.Request.Query[name];
             var (code, html) = await Page(ctx.Request.Method, path, field, origin);
