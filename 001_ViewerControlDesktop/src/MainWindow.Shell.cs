@@ -103,7 +103,7 @@ namespace ViewerControl.Desktop
             foreach (string[] entry in pages)
             {
                 string page = entry[1];
-                NavItem item = sidebar.AddNav(entry[0], page, page, true);
+                NavItem item = sidebar.AddNav(entry[0], page, null, true);
                 item.Click += delegate { ShowPage(page); };
                 if (page == "logs") logsNav = item;
             }
@@ -429,7 +429,7 @@ namespace ViewerControl.Desktop
                 else if (integerEditors.TryGetValue(field.Name, out number)) parameters[field.Name] = (int)number.Value;
             }
             string requestId, error;
-            if (!core.Enqueue(effect.EffectId, parameters, "manual_button", null, out requestId, out error))
+            if (!core.Enqueue(effect.EffectId, parameters, "manual_button", null, out requestId, out error, selectedTarget))
             {
                 requestState.Text = "TEST NOT SENT";
                 requestState.ForeColor = Theme.RedText;
