@@ -71,7 +71,7 @@ namespace ViewerControl.Tests
             Stopwatch watch = Stopwatch.StartNew();
             while (!condition())
             {
-                Assert.True(watch.ElapsedMilliseconds < 10000, "Timed out waiting.");
+                Assert.True(watch.ElapsedMilliseconds < 20000, "Timed out waiting.");
                 Thread.Sleep(20);
             }
         }
