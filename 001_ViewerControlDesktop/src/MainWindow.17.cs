@@ -390,25 +390,16 @@ namespace ViewerControl.Desktop { internal sealed partial class MainWindow : For
             if (uri == null || tiktokAccountPhoto != null || tiktokPhotoPending || DateTime.UtcNow < tiktokPhotoRetry || closing) return;
             tiktokPhotoPending = true;
             int requested = tiktokPhotoGeneration;
-            ThreadPool.QueueUserWorkItem(delegate {
-                Bitmap image = null;
-                avatarSlots.Wait();
-                try { image = viewerAvatarLoader(uri); } catch { } finally { avatarSlots.Release(); }
-                if (IsDisposed || closing) { if (image != null) image.Dispose(); return; }
-                try {
-                    BeginInvoke((Action)delegate {
-                        if (requested != tiktokPhotoGeneration || tiktokStatusCard == null) {
-                            if (image != null) image.Dispose();
-                            if (requested == tiktokPhotoGeneration) tiktokPhotoPending = false;
-                            return;
-                        }
-                        tiktokPhotoPending = false;
-                        tiktokPhotoRetry = DateTime.UtcNow.AddSeconds(60);
-                        tiktokAccountPhoto = image;
-                        tiktokStatusCard.Photo = image;
-                    });
+            LoadAvatar(uri, delegate(Bitmap image) {
+                if (requested != tiktokPhotoGeneration || tiktokStatusCard == null) {
+                    if (image != null) image.Dispose();
+                    if (requested == tiktokPhotoGeneration) tiktokPhotoPending = false;
+                    return;
                 }
-                catch (InvalidOperationException) { if (image != null) image.Dispose(); }
+                tiktokPhotoPending = false;
+                tiktokPhotoRetry = DateTime.UtcNow.AddSeconds(60);
+                tiktokAccountPhoto = image;
+                tiktokStatusCard.Photo = image;
             });
         }
         private void BuildGameOwnerControls(FlowLayoutPanel footer) {

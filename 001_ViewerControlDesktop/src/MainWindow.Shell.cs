@@ -171,26 +171,18 @@ namespace ViewerControl.Desktop
             if (uri == null || streamerAccountPhoto != null || streamerPhotoPending || DateTime.UtcNow < streamerPhotoRetry) return;
             streamerPhotoPending = true;
             int requested = streamerPhotoGeneration;
-            ThreadPool.QueueUserWorkItem(delegate
+            LoadAvatar(uri, delegate(Bitmap image)
             {
-                Bitmap image = null;
-                avatarSlots.Wait();
-                try { image = viewerAvatarLoader(uri); }
-                catch (Exception) { }
-                finally { avatarSlots.Release(); }
-                Ui(delegate
+                if (requested != streamerPhotoGeneration || streamerAccountDisposed)
                 {
-                    if (requested != streamerPhotoGeneration || streamerAccountDisposed)
-                    {
-                        if (image != null) image.Dispose();
-                        if (requested == streamerPhotoGeneration) streamerPhotoPending = false;
-                        return;
-                    }
-                    streamerPhotoPending = false;
-                    if (image == null) { streamerPhotoRetry = DateTime.UtcNow.AddMinutes(1); return; }
-                    streamerAccountPhoto = image;
-                    streamerAccountCard.Photo = image;
-                });
+                    if (image != null) image.Dispose();
+                    if (requested == streamerPhotoGeneration) streamerPhotoPending = false;
+                    return;
+                }
+                streamerPhotoPending = false;
+                if (image == null) { streamerPhotoRetry = DateTime.UtcNow.AddMinutes(1); return; }
+                streamerAccountPhoto = image;
+                streamerAccountCard.Photo = image;
             });
         }
 
@@ -524,25 +516,37 @@ namespace ViewerControl.Desktop
             if (viewerImages.Images.ContainsKey(key)) return;
             if (avatarLoads.TryGetValue(key, out state) && (state.Pending || DateTime.UtcNow < state.RetryAfter)) return;
             avatarLoads[key] = state = new AvatarLoadState { Pending = true };
+            LoadAvatar(avatar, delegate(Bitmap image)
+            {
+                state.Pending = false;
+                if (image == null)
+                {
+                    state.RetryAfter = DateTime.UtcNow.AddMinutes(1);
+                    avatarRetryTimer.Start();
+                    return;
+                }
+                viewerImages.Images.Add(key, image);
+                if (dashboardRows != null) dashboardRows.Invalidate();
+            });
+        }
+
+        /// <summary>
+        /// Loads an avatar on the pool, at most avatarSlots at a time, and hands the image (null
+        /// when the load failed) to loaded on the UI thread. The viewer rows and both account
+        /// cards load theirs through here; an image that returns after the window closed is
+        /// disposed.
+        /// </summary>
+        private void LoadAvatar(Uri uri, Action<Bitmap> loaded)
+        {
             ThreadPool.QueueUserWorkItem(delegate
             {
                 Bitmap image = null;
                 avatarSlots.Wait();
-                try { image = viewerAvatarLoader(avatar); }
+                try { image = viewerAvatarLoader(uri); }
                 catch (Exception) { }
                 finally { avatarSlots.Release(); }
-                Ui(delegate
-                {
-                    state.Pending = false;
-                    if (image == null)
-                    {
-                        state.RetryAfter = DateTime.UtcNow.AddMinutes(1);
-                        avatarRetryTimer.Start();
-                        return;
-                    }
-                    viewerImages.Images.Add(key, image);
-                    if (dashboardRows != null) dashboardRows.Invalidate();
-                });
+                if (IsDisposed || closing) { if (image != null) image.Dispose(); return; }
+                Ui(delegate { loaded(image); });
             });
         }
 
