@@ -533,16 +533,7 @@ namespace ViewerControl.Desktop
             }
             sidebar.Upgrade.Variant = paid ? RalmevelButton.Kind.Secondary : RalmevelButton.Kind.Primary;
             string tierState = paid ? Convert.ToString(PlanValue(plan, "state")) : null;
-            string paidName = tier == "ultimate" ? "Ultimate" : "Pro";
-            sidebar.SetPlan(tier,
-                tierState,
-                !paid
-                    ? (tier == "free" ? "Free plan" : null)
-                    : (tierState == "past_due"
-                        ? paidName + " plan · payment failed, update your payment method"
-                        : tierState == "canceling"
-                            ? paidName + " plan active · canceled, ends at the end of this period"
-                            : paidName + " plan active · renews monthly"));
+            sidebar.SetPlan(tier, tierState, PlanStatusText(tier, tierState));
             planStatusCard.ActionText = paid ? "Manage plan" : "Compare plans";
             string shellPage = CurrentPage();
             // Opening the logs page counts as seeing the error notice, so the notice and its timer
@@ -565,6 +556,21 @@ namespace ViewerControl.Desktop
             }
             cards.Add(tiktokStatusCard);
             sidebar.SetCards(cards.ToArray());
+        }
+
+        // The plan line of the sidebar badge and the plan popup; null for a tier that is not
+        // verified.
+        private static string PlanStatusText(string tier, string tierState)
+        {
+            bool paid = tier == "pro" || tier == "ultimate";
+            string paidName = tier == "ultimate" ? "Ultimate" : "Pro";
+            return !paid
+                ? (tier == "free" ? "Free plan" : null)
+                : (tierState == "past_due"
+                    ? paidName + " plan · payment failed, update your payment method"
+                    : tierState == "canceling"
+                        ? paidName + " plan active · canceled, ends at the end of this period"
+                        : paidName + " plan active · renews monthly");
         }
 
         private static string LogKind(string level)

@@ -73,11 +73,7 @@ namespace ViewerControl.Desktop
             else if (state == "expired") tier = "free";
             bool paid = tier == "pro" || tier == "ultimate";
             bool account = planPopupContext != null;
-            string status = tier == null ? "Plan unavailable until Viewer Link verifies it."
-                : !paid ? "Free plan"
-                : state == "past_due" ? PlanBadge.Name(tier) + " plan · payment failed, update your payment method"
-                : state == "canceling" ? PlanBadge.Name(tier) + " plan active · canceled, ends at the end of this period"
-                : PlanBadge.Name(tier) + " plan active · renews monthly";
+            string status = PlanStatusText(tier, state) ?? "Plan unavailable until Viewer Link verifies it.";
             Color ink = tier == null ? RalmevelUi.Muted : paid && state == "past_due" ? RalmevelUi.CoralText : paid ? RalmevelUi.Green : RalmevelUi.Body;
             string notice = TikFlag(plan, "connectionBlocked")
                 ? "TikTok LIVE is paused: your enabled triggers need more than this plan allows. Change your plan, or switch triggers off."
