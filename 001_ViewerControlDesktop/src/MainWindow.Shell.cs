@@ -9,7 +9,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using ViewerControl.Contracts;
 using ViewerControl.Core;
@@ -241,23 +240,19 @@ namespace ViewerControl.Desktop
         }
 
         /// <summary>
-        /// Reads data/desktop-preferences.json, which the settings page writes. Only true/false
-        /// values are kept; a missing or unreadable file gives no preferences.
+        /// Reads data/desktop-preferences.json, which the settings page writes, as a backup
+        /// reads it (SettingsBackupDocument.ReadPreferences); a missing or unreadable file gives
+        /// no preferences.
         /// </summary>
         private static Dictionary<string, bool> LoadDesktopPreferences()
         {
-            Dictionary<string, bool> preferences = new Dictionary<string, bool>();
             string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "desktop-preferences.json");
             try
             {
-                if (!File.Exists(file)) return preferences;
-                Dictionary<string, object> saved = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(file));
-                if (saved != null)
-                    foreach (KeyValuePair<string, object> pair in saved)
-                        if (pair.Value is bool) preferences[pair.Key] = (bool)pair.Value;
+                if (File.Exists(file)) return SettingsBackupDocument.ReadPreferences(File.ReadAllText(file));
             }
             catch (Exception) { }
-            return preferences;
+            return new Dictionary<string, bool>();
         }
 
         /// <summary>
