@@ -47,12 +47,12 @@ namespace ViewerControl.Desktop
             var backup = new SettingsBackupDocument();
             if (files.TryGetValue("streamer-settings.json", out value)) backup.Effects = ReadEffects(value);
             if (files.TryGetValue("sparks-settings.json", out value)) backup.Sparks = ReadSparks(value);
-            if (files.TryGetValue("desktop-preferences.json", out value)) backup.Desktop = Preferences(value);
+            if (files.TryGetValue("desktop-preferences.json", out value)) backup.Desktop = Preferences(value, "The app preferences in this backup are not valid.");
             return backup;
         }
 
         /// <summary>
-        /// Reads desktop-preferences.json: an object of true/false preferences such as
+        /// Reads this PC's desktop-preferences.json: an object of true/false preferences such as
         /// startMinimized.
         /// </summary>
         internal static Dictionary<string, bool> ReadPreferences(string json)
@@ -60,14 +60,14 @@ namespace ViewerControl.Desktop
             object value;
             try { value = Json().DeserializeObject(json); }
             catch (ArgumentException) { value = null; }
-            return Preferences(value);
+            return Preferences(value, "The app preferences saved on this PC are not valid. Turn \"Start Viewer Link minimized\" on or off to save them again.");
         }
 
-        static Dictionary<string, bool> Preferences(object value)
+        static Dictionary<string, bool> Preferences(object value, string invalid)
         {
             var map = value as Dictionary<string, object>;
             if (map == null || map.Values.Any(v => !(v is bool)))
-                throw new InvalidDataException("The app preferences in this backup are not valid.");
+                throw new InvalidDataException(invalid);
             return map.ToDictionary(p => p.Key, p => (bool)p.Value);
         }
 

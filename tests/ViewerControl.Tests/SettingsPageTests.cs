@@ -352,6 +352,11 @@ namespace ViewerControl.Tests
                         // A file of another kind is refused.
                         Answering(Button(page, "Restore settings backup").PerformClick, Choose(foreign));
                         Assert.Equal("This file is not a Viewer Link settings backup.", Field(window, "setupReport"));
+
+                        // A damaged preferences file on this PC stops an export, and the message names that file.
+                        File.WriteAllText(Path.Combine(Base, "data", "desktop-preferences.json"), "{\"startMinimized\":\"yes\"}");
+                        Button(page, "Export settings backup").PerformClick();
+                        Assert.StartsWith("The app preferences saved on this PC are not valid.", (string)Field(window, "setupReport"));
                     });
                 }
             }
