@@ -13,10 +13,12 @@ namespace ViewerControl.Desktop
         public string Note { get; set; }
     }
 
-    // A clickable surface: focusable, Enter or Space clicks it, and it tracks the pointer.
+    // A clickable surface: focusable, Enter or Space clicks it, and it tracks the pointer and the
+    // left button's press. The page rail, the tab strips and the Sparks page's steps and chips
+    // are drawn on it.
     internal abstract class RalmevelPressable : RalmevelSurface
     {
-        protected bool Hover;
+        protected bool Hover, Pressed;
 
         protected RalmevelPressable()
         {
@@ -28,16 +30,36 @@ namespace ViewerControl.Desktop
         }
 
         protected override void OnMouseEnter(EventArgs e) { Hover = true; Invalidate(); base.OnMouseEnter(e); }
-        protected override void OnMouseLeave(EventArgs e) { Hover = false; Invalidate(); base.OnMouseLeave(e); }
-        protected override void OnEnabledChanged(EventArgs e) { if (!Enabled) Hover = false; Invalidate(); base.OnEnabledChanged(e); }
+        protected override void OnMouseLeave(EventArgs e) { Hover = false; Pressed = false; Invalidate(); base.OnMouseLeave(e); }
+        protected override void OnEnabledChanged(EventArgs e) { if (!Enabled) { Hover = false; Pressed = false; } Invalidate(); base.OnEnabledChanged(e); }
         protected override void OnGotFocus(EventArgs e) { Invalidate(); base.OnGotFocus(e); }
         protected override void OnLostFocus(EventArgs e) { Invalidate(); base.OnLostFocus(e); }
         protected override void OnTextChanged(EventArgs e) { Invalidate(); base.OnTextChanged(e); }
-        protected override void OnMouseDown(MouseEventArgs e) { if (e.Button == MouseButtons.Left && CanFocus) Focus(); base.OnMouseDown(e); }
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            if (e.Button == MouseButtons.Left) { Pressed = true; Invalidate(); if (CanFocus) Focus(); }
+            base.OnMouseDown(e);
+        }
+        protected override void OnMouseUp(MouseEventArgs e) { if (Pressed) { Pressed = false; Invalidate(); } base.OnMouseUp(e); }
         protected override void OnKeyUp(KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Space || e.KeyCode == Keys.Enter) { OnClick(EventArgs.Empty); e.Handled = true; }
             base.OnKeyUp(e);
+        }
+
+        // A button face's colours for the state; a disabled face fades toward the card it sits on.
+        protected void Colors(bool selected, out Color fill, out Color line, out Color ink)
+        {
+            bool live = Enabled;
+            fill = selected ? RalmevelUi.SelectFill : live && Pressed ? RalmevelUi.ButtonPressed : live && Hover ? RalmevelUi.ButtonHover : RalmevelUi.ButtonFill;
+            line = selected ? RalmevelUi.SelectBorder : live && Hover ? RalmevelUi.Gray : RalmevelUi.ButtonLine;
+            ink = selected ? RalmevelUi.SelectText : RalmevelUi.Cream;
+            if (!live)
+            {
+                fill = RalmevelUi.Blend(fill, RalmevelUi.Card, 0.45f);
+                line = RalmevelUi.Blend(line, RalmevelUi.Card, 0.45f);
+                ink = RalmevelUi.Blend(ink, RalmevelUi.Card, 0.45f);
+            }
         }
     }
 

@@ -56,66 +56,8 @@ namespace ViewerControl.Desktop
         }
     }
 
-    // A button face drawn over its parent: hover and press tracked, Click from mouse and keys.
-    internal abstract class SparksFace : Button
-    {
-        protected bool Hover, Pressed;
-
-        protected SparksFace()
-        {
-            SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            FlatStyle = FlatStyle.Flat;
-            FlatAppearance.BorderSize = 0;
-            UseVisualStyleBackColor = false;
-            BackColor = Color.Transparent;
-            UseMnemonic = false;
-            Cursor = Cursors.Hand;
-            Margin = Padding.Empty;
-            Theme.Lock(this);
-        }
-
-        protected override void OnMouseEnter(EventArgs e) { Hover = true; Invalidate(); base.OnMouseEnter(e); }
-        protected override void OnMouseLeave(EventArgs e) { Hover = false; Pressed = false; Invalidate(); base.OnMouseLeave(e); }
-        protected override void OnMouseDown(MouseEventArgs e) { if (e.Button == MouseButtons.Left) { Pressed = true; Invalidate(); } base.OnMouseDown(e); }
-        protected override void OnMouseUp(MouseEventArgs e) { if (Pressed) { Pressed = false; Invalidate(); } base.OnMouseUp(e); }
-        protected override void OnEnabledChanged(EventArgs e) { if (!Enabled) { Hover = false; Pressed = false; } Invalidate(); base.OnEnabledChanged(e); }
-
-        protected override void OnPaintBackground(PaintEventArgs e)
-        {
-            Control host = Parent;
-            if (host == null) { return; }
-            Graphics g = e.Graphics;
-            GraphicsState state = g.Save();
-            try
-            {
-                g.TranslateTransform(-Left, -Top);
-                Rectangle clip = e.ClipRectangle;
-                clip.Offset(Left, Top);
-                PaintEventArgs parent = new PaintEventArgs(g, clip);
-                InvokePaintBackground(host, parent);
-                InvokePaint(host, parent);
-            }
-            finally { g.Restore(state); }
-        }
-
-        // The face colours for the state; a disabled face fades toward the card it sits on.
-        protected void Colors(bool selected, out Color fill, out Color line, out Color ink)
-        {
-            bool live = Enabled;
-            fill = selected ? RalmevelUi.SelectFill : live && Pressed ? RalmevelUi.ButtonPressed : live && Hover ? RalmevelUi.ButtonHover : RalmevelUi.ButtonFill;
-            line = selected ? RalmevelUi.SelectBorder : live && Hover ? RalmevelUi.Gray : RalmevelUi.ButtonLine;
-            ink = selected ? RalmevelUi.SelectText : RalmevelUi.Cream;
-            if (!live)
-            {
-                fill = RalmevelUi.Blend(fill, RalmevelUi.Card, 0.45f);
-                line = RalmevelUi.Blend(line, RalmevelUi.Card, 0.45f);
-                ink = RalmevelUi.Blend(ink, RalmevelUi.Card, 0.45f);
-            }
-        }
-    }
-
     /// <summary>A round − or + step.</summary>
-    internal sealed class SparksStepButton : SparksFace
+    internal sealed class SparksStepButton : RalmevelPressable
     {
         private readonly bool plus;
 
@@ -123,6 +65,7 @@ namespace ViewerControl.Desktop
         {
             this.plus = plus;
             AccessibleName = plus ? "Increase" : "Decrease";
+            Margin = Padding.Empty;
             Size = new Size(36, 36);
         }
 
@@ -146,7 +89,7 @@ namespace ViewerControl.Desktop
     }
 
     /// <summary>A preset chip for one amount (Sparks or minutes); green while selected.</summary>
-    internal sealed class SparksChip : SparksFace
+    internal sealed class SparksChip : RalmevelPressable
     {
         private bool selected;
 
@@ -155,6 +98,7 @@ namespace ViewerControl.Desktop
             Text = text;
             Amount = amount;
             AccessibleName = text;
+            Margin = Padding.Empty;
             Size = GetPreferredSize(Size.Empty);
         }
 

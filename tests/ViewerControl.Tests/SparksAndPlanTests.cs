@@ -64,8 +64,8 @@ namespace ViewerControl.Tests
                     Assert.True(amount.Enabled && !strip.Visible);
                     refills.Checked = true;
                     Assert.True(interval.Enabled);
-                    Named<SparksChip>(page, "Set 150 Sparks per claim").PerformClick();
-                    Named<SparksChip>(page, "Refill every 45 minutes").PerformClick();
+                    Call(Named<SparksChip>(page, "Set 150 Sparks per claim"), "OnClick", EventArgs.Empty);
+                    Call(Named<SparksChip>(page, "Refill every 45 minutes"), "OnClick", EventArgs.Empty);
                     save.PerformClick();
                     SparksPreferences saved = web.Sparks.Read();
                     Assert.Equal(new[] { 150, 150, 45 }, new[] { saved.StartingSparks, saved.RefillAmount, saved.IntervalMinutes });
@@ -88,7 +88,7 @@ namespace ViewerControl.Tests
                     web.Sparks.Save(new SparksPreferences { StartingSparks = 200, RefillAmount = 200, IntervalMinutes = 60, RefillEnabled = true, Mode = "add" });
                     synced();
                     Assert.Equal(new decimal[] { 200, 60 }, new[] { amount.Value, interval.Value });
-                    Named<SparksChip>(page, "Set 250 Sparks per claim").PerformClick();
+                    Call(Named<SparksChip>(page, "Set 250 Sparks per claim"), "OnClick", EventArgs.Empty);
                     web.Sparks.Save(new SparksPreferences { StartingSparks = 100, RefillAmount = 100, IntervalMinutes = 30, RefillEnabled = true, Mode = "add" });
                     synced();
                     Assert.Equal(250, amount.Value);
