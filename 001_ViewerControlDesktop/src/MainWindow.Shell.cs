@@ -52,7 +52,7 @@ namespace ViewerControl.Desktop
             ListViewItem item = new ListViewItem(new[] { DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture), level ?? "", message ?? "" });
             item.Tag = source;
             events.Items.Add(item);
-            Theme.FitColumn(events);
+            Theme.FitColumn(events, item);
             if (logRows != null) logRows.RefreshRows();
             NoteLogEvent(level, message);
         }
