@@ -6,10 +6,12 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using ViewerControl.Contracts;
 using ViewerControl.Core;
 using ViewerControl.Desktop;
@@ -169,20 +171,36 @@ namespace ViewerControl.Tests
             StartSession();
             client.SetEnabled("tp_spawn_keese", false);
             Assert.False(client.IsEnabled("tp_spawn_keese"));
+            // The app's state no longer offers the effect; once the service shows it, a redemption is refused.
+            Assert.False(Offered(State(), "tp_spawn_keese"));
             WaitFor(() => !Viewer().Item2.Contains("Spawn Keese"));
-            var refused = Viewer("redeem", "viewer=Midna&effect=tp_spawn_keese&amount=3");
-            Assert.Equal(409, refused.Item1);
-            Assert.Contains("not available", refused.Item2);
+            Assert.Equal(409, Viewer("redeem", "viewer=Midna&effect=tp_spawn_keese&amount=3").Item1);
 
+            // Paused, the effect is offered again but the state says paused, and so does the core.
             client.Paused = true;
             client.SetEnabled("tp_spawn_keese", true);
             Assert.True(core.ViewerEffectsPaused);
+            Dictionary<string, object> state = State();
+            Assert.Equal(true, state["paused"]);
+            Assert.True(Offered(state, "tp_spawn_keese"));
             WaitFor(() => Viewer().Item2.Contains("paused viewer effects"));
-            refused = Viewer("redeem", "viewer=Midna&effect=tp_spawn_keese");
-            Assert.Equal(409, refused.Item1);
-            Assert.Contains("paused viewer effects", refused.Item2);
+            Assert.Equal(409, Viewer("redeem", "viewer=Midna&effect=tp_spawn_keese").Item1);
+            // Nothing reached the game or the session's requests.
             Assert.Empty(rows);
             Assert.Empty(statuses);
+        }
+
+        /// <summary>The "state" message the app sends the service, as JSON read back.</summary>
+        private Dictionary<string, object> State()
+        {
+            object snapshot = typeof(WebViewerClient).GetMethod("Snapshot", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(client, null);
+            var json = new JavaScriptSerializer();
+            return json.Deserialize<Dictionary<string, object>>(json.Serialize(snapshot));
+        }
+
+        private static bool Offered(Dictionary<string, object> state, string effectId)
+        {
+            return ((System.Collections.ArrayList)state["effects"]).Cast<Dictionary<string, object>>().Any(e => Equals(e["id"], effectId) && Equals(e["isActive"], true));
         }
     }
 }
