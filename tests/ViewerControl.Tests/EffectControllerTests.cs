@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using ViewerControl.Contracts;
 using ViewerControl.Core;
 using ViewerControl.Dusklight;
@@ -33,15 +31,7 @@ namespace ViewerControl.Tests
             try { Directory.Delete(logs, true); } catch (IOException) { }
         }
 
-        private static void WaitFor(Func<bool> condition)
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(watch.ElapsedMilliseconds < 5000, "Timed out waiting.");
-                Thread.Sleep(10);
-            }
-        }
+        private static void WaitFor(Func<bool> condition) { Poll.Until(condition, 5000); }
 
         private void Connect()
         {

@@ -63,6 +63,20 @@ namespace ViewerControl.Tests
         }
     }
 
+    /// <summary>Polls a condition every 10 ms until it holds, failing the test after the time given.</summary>
+    internal static class Poll
+    {
+        public static void Until(Func<bool> condition, int milliseconds)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.ElapsedMilliseconds < milliseconds, "Timed out waiting.");
+                Thread.Sleep(10);
+            }
+        }
+    }
+
     /// <summary>
     /// MainWindow as the program builds it, shown on an STA thread of its own, behind the gates:
     /// the test hands the stand-in connector to the core and grants the access lease itself. The
@@ -98,13 +112,7 @@ namespace ViewerControl.Tests
         /// <summary>Pumps the window's messages until the condition holds.</summary>
         public static void WaitFor(Func<bool> condition)
         {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(watch.ElapsedMilliseconds < 15000, "Timed out waiting.");
-                Application.DoEvents();
-                Thread.Sleep(10);
-            }
+            Poll.Until(() => { if (condition()) return true; Application.DoEvents(); return false; }, 15000);
         }
 
         /// <summary>

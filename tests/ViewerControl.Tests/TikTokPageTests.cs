@@ -69,6 +69,16 @@ namespace ViewerControl.Tests
             grid.Rows[row].Selected = true;
         }
 
+        /// <summary>The triggers tab with one saved Rose trigger (on, Spawn Keese), selected.</summary>
+        private static Panel RoseSelected(MainWindow window)
+        {
+            Seed(window, "a1", "gift", "5655", true, "tp_spawn_keese");
+            Panel page = TriggersPage(window);
+            WaitFor(() => Grid(page).Rows.Count == 1);
+            Select(page, 0);
+            return page;
+        }
+
         /// <summary>Waits for a command's answer to land in the status line.</summary>
         private static void Done(Panel page, string text)
         {
@@ -199,10 +209,7 @@ namespace ViewerControl.Tests
             using (var service = new WebServiceStandIn(Streamer))
                 OnWindow(window =>
                 {
-                    Seed(window, "a1", "gift", "5655", true, "tp_spawn_keese");
-                    Panel page = TriggersPage(window);
-                    WaitFor(() => Grid(page).Rows.Count == 1);
-                    Select(page, 0);
+                    Panel page = RoseSelected(window);
                     Named<Button>(page, "Edit selected TikTok trigger").PerformClick();
                     Panel editor = Editor(page);
                     Named<NumericUpDown>(editor, "Gift trigger threshold").Value = 20;
@@ -232,10 +239,7 @@ namespace ViewerControl.Tests
             using (var service = new WebServiceStandIn(Streamer))
                 OnWindow(window =>
                 {
-                    Seed(window, "a1", "gift", "5655", true, "tp_spawn_keese");
-                    Panel page = TriggersPage(window);
-                    WaitFor(() => Grid(page).Rows.Count == 1);
-                    Select(page, 0);
+                    Panel page = RoseSelected(window);
                     Button toggle = Named<Button>(page, "Turn off selected TikTok mapping");
                     toggle.PerformClick();
                     Done(page, "");
@@ -256,10 +260,7 @@ namespace ViewerControl.Tests
             using (var service = new WebServiceStandIn(Streamer))
                 OnWindow(window =>
                 {
-                    Seed(window, "a1", "gift", "5655", true, "tp_spawn_keese");
-                    Panel page = TriggersPage(window);
-                    WaitFor(() => Grid(page).Rows.Count == 1);
-                    Select(page, 0);
+                    Panel page = RoseSelected(window);
                     Button remove = Named<Button>(page, "Remove selected TikTok trigger");
                     Answer("Remove TikTok trigger", "No");
                     remove.PerformClick();

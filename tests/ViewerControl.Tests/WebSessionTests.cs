@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -9,7 +8,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using ViewerControl.Contracts;
@@ -68,15 +66,7 @@ namespace ViewerControl.Tests
             try { Directory.Delete(root, true); } catch (IOException) { }
         }
 
-        private static void WaitFor(Func<bool> condition)
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(watch.ElapsedMilliseconds < 20000, "Timed out waiting.");
-                Thread.Sleep(20);
-            }
-        }
+        private static void WaitFor(Func<bool> condition) { Poll.Until(condition, 20000); }
 
         /// <summary>The viewer page: GET, or a POST of its form to "redeem".</summary>
         private Tuple<int, string> Viewer(string action = null, string form = null)
