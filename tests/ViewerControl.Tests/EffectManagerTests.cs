@@ -91,7 +91,7 @@ namespace ViewerControl.Tests
                     Assert.True(Edit(grid, Row(grid, "tp_spawn_keese").Cells["price"], "40"));
                     Assert.True(Edit(grid, Row(grid, "tp_iron_boots").Cells["cooldown"], "30"));
 
-                    OnNextDialog(dialog => ChooseFile(dialog, profile));
+                    FileDialogs.Choose(profile);
                     tool("Export").PerformClick();
                     Assert.Equal("Exported 3 effect settings to " + Path.GetFileName(profile) + ".", message.Text);
                     var exported = new JavaScriptSerializer().Deserialize<EffectProfile>(File.ReadAllText(profile));
@@ -102,11 +102,8 @@ namespace ViewerControl.Tests
                     Assert.True(Edit(grid, Row(grid, "tp_spawn_keese").Cells["price"], "5"));
                     Assert.True(Edit(grid, Row(grid, "tp_iron_boots").Cells["cooldown"], "0"));
                     string review = null;
-                    OnNextDialog(dialog =>
-                    {
-                        ChooseFile(dialog, profile);
-                        OnNextDialog(next => { review = next.Text; Find<Button>(next, b => b.AccessibleName == "Apply effect profile").PerformClick(); });
-                    });
+                    FileDialogs.Choose(profile);
+                    OnNextDialog(next => { review = next.Text; Find<Button>(next, b => b.AccessibleName == "Apply effect profile").PerformClick(); });
                     tool("Import").PerformClick();
                     Assert.Equal("Import effect profile", review);
                     Assert.Equal(40, Saved("tp_spawn_keese").Price);
@@ -116,7 +113,7 @@ namespace ViewerControl.Tests
 
                     // A profile for another game is refused and nothing changes.
                     File.WriteAllText(profile, File.ReadAllText(profile).Replace("twilight_princess_dusklight", "another_game"));
-                    OnNextDialog(dialog => ChooseFile(dialog, profile));
+                    FileDialogs.Choose(profile);
                     tool("Import").PerformClick();
                     Assert.Equal("The profile must be for this game and use Viewer Link profile format 1.", message.Text);
                     Assert.Equal(40, Saved("tp_spawn_keese").Price);

@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using HarmonyLib;
 using ViewerControl.Core;
 using ViewerControl.Desktop;
 using ViewerControl.Dusklight;
@@ -60,6 +61,35 @@ namespace ViewerControl.Tests
             string dll = Path.Combine(dir.FullName, "stubs", "WebService", "bin", bin.Parent.Name, "net10.0", "WebService.dll");
             Assert.True(File.Exists(dll), "Build the solution first: " + dll);
             return dll;
+        }
+    }
+
+    /// <summary>
+    /// The file the streamer picks. Mono's file dialogs list folders on worker threads that can
+    /// outlive the dialog and end the process, so a test answers the app's next file dialog
+    /// itself: it returns OK with the path given, as if typed and confirmed, without opening.
+    /// </summary>
+    internal static class FileDialogs
+    {
+        private static string next;
+
+        static FileDialogs()
+        {
+            new Harmony("ViewerControl.Tests.FileDialogs").Patch(typeof(CommonDialog).GetMethod("ShowDialog", new[] { typeof(IWin32Window) }),
+                new HarmonyMethod(typeof(FileDialogs).GetMethod("Answer", BindingFlags.Static | BindingFlags.NonPublic)));
+        }
+
+        /// <summary>The next file dialog the app shows picks path.</summary>
+        public static void Choose(string path) { next = path; }
+
+        private static bool Answer(CommonDialog __instance, ref DialogResult __result)
+        {
+            FileDialog dialog = __instance as FileDialog;
+            if (dialog == null) return true;
+            __result = next == null ? DialogResult.Cancel : DialogResult.OK;
+            if (next != null) dialog.FileName = next;
+            next = null;
+            return false;
         }
     }
 
@@ -146,17 +176,6 @@ namespace ViewerControl.Tests
                 answer(dialog);
             };
             timer.Start();
-        }
-
-        /// <summary>
-        /// Types a path into Mono's open or save file dialog and presses its Open/Save button, as
-        /// a user would; the code then reads the dialog's FileName.
-        /// </summary>
-        public static void ChooseFile(Form fileDialog, string path)
-        {
-            object dialog = fileDialog.GetType().GetField("owner", Members).GetValue(fileDialog);
-            ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", Members).GetValue(dialog)).Text = path;
-            ((Button)typeof(FileDialog).GetField("openSaveButton", Members).GetValue(dialog)).PerformClick();
         }
 
         /// <summary>

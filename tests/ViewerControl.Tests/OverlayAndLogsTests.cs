@@ -83,7 +83,7 @@ namespace ViewerControl.Tests
                     levels.SelectedIndex = 0;
                     Assert.Equal(all, view.Count);
 
-                    OnNextDialog(dialog => ChooseFile(dialog, export));
+                    FileDialogs.Choose(export);
                     Named<RalmevelButton>(page, "Export log to a file").PerformClick();
                     Assert.StartsWith("Saved ", ((Control)Field(window, "logStatus")).Text);
                 });

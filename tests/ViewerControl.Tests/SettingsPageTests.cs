@@ -85,7 +85,7 @@ namespace ViewerControl.Tests
 
         /// <summary>
         /// Clicks, and answers the dialogs the click opens, in order, as a user would: a message
-        /// box's button, or a file typed into a file dialog.
+        /// box's button.
         /// </summary>
         private static void Answering(Action click, params Action<Form>[] answers)
         {
@@ -113,14 +113,6 @@ namespace ViewerControl.Tests
         }
 
         private static Action<Form> Press(string button) { return dialog => Find<Button>(dialog, b => b.Text == button).PerformClick(); }
-
-        private static Action<Form> Choose(string file)
-        {
-            return dialog => {
-                Find<ComboBox>(dialog, c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
-                Find<Button>(dialog, b => b.Text == "Open" || b.Text == "Save").PerformClick();
-            };
-        }
 
         /// <summary>The streamer's part in the browser: the stand-in's sign-in page, answered with an account name.</summary>
         private static void Browse(string url, string name)
@@ -330,7 +322,8 @@ namespace ViewerControl.Tests
                         Panel page = SettingsPage(window);
                         CheckBox minimized = Find<CheckBox>(page, c => c.Text == "Start Viewer Link minimized");
                         minimized.Checked = true;
-                        Answering(Button(page, "Export settings backup").PerformClick, Choose(backup));
+                        FileDialogs.Choose(backup);
+                        Answering(Button(page, "Export settings backup").PerformClick);
                         Assert.Equal("Settings backup saved as backup.json. It holds effect, Sparks and app preferences only.", Field(window, "setupReport"));
                         SettingsBackupDocument exported = SettingsBackupDocument.ReadFile(backup);
                         Assert.Equal(25, exported.Effects[Game + "/tp_rupee_rain"].Price);
@@ -341,7 +334,8 @@ namespace ViewerControl.Tests
                         minimized.Checked = false;
                         web.Settings.Save(Game, effect, price(40));
                         WaitFor(() => web.ProfileSync.Ready && !web.ProfileSync.HasPendingChanges);
-                        Answering(Button(page, "Restore settings backup").PerformClick, Choose(backup), Press("Yes"));
+                        FileDialogs.Choose(backup);
+                        Answering(Button(page, "Restore settings backup").PerformClick, Press("Yes"));
                         Assert.Equal(25, web.Settings.ExportSnapshot()[Game + "/tp_rupee_rain"].Price);
                         page = (Panel)Field(window, "setupPage");
                         Assert.True(Find<CheckBox>(page, c => c.Text == "Start Viewer Link minimized").Checked);
@@ -350,7 +344,8 @@ namespace ViewerControl.Tests
                         Assert.StartsWith("Settings restored.", Named<Label>(page, "Connection checks").Text);
 
                         // A file of another kind is refused.
-                        Answering(Button(page, "Restore settings backup").PerformClick, Choose(foreign));
+                        FileDialogs.Choose(foreign);
+                        Answering(Button(page, "Restore settings backup").PerformClick);
                         Assert.Equal("This file is not a Viewer Link settings backup.", Field(window, "setupReport"));
 
                         // A damaged preferences file on this PC stops an export, and the message names that file.
@@ -398,7 +393,8 @@ namespace ViewerControl.Tests
                         Call(window, "StopSessionWithMessage", "Stopped for the restore.");
                         WaitFor(() => !(bool)Field(window, "sessionRequested") && !web.IsRunning);
                         // The Free plan keeps Sparks at 50 per claim.
-                        Answering(restore.PerformClick, Choose(backup));
+                        FileDialogs.Choose(backup);
+                        Answering(restore.PerformClick);
                         Assert.StartsWith("This backup sets 100 Sparks per claim. Choosing the amount needs Pro or Ultimate.", (string)Field(window, "setupReport"));
                         Assert.Equal(50, web.Sparks.Read().StartingSparks);
                     }, new DusklightConnector { StepMs = 60000 });
