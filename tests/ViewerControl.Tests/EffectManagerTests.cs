@@ -103,8 +103,7 @@ namespace ViewerControl.Tests
                     Assert.True(Edit(grid, Row(grid, "tp_iron_boots").Cells["cooldown"], "0"));
                     string review = null;
                     FileDialogs.Choose(profile);
-                    OnNextDialog(next => { review = next.Text; Find<Button>(next, b => b.AccessibleName == "Apply effect profile").PerformClick(); });
-                    tool("Import").PerformClick();
+                    Answering(tool("Import").PerformClick, next => { review = next.Text; Find<Button>(next, b => b.AccessibleName == "Apply effect profile").PerformClick(); });
                     Assert.Equal("Import effect profile", review);
                     Assert.Equal(40, Saved("tp_spawn_keese").Price);
                     Assert.Equal(30000, Saved("tp_iron_boots").CooldownMs);

@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -161,22 +163,36 @@ namespace ViewerControl.Tests
         }
 
         /// <summary>
-        /// Answers the next window that opens on this thread (a modal dialog runs its own message
-        /// loop, in which this timer still ticks): answer gets the dialog once it is shown.
+        /// Clicks, and answers the modal dialogs the click opens, in order, as a user would (a
+        /// modal dialog runs its own message loop, in which this timer still ticks); a dialog
+        /// beyond the answers given fails the test.
         /// </summary>
-        public static void OnNextDialog(Action<Form> answer)
+        public static void Answering(Action click, params Action<Form>[] answers)
         {
-            Form[] before = Application.OpenForms.Cast<Form>().ToArray();
-            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 20 };
-            timer.Tick += delegate
+            int next = 0;
+            Exception failure = null;
+            var answered = new HashSet<Form>();
+            using (var timer = new System.Windows.Forms.Timer { Interval = 20 })
             {
-                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !before.Contains(f));
-                if (dialog == null) return;
-                timer.Dispose();
-                answer(dialog);
-            };
-            timer.Start();
+                timer.Tick += delegate {
+                    Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible && !answered.Contains(f));
+                    if (dialog == null) return;
+                    answered.Add(dialog);
+                    try
+                    {
+                        if (next >= answers.Length) throw new InvalidOperationException("Unexpected dialog: " + dialog.Text);
+                        answers[next++](dialog);
+                    }
+                    catch (Exception e) { failure = failure ?? e; dialog.DialogResult = DialogResult.Cancel; }
+                };
+                timer.Start();
+                click();
+            }
+            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+            Assert.Equal(answers.Length, next);
         }
+
+        public static Action<Form> Press(string button) { return dialog => Find<Button>(dialog, b => b.Text == button).PerformClick(); }
 
         /// <summary>
         /// Builds and shows MainWindow behind the gates and runs body on its thread. keepData

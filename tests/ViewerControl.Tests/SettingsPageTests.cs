@@ -83,37 +83,6 @@ namespace ViewerControl.Tests
 
         private static RalmevelButton Button(Control page, string text) { return Find<RalmevelButton>(page, b => b.Text == text); }
 
-        /// <summary>
-        /// Clicks, and answers the dialogs the click opens, in order, as a user would: a message
-        /// box's button.
-        /// </summary>
-        private static void Answering(Action click, params Action<Form>[] answers)
-        {
-            int next = 0;
-            Exception failure = null;
-            var answered = new HashSet<Form>();
-            using (var timer = new System.Windows.Forms.Timer { Interval = 20 })
-            {
-                timer.Tick += delegate {
-                    Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible && !answered.Contains(f));
-                    if (dialog == null) return;
-                    answered.Add(dialog);
-                    try
-                    {
-                        if (next >= answers.Length) throw new InvalidOperationException("Unexpected dialog: " + dialog.Text);
-                        answers[next++](dialog);
-                    }
-                    catch (Exception e) { failure = failure ?? e; dialog.DialogResult = DialogResult.Cancel; }
-                };
-                timer.Start();
-                click();
-            }
-            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
-            Assert.Equal(answers.Length, next);
-        }
-
-        private static Action<Form> Press(string button) { return dialog => Find<Button>(dialog, b => b.Text == button).PerformClick(); }
-
         /// <summary>The streamer's part in the browser: the stand-in's sign-in page, answered with an account name.</summary>
         private static void Browse(string url, string name)
         {

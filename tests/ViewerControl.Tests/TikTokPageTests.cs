@@ -103,20 +103,6 @@ namespace ViewerControl.Tests
             Done(page, before);
         }
 
-        /// <summary>Answers the next message box with this title by clicking the button, as a user does.</summary>
-        private static void Answer(string title, string button)
-        {
-            var timer = new Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
-            {
-                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title);
-                if (box == null) return;
-                timer.Dispose();
-                Find<Button>(box, b => b.Text.Replace("&", "") == button).PerformClick();
-            };
-            timer.Start();
-        }
-
         [Fact]
         public void ThePageListsTheServiceGiftsAndRulesAndRefreshesGifts()
         {
@@ -262,11 +248,10 @@ namespace ViewerControl.Tests
                 {
                     Panel page = RoseSelected(window);
                     Button remove = Named<Button>(page, "Remove selected TikTok trigger");
-                    Answer("Remove TikTok trigger", "No");
-                    remove.PerformClick();
+                    Func<string, Action<Form>> confirm = button => box => { Assert.Equal("Remove TikTok trigger", box.Text); Press(button)(box); };
+                    Answering(remove.PerformClick, confirm("No"));
                     Assert.Single(Rules(window));
-                    Answer("Remove TikTok trigger", "Yes");
-                    remove.PerformClick();
+                    Answering(remove.PerformClick, confirm("Yes"));
                     Done(page, "");
                     Assert.Equal("Removed “Rose”.", Status(page).Text);
                     Assert.Empty(Rules(window));
