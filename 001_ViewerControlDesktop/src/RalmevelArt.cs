@@ -9,9 +9,8 @@ namespace ViewerControl.Desktop;
 internal static partial class RalmevelUi
 {
     /// <summary>A named icon drawn on a 24-unit grid scaled into bounds. Names: search, swap,
-    /// play, stop, folder, close, check, pad, link, flask, external, lock, and the page rail's page
-    /// keys: dashboard, effects, tiktok, sparks, overlay, logs, settings. Unknown or null names draw
-    /// nothing.</summary>
+    /// play, stop, folder, close, check, pad, link, flask, external, lock. Unknown or null names
+    /// (the page rail's page keys among them) draw nothing.</summary>
     public static void DrawIcon(Graphics g, string name, Rectangle bounds, Color color)
     {
         if (string.IsNullOrEmpty(name) || bounds.Width <= 0 || bounds.Height <= 0) return;
