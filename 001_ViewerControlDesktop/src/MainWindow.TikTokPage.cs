@@ -515,9 +515,6 @@ internal partial class MainWindow
                 updateBundle();
             };
             gifts.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return && gifts.SelectedItem != null) { useGift(); e.Handled = e.SuppressKeyPress = true; } };
-            editSavedTrigger = EditSavedTrigger;
-            runBatch = RunBatch;
-            toggleRules = ToggleRules;
 
             kind.SelectedIndexChanged += KindChanged;
             refresh.Click += RefreshClicked;
