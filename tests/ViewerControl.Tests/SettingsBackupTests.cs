@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using System.Web.Script.Serialization;
 using ViewerControl.Contracts;
 using ViewerControl.Desktop;
@@ -42,15 +40,7 @@ namespace ViewerControl.Tests
             };
         }
 
-        static void WaitSynced(ProfileSettingsSync sync)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!(sync.Ready && !sync.HasPendingChanges))
-            {
-                Assert.True(clock.ElapsedMilliseconds < 10000, "Sync did not settle: " + sync.Status);
-                Thread.Sleep(50);
-            }
-        }
+        static void WaitSynced(ProfileSettingsSync sync) { Poll.Until(() => sync.Ready && !sync.HasPendingChanges, 10000); }
 
         static SparksPreferences Sparks(int amount, int interval)
         {
