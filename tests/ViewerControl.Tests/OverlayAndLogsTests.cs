@@ -69,7 +69,7 @@ namespace ViewerControl.Tests
                     Panel page = (Panel)Field(window, "logsPage");
                     ChipBar levels = (ChipBar)Field(window, "logLevels");
                     LogView view = (LogView)Field(window, "logView");
-                    Func<List<LogLine>> shown = () => (List<LogLine>)view.GetType().GetField("lines", Members).GetValue(view);
+                    Func<List<LogLine>> shown = () => (List<LogLine>)Field(view, "lines");
                     int all = ((ListView)Field(window, "events")).Items.Count;
                     Assert.Equal(all, view.Count);
 

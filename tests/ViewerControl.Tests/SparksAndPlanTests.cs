@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using ViewerControl.Core;
@@ -71,7 +70,7 @@ namespace ViewerControl.Tests
                     Assert.Equal(new[] { 150, 150, 45 }, new[] { saved.StartingSparks, saved.RefillAmount, saved.IntervalMinutes });
                     Assert.True(saved.RefillEnabled);
                     // The session's state message carries them.
-                    object state = typeof(WebViewerClient).GetMethod("Snapshot", Members).Invoke(web, null);
+                    object state = Call(web, "Snapshot");
                     SparksPreferences sent = (SparksPreferences)state.GetType().GetProperty("sparks").GetValue(state);
                     Assert.Equal(150, sent.StartingSparks);
                     Assert.Equal(45, sent.IntervalMinutes);
@@ -123,7 +122,7 @@ namespace ViewerControl.Tests
                     WaitFor(() => (bool)Field(window, "currentTikTokStatusAvailable"));
                     Sidebar sidebar = (Sidebar)Field(window, "sidebar");
                     List<string> opened = new List<string>();
-                    window.GetType().GetField("planLinkOpener", Members).SetValue(window, (Action<string>)opened.Add);
+                    SetField(window, "planLinkOpener", (Action<string>)opened.Add);
 
                     sidebar.Upgrade.PerformClick();
                     PlanPopup popup = (PlanPopup)Field(window, "planPopup");
@@ -140,7 +139,7 @@ namespace ViewerControl.Tests
                     // The sidebar badge opens it too.
                     sidebar.Refresh();
                     Rectangle badge = sidebar.PlanBadgeBounds;
-                    typeof(Control).GetMethod("OnMouseClick", Members).Invoke(sidebar, new object[] { new MouseEventArgs(MouseButtons.Left, 1, badge.X + badge.Width / 2, badge.Y + badge.Height / 2, 0) });
+                    Call(sidebar, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, badge.X + badge.Width / 2, badge.Y + badge.Height / 2, 0));
                     popup = (PlanPopup)Field(window, "planPopup");
                     Assert.NotNull(popup);
                     cards = popup.Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<PlanCard>()).ToArray();

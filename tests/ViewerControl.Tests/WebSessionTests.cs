@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -183,7 +182,7 @@ namespace ViewerControl.Tests
         /// <summary>The "state" message the app sends the service, as JSON read back.</summary>
         private Dictionary<string, object> State()
         {
-            object snapshot = typeof(WebViewerClient).GetMethod("Snapshot", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(client, null);
+            object snapshot = MainWindowHarness.Call(client, "Snapshot");
             var json = new JavaScriptSerializer();
             return json.Deserialize<Dictionary<string, object>>(json.Serialize(snapshot));
         }
