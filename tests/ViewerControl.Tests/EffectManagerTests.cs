@@ -87,12 +87,11 @@ namespace ViewerControl.Tests
                     DataGridView grid = OpenManager(window);
                     Label message = (Label)Field(window, "managerMessage");
                     Panel page = (Panel)Field(window, "managerPage");
-                    Func<string, Button> tool = text => Find<Button>(page, b => b.Text == text);
                     Assert.True(Edit(grid, Row(grid, "tp_spawn_keese").Cells["price"], "40"));
                     Assert.True(Edit(grid, Row(grid, "tp_iron_boots").Cells["cooldown"], "30"));
 
                     FileDialogs.Choose(profile);
-                    tool("Export").PerformClick();
+                    Titled<Button>(page, "Export").PerformClick();
                     Assert.Equal("Exported 3 effect settings to " + Path.GetFileName(profile) + ".", message.Text);
                     var exported = new JavaScriptSerializer().Deserialize<EffectProfile>(File.ReadAllText(profile));
                     Assert.Equal("twilight_princess_dusklight", exported.GameId);
@@ -103,7 +102,7 @@ namespace ViewerControl.Tests
                     Assert.True(Edit(grid, Row(grid, "tp_iron_boots").Cells["cooldown"], "0"));
                     string review = null;
                     FileDialogs.Choose(profile);
-                    Answering(tool("Import").PerformClick, next => { review = next.Text; Find<Button>(next, b => b.AccessibleName == "Apply effect profile").PerformClick(); });
+                    Answering(Titled<Button>(page, "Import").PerformClick, next => { review = next.Text; Find<Button>(next, b => b.AccessibleName == "Apply effect profile").PerformClick(); });
                     Assert.Equal("Import effect profile", review);
                     Assert.Equal(40, Saved("tp_spawn_keese").Price);
                     Assert.Equal(30000, Saved("tp_iron_boots").CooldownMs);
@@ -113,7 +112,7 @@ namespace ViewerControl.Tests
                     // A profile for another game is refused and nothing changes.
                     File.WriteAllText(profile, File.ReadAllText(profile).Replace("twilight_princess_dusklight", "another_game"));
                     FileDialogs.Choose(profile);
-                    tool("Import").PerformClick();
+                    Titled<Button>(page, "Import").PerformClick();
                     Assert.Equal("The profile must be for this game and use Viewer Link profile format 1.", message.Text);
                     Assert.Equal(40, Saved("tp_spawn_keese").Price);
                 });

@@ -141,6 +141,8 @@ namespace ViewerControl.Tests
 
         public static T Named<T>(Control root, string name) where T : Control { return Find<T>(root, c => c.AccessibleName == name); }
 
+        public static T Titled<T>(Control root, string text) where T : Control { return Find<T>(root, c => c.Text == text); }
+
         /// <summary>Pumps the window's messages until the condition holds.</summary>
         public static void WaitFor(Func<bool> condition)
         {
@@ -192,7 +194,7 @@ namespace ViewerControl.Tests
             Assert.Equal(answers.Length, next);
         }
 
-        public static Action<Form> Press(string button) { return dialog => Find<Button>(dialog, b => b.Text == button).PerformClick(); }
+        public static Action<Form> Press(string button) { return dialog => Titled<Button>(dialog, button).PerformClick(); }
 
         /// <summary>
         /// Builds and shows MainWindow behind the gates and runs body on its thread. keepData

@@ -81,8 +81,6 @@ namespace ViewerControl.Tests
             return (Panel)Field(window, "setupPage");
         }
 
-        private static RalmevelButton Button(Control page, string text) { return Find<RalmevelButton>(page, b => b.Text == text); }
-
         /// <summary>The streamer's part in the browser: the stand-in's sign-in page, answered with an account name.</summary>
         private static void Browse(string url, string name)
         {
@@ -139,7 +137,7 @@ namespace ViewerControl.Tests
             try
             {
                 OnWindow(window => {
-                    CheckBox minimized = Find<CheckBox>(SettingsPage(window), c => c.Text == "Start Viewer Link minimized");
+                    CheckBox minimized = Titled<CheckBox>(SettingsPage(window), "Start Viewer Link minimized");
                     Assert.False(minimized.Checked);
                     minimized.Checked = true;
                 });
@@ -148,7 +146,7 @@ namespace ViewerControl.Tests
                 FormWindowState started = FormWindowState.Normal;
                 OnWindow(window => {
                     Assert.Equal(FormWindowState.Minimized, started);
-                    CheckBox minimized = Find<CheckBox>(SettingsPage(window), c => c.Text == "Start Viewer Link minimized");
+                    CheckBox minimized = Titled<CheckBox>(SettingsPage(window), "Start Viewer Link minimized");
                     Assert.True(minimized.Checked);
                     minimized.Checked = false;
                 }, keepData: true, beforeShow: window => window.Shown += delegate { started = window.WindowState; });
@@ -220,7 +218,7 @@ namespace ViewerControl.Tests
                     Panel page = SettingsPage(window);
                     Label checks = Named<Label>(page, "Connection checks");
                     WaitFor(() => checks.Text.StartsWith("Account:"));
-                    Button(page, "Check connection").PerformClick();
+                    Titled<RalmevelButton>(page, "Check connection").PerformClick();
                     Assert.Equal("Checking your connection to Viewer Link...", checks.Text);
                     WaitFor(() => checks.Text.StartsWith("Account:"));
                     string[] lines = checks.Text.Split(new[] { "\r\n" }, StringSplitOptions.None);
@@ -229,7 +227,7 @@ namespace ViewerControl.Tests
                         "Account service: Account access must be verified by the official Viewer Link service. Restore the official service address in your account configuration.",
                         "Settings sync: " + web.ProfileSync.Status, "Viewer session: not running", "Game: Twilight Princess, not connected" }, lines.Take(5));
                     Assert.StartsWith("Updates: ", lines[5]);
-                    Button(page, "Copy support report").PerformClick();
+                    Titled<RalmevelButton>(page, "Copy support report").PerformClick();
                     Assert.Equal("Viewer Link 2.17.86\r\n" + checks.Text, Clipboard.GetText());
                 });
             }
@@ -289,10 +287,10 @@ namespace ViewerControl.Tests
                         web.Settings.Save(Game, effect, price(25));
                         WaitFor(() => web.ProfileSync.Ready && !web.ProfileSync.HasPendingChanges);
                         Panel page = SettingsPage(window);
-                        CheckBox minimized = Find<CheckBox>(page, c => c.Text == "Start Viewer Link minimized");
+                        CheckBox minimized = Titled<CheckBox>(page, "Start Viewer Link minimized");
                         minimized.Checked = true;
                         FileDialogs.Choose(backup);
-                        Answering(Button(page, "Export settings backup").PerformClick);
+                        Answering(Titled<RalmevelButton>(page, "Export settings backup").PerformClick);
                         Assert.Equal("Settings backup saved as backup.json. It holds effect, Sparks and app preferences only.", Field(window, "setupReport"));
                         SettingsBackupDocument exported = SettingsBackupDocument.ReadFile(backup);
                         Assert.Equal(25, exported.Effects[Game + "/tp_rupee_rain"].Price);
@@ -304,22 +302,22 @@ namespace ViewerControl.Tests
                         web.Settings.Save(Game, effect, price(40));
                         WaitFor(() => web.ProfileSync.Ready && !web.ProfileSync.HasPendingChanges);
                         FileDialogs.Choose(backup);
-                        Answering(Button(page, "Restore settings backup").PerformClick, Press("Yes"));
+                        Answering(Titled<RalmevelButton>(page, "Restore settings backup").PerformClick, Press("Yes"));
                         Assert.Equal(25, web.Settings.ExportSnapshot()[Game + "/tp_rupee_rain"].Price);
                         page = (Panel)Field(window, "setupPage");
-                        Assert.True(Find<CheckBox>(page, c => c.Text == "Start Viewer Link minimized").Checked);
+                        Assert.True(Titled<CheckBox>(page, "Start Viewer Link minimized").Checked);
                         // The restored settings sync; the reopened page's connection check leaves the result shown.
                         WaitFor(() => web.ProfileSync.Ready && !web.ProfileSync.HasPendingChanges);
                         Assert.StartsWith("Settings restored.", Named<Label>(page, "Connection checks").Text);
 
                         // A file of another kind is refused.
                         FileDialogs.Choose(foreign);
-                        Answering(Button(page, "Restore settings backup").PerformClick);
+                        Answering(Titled<RalmevelButton>(page, "Restore settings backup").PerformClick);
                         Assert.Equal("This file is not a Viewer Link settings backup.", Field(window, "setupReport"));
 
                         // A damaged preferences file on this PC stops an export, and the message names that file.
                         File.WriteAllText(Path.Combine(Base, "data", "desktop-preferences.json"), "{\"startMinimized\":\"yes\"}");
-                        Button(page, "Export settings backup").PerformClick();
+                        Titled<RalmevelButton>(page, "Export settings backup").PerformClick();
                         Assert.StartsWith("The app preferences saved on this PC are not valid.", (string)Field(window, "setupReport"));
                     });
                 }
@@ -343,7 +341,7 @@ namespace ViewerControl.Tests
                     SaveOfficialAccount(account);
                     OnWindow(window => {
                         // Signed in, but the account is not verified and synced yet.
-                        RalmevelButton restore = Button(SettingsPage(window), "Restore settings backup");
+                        RalmevelButton restore = Titled<RalmevelButton>(SettingsPage(window), "Restore settings backup");
                         Answering(restore.PerformClick);
                         Assert.Equal("Sign in and wait for your account settings to sync before restoring a backup.", Field(window, "setupReport"));
 
@@ -356,7 +354,7 @@ namespace ViewerControl.Tests
                         Call(window, "ShowPage", "dashboard");
                         SetField(window, "selectedGameId", Game);
                         ((RalmevelButton)Field(window, "webStart")).PerformClick();
-                        restore = Button(SettingsPage(window), "Restore settings backup");
+                        restore = Titled<RalmevelButton>(SettingsPage(window), "Restore settings backup");
                         Answering(restore.PerformClick);
                         Assert.Equal("Stop your session before restoring settings. Your current settings have not changed.", Field(window, "setupReport"));
                         Call(window, "StopSessionWithMessage", "Stopped for the restore.");

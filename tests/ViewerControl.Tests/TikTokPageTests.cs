@@ -326,31 +326,30 @@ namespace ViewerControl.Tests
                     Call(window, "ShowPage", "tiktok-account");
                     Panel page = Named<Panel>(window, "TikTok account connection");
                     Label details = Named<Label>(page, "TikTok connection status"), result = Named<Label>(page, "TikTok account action result");
-                    Func<string, Button> button = text => Find<Button>(page, b => b.Text == text);
                     WaitFor(() => details.Text.StartsWith("Log in to TikTok to link your account"));
-                    Assert.False(button("Connect LIVE").Enabled || button("Disconnect").Enabled || button("Unlink account").Enabled);
+                    Assert.False(Titled<Button>(page, "Connect LIVE").Enabled || Titled<Button>(page, "Disconnect").Enabled || Titled<Button>(page, "Unlink account").Enabled);
 
                     // The service's sign-in link goes to the browser (none here, which the page reports).
-                    button("Log in to TikTok").PerformClick();
+                    Titled<Button>(page, "Log in to TikTok").PerformClick();
                     WaitFor(() => result.Text != "Working...");
                     Assert.Contains(result.Text, new[] { "Complete TikTok sign-in in your browser. This page updates automatically.", new Win32Exception(2).Message });
                     SignInInBrowser(window, "dusk.tester");
                     WaitFor(() => details.Text.StartsWith("Signed in as @dusk.tester\nLIVE disconnected."));
 
-                    button("Connect LIVE").PerformClick();
+                    Titled<Button>(page, "Connect LIVE").PerformClick();
                     WaitFor(() => details.Text.StartsWith("Signed in as @dusk.tester\nLIVE connected."));
                     Assert.Equal("@dusk.tester · CONNECTED", Field(window, "tiktokPresence"));
-                    Assert.False(button("Connect LIVE").Enabled);
+                    Assert.False(Titled<Button>(page, "Connect LIVE").Enabled);
 
-                    button("Disconnect").PerformClick();
+                    Titled<Button>(page, "Disconnect").PerformClick();
                     WaitFor(() => details.Text.StartsWith("Signed in as @dusk.tester\nLIVE disconnected."));
                     Assert.Equal("@dusk.tester · DISCONNECTED", Field(window, "tiktokPresence"));
                     Assert.Equal("TikTok disconnected", ((SideStatusCard)Field(window, "noticeCard")).Title);
 
-                    button("Unlink account").PerformClick();
+                    Titled<Button>(page, "Unlink account").PerformClick();
                     WaitFor(() => details.Text.StartsWith("Log in to TikTok to link your account"));
                     Assert.Equal("TIKTOK · DISCONNECTED", Field(window, "tiktokPresence"));
-                    Assert.False(button("Unlink account").Enabled);
+                    Assert.False(Titled<Button>(page, "Unlink account").Enabled);
                 });
         }
 
@@ -378,7 +377,7 @@ namespace ViewerControl.Tests
                     Assert.Null(Field(window, "tiktokPlanBlockDialog"));
 
                     // Connect LIVE shows the dialog again instead of connecting.
-                    Find<Button>(page, b => b.Text == "Connect LIVE").PerformClick();
+                    Titled<Button>(page, "Connect LIVE").PerformClick();
                     dialog = (Form)Field(window, "tiktokPlanBlockDialog");
                     Assert.NotNull(dialog);
                     Assert.False((bool)Web(window).TikTokCommand("status")["running"]);
@@ -392,7 +391,7 @@ namespace ViewerControl.Tests
                     Done(triggers, "");
                     Call(window, "ShowPage", "tiktok-account");
                     WaitFor(() => details.Text.StartsWith("Signed in as @dusk.tester\nLIVE disconnected."));
-                    Find<Button>(page, b => b.Text == "Connect LIVE").PerformClick();
+                    Titled<Button>(page, "Connect LIVE").PerformClick();
                     WaitFor(() => details.Text.StartsWith("Signed in as @dusk.tester\nLIVE connected."));
                 });
             }
