@@ -114,7 +114,6 @@ namespace ViewerControl.Tests
         {
             using (var service = new WebServiceStandIn("7c1d2e3f4a5b6c7d8e9f0a1b2c3d4e5f"))
             {
-                string serviceUrl = service.Url;
                 OnWindow(window =>
                 {
                     // The plan arrives with the service's TikTok status.
@@ -149,7 +148,7 @@ namespace ViewerControl.Tests
                     cards[1].Action.PerformClick();
                     WaitFor(() => !(bool)Field(window, "planBusy"));
                     Assert.Single(opened);
-                    Assert.StartsWith(serviceUrl + "purchases#billing=", opened[0]);
+                    Assert.StartsWith(service.Url + "purchases#billing=", opened[0]);
                     Assert.Equal("pro", Field(window, "planWaiting"));
                     Call(window, "PlanReturned");
                     WaitFor(() => !(bool)Field(window, "planBusy"));

@@ -29,7 +29,6 @@ namespace ViewerControl.Tests
         private const string StreamerId = "5b0c1f3e9d2a4c6b8e7f0a1b2c3d4e5f";
         private readonly string root = Path.Combine(Path.GetTempPath(), "vc-web-" + Guid.NewGuid().ToString("N"));
         private readonly WebServiceStandIn service;
-        private readonly string serviceUrl;
         private readonly EffectController core;
         private readonly DusklightConnector game = new DusklightConnector { StepMs = 20 };
         private readonly WebViewerClient client;
@@ -41,7 +40,6 @@ namespace ViewerControl.Tests
             try
             {
                 service = new WebServiceStandIn(StreamerId);
-                serviceUrl = service.Url;
 
                 core = new EffectController(Path.Combine(root, "logs"), false);
                 core.StatusChanged += (s, e) => statuses.Enqueue(e);
@@ -70,7 +68,7 @@ namespace ViewerControl.Tests
         /// <summary>The viewer page: GET, or a POST of its form to "redeem".</summary>
         private Tuple<int, string> Viewer(string action = null, string form = null)
         {
-            var request = (HttpWebRequest)WebRequest.Create(serviceUrl + "streamer/" + StreamerId + (action == null ? "?viewer=Midna" : "/" + action));
+            var request = (HttpWebRequest)WebRequest.Create(service.Url + "streamer/" + StreamerId + (action == null ? "?viewer=Midna" : "/" + action));
             request.Proxy = null;
             if (form != null)
             {
@@ -112,8 +110,8 @@ namespace ViewerControl.Tests
         public void ViewerRedemptionReachesTheGameAndItsFinalStatusShowsInTheSnapshot()
         {
             StartSession();
-            Assert.Equal(serviceUrl + "streamer/" + StreamerId, client.ViewerUrl);
-            Assert.Equal(serviceUrl + "api/v1/sessions/" + client.Code + "/qr", client.QrUrl);
+            Assert.Equal(service.Url + "streamer/" + StreamerId, client.ViewerUrl);
+            Assert.Equal(service.Url + "api/v1/sessions/" + client.Code + "/qr", client.QrUrl);
 
             string id = Redeem();
             WaitFor(() => statuses.Any(x => x.RequestId == id && x.State == "COMPLETED"));
