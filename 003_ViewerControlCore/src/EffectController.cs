@@ -103,7 +103,7 @@ namespace ViewerControl.Core {
                 old = current; wasEnabled = enabled;
                 current = connector; enabled = false;
                 // Requests queued for the previous game are never sent to the new one.
-                dropped = Drain();
+                dropped = Drain(false);
                 try { queue.Clear(); Directory.Delete(Path.Combine(runFolder, queueNumber.ToString("D6"))); } catch (IOException) { }
                 queue = NewQueue();
                 announced.Clear(); skipped.Clear(); local.Clear();
@@ -283,10 +283,13 @@ namespace ViewerControl.Core {
             if (reason != null) Report(new EffectStatus { RequestId = request.RequestId, EffectId = request.EffectId, GameId = request.GameId, State = "BLOCKED", Code = "not_sent", Message = reason });
         }
 
-        /// <summary>Takes every queued request out of the dispatcher's way; caller holds gate.</summary>
-        private List<EffectRequest> Drain() {
+        /// <summary>
+        /// Takes the queued requests (with viewersOnly, the viewers' ones) out of the dispatcher's
+        /// way and returns those not taken before; caller holds gate.
+        /// </summary>
+        private List<EffectRequest> Drain(bool viewersOnly) {
             List<EffectRequest> result = new List<EffectRequest>();
-            try { foreach (PendingRequest item in queue) if (skipped.Add(item.Request.RequestId)) result.Add(item.Request); }
+            try { foreach (PendingRequest item in queue) if ((item.FromViewer || !viewersOnly) && skipped.Add(item.Request.RequestId)) result.Add(item.Request); }
             catch (Exception ex) when (ex is IOException || ex is InvalidDataException) { }
             return result;
         }
@@ -296,11 +299,8 @@ namespace ViewerControl.Core {
         /// stay queued.
         /// </summary>
         public void CancelQueuedViewerRequests() {
-            List<EffectRequest> cancelled = new List<EffectRequest>();
-            lock (gate) {
-                try { foreach (PendingRequest item in queue) if (item.FromViewer && skipped.Add(item.Request.RequestId)) cancelled.Add(item.Request); }
-                catch (Exception ex) when (ex is IOException || ex is InvalidDataException) { }
-            }
+            List<EffectRequest> cancelled;
+            lock (gate) cancelled = Drain(true);
             foreach (EffectRequest request in cancelled) Cancelled(request, "The viewer session ended before this effect was sent.");
         }
 
