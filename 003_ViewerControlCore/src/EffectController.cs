@@ -206,14 +206,19 @@ namespace ViewerControl.Core {
             if (fault != null) return fault;
             if (fromViewer && ViewerEffectsPaused) return "Viewer effects are paused.";
             if (connector == null) return "Choose a game before sending effects.";
-            ConnectionInfo connection = connector.Connection;
-            if (!enabled || connection == null || connection.Phase != ConnectionPhase.Connected) return "The game is not connected. Start the session and wait for the game to connect.";
+            if (!Connected(connector)) return "The game is not connected. Start the session and wait for the game to connect.";
             if (gameId != connector.Descriptor.GameId) return "This request is for a different game.";
             effect = connector.GetAvailableEffects().FirstOrDefault(x => x != null && x.EffectId == effectId);
             // Viewers never reach admin- or developer-only effects, which their page does not list.
             if (effect == null || fromViewer && (effect.AdminOnly || effect.DeveloperOnly)) { effect = null; return "Unknown effect: " + effectId + "."; }
             if (!effect.Available) return string.IsNullOrEmpty(effect.UnavailableReason) ? effect.DisplayName + " is not available right now." : effect.UnavailableReason;
             return null;
+        }
+
+        /// <summary>True while the session is started and the game reports itself connected.</summary>
+        private bool Connected(IGameConnector connector) {
+            ConnectionInfo connection = connector == null ? null : connector.Connection;
+            return enabled && connection != null && connection.Phase == ConnectionPhase.Connected;
         }
 
         private bool Admit(EffectRequest request, bool fromViewer, out string reason) {
@@ -316,7 +321,7 @@ namespace ViewerControl.Core {
             requestId = null;
             IGameConnector connector = current;
             ITimedEffectCancellation cancellation = connector as ITimedEffectCancellation;
-            if (connector == null || !enabled || connector.Connection == null || connector.Connection.Phase != ConnectionPhase.Connected) {
+            if (!Connected(connector)) {
                 reason = "The game is not connected."; return false;
             }
             if (cancellation == null) { reason = connector.Descriptor.DisplayName + " cannot end timed effects."; return false; }
