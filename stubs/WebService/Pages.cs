@@ -80,16 +80,23 @@ namespace ViewerLink.WebService
                 " <input name=\"name\"> <button>Link</button></p></form>"));
         }
 
+        /// <summary>The streamer of an unexpired browser-editor ticket (kind "editor:&lt;profile&gt;") and its overlay profile.</summary>
+        Streamer ByEditorTicket(string token, out string profile)
+        {
+            var t = token != null && tickets.TryGetValue(token, out var found) && found.Kind.StartsWith("editor:") ? found : null;
+            var s = t == null ? null : ByTicket(token, t.Kind);
+            profile = s == null ? null : t.Kind.Substring(7);
+            return s;
+        }
+
         (int, string) SaveFromEditor(Func<string, string> field)
         {
-            string ticket = field("editor");
-            var t = ticket != null && tickets.TryGetValue(ticket, out var found) ? found : null;
-            var s = t == null ? null : ByTicket(ticket, t.Kind);
-            if (s == null || !t.Kind.StartsWith("editor:")) return (410, Html("Overlay editor", "<p>This editor link has expired. Open the browser editor again from Viewer Link.</p>"));
+            var s = ByEditorTicket(field("editor"), out string profile);
+            if (s == null) return (410, Html("Overlay editor", "<p>This editor link has expired. Open the browser editor again from Viewer Link.</p>"));
             JsonObject settings;
             try { settings = JsonNode.Parse(field("settings") ?? "") as JsonObject; } catch (JsonException) { settings = null; }
             if (!DesignValid(settings)) return (400, Html("Overlay editor", "<p>The overlay settings were not accepted.</p>"));
-            var o = OverlayOf(s, t.Kind.Substring(7));
+            var o = OverlayOf(s, profile);
             o.Settings = settings; o.Revision++;
             return (200, Html("Overlay editor", "<p>Saved. Choose Reload saved in Viewer Link.</p>"));
         }
@@ -101,9 +108,8 @@ namespace ViewerLink.WebService
             object data = null;
             lock (gate)
             {
-                var t = editor != null && tickets.TryGetValue(editor, out var found) && found.Kind.StartsWith("editor:") ? found : null;
-                var s = t == null ? null : ByTicket(editor, t.Kind);
-                if (s != null) data = new { settings = OverlayOf(s, t.Kind.Substring(7)).Settings.DeepClone() };
+                var s = ByEditorTicket(editor, out string profile);
+                if (s != null) data = new { settings = OverlayOf(s, profile).Settings.DeepClone() };
                 foreach (var x in streamers.Values)
                     foreach (var o in x.Overlays.Values.Where(o => token != null && o.Token == token))
                         data = new { design = o.Settings.DeepClone(), goals = o.Goals, alerts = new JsonArray(x.Alerts.Select(a => a.DeepClone()).ToArray()),
