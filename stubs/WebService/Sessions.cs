@@ -108,7 +108,7 @@ namespace ViewerLink.WebService
                     else if (state is "ACTIVE" or "COMPLETED") Charge(r);
                     // A retry's outcome settles the request it retried.
                     var original = r.RetryOf == null ? null : Find(session, r.RetryOf);
-                    if (original != null && original.RetryRequest == r.Id && (Ends.Contains(state) || state == "ACTIVE"))
+                    if (original != null && original.RetryRequest == r.Id)
                     {
                         if (Ends.Contains(state)) original.RetryPending = false;
                         if (state is "ACTIVE" or "COMPLETED") Charge(original);
