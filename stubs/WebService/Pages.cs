@@ -115,9 +115,7 @@ namespace ViewerLink.WebService
                         data = new { design = o.Settings.DeepClone(), goals = o.Goals, alerts = new JsonArray(x.Alerts.Select(a => a.DeepClone()).ToArray()),
                             requests = x.Session?.Requests.Skip(Math.Max(0, x.Session.Requests.Count - 10)).Select(r => new { name = r.Name, status = r.Status, viewer = r.Viewer }).ToArray() };
             }
-            ctx.Response.StatusCode = data == null ? 404 : 200;
-            ctx.Response.ContentType = "application/json; charset=utf-8";
-            await ctx.Response.WriteAsync(JsonSerializer.Serialize(data ?? new { error = "Unknown overlay link." }, Json));
+            await Answer(ctx, data == null ? 404 : 200, data ?? new { error = "Unknown overlay link." });
         }
     }
 }

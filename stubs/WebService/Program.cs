@@ -89,9 +89,7 @@ namespace ViewerLink.WebService
             if (HttpMethods.IsPost(ctx.Request.Method) && path.StartsWith("/api/v1/"))
             {
                 var (status, body) = await Api(ctx, path.Substring("/api/v1/".Length), origin);
-                ctx.Response.StatusCode = status;
-                ctx.Response.ContentType = "application/json; charset=utf-8";
-                await ctx.Response.WriteAsync(JsonSerializer.Serialize(body, Json));
+                await Answer(ctx, status, body);
                 return;
             }
             if (path == "/overlay/feed") { await Feed(ctx); return; }
@@ -174,6 +172,13 @@ namespace ViewerLink.WebService
                     return (200, new { available = owner != null && owner == s.Id, url = origin + "/admin" });
                 default: return Fail(404, "Unknown service call.");
             }
+        }
+
+        static Task Answer(HttpContext ctx, int status, object body)
+        {
+            ctx.Response.StatusCode = status;
+            ctx.Response.ContentType = "application/json; charset=utf-8";
+            return ctx.Response.WriteAsync(JsonSerializer.Serialize(body, Json));
         }
 
         static (int, object) Fail(int status, string message) { return (status, new Dictionary<string, object> { { "error", message } }); }

@@ -67,9 +67,7 @@ namespace ViewerLink.WebService
                     answer = (200, new { status = "complete", streamerId = s.Id, streamerKey = s.Key, viewerUrl = origin + "/streamer/" + s.Id, linked = signIn.Link });
                 }
             }
-            ctx.Response.StatusCode = answer.Item1;
-            ctx.Response.ContentType = "application/json; charset=utf-8";
-            await ctx.Response.WriteAsync(JsonSerializer.Serialize(answer.Item2, Json));
+            await Answer(ctx, answer.Item1, answer.Item2);
         }
 
         (int, string) SignInPage(bool post, Func<string, string> field)
