@@ -103,7 +103,7 @@ namespace ViewerControl.Core {
                 old = current; wasEnabled = enabled;
                 current = connector; enabled = false;
                 // Requests queued for the previous game are never sent to the new one.
-                dropped = Drain();
+                dropped = Drain(false);
                 try { queue.Clear(); Directory.Delete(Path.Combine(runFolder, queueNumber.ToString("D6"))); } catch (IOException) { }
                 queue = NewQueue();
                 announced.Clear(); skipped.Clear(); local.Clear();
@@ -206,14 +206,19 @@ namespace ViewerControl.Core {
             if (fault != null) return fault;
             if (fromViewer && ViewerEffectsPaused) return "Viewer effects are paused.";
             if (connector == null) return "Choose a game before sending effects.";
-            ConnectionInfo connection = connector.Connection;
-            if (!enabled || connection == null || connection.Phase != ConnectionPhase.Connected) return "The game is not connected. Start the session and wait for the game to connect.";
+            if (!Connected(connector)) return "The game is not connected. Start the session and wait for the game to connect.";
             if (gameId != connector.Descriptor.GameId) return "This request is for a different game.";
             effect = connector.GetAvailableEffects().FirstOrDefault(x => x != null && x.EffectId == effectId);
             // Viewers never reach admin- or developer-only effects, which their page does not list.
             if (effect == null || fromViewer && (effect.AdminOnly || effect.DeveloperOnly)) { effect = null; return "Unknown effect: " + effectId + "."; }
             if (!effect.Available) return string.IsNullOrEmpty(effect.UnavailableReason) ? effect.DisplayName + " is not available right now." : effect.UnavailableReason;
             return null;
+        }
+
+        /// <summary>True while the session is started and the game reports itself connected.</summary>
+        private bool Connected(IGameConnector connector) {
+            ConnectionInfo connection = connector == null ? null : connector.Connection;
+            return enabled && connection != null && connection.Phase == ConnectionPhase.Connected;
         }
 
         private bool Admit(EffectRequest request, bool fromViewer, out string reason) {
@@ -283,10 +288,13 @@ namespace ViewerControl.Core {
             if (reason != null) Report(new EffectStatus { RequestId = request.RequestId, EffectId = request.EffectId, GameId = request.GameId, State = "BLOCKED", Code = "not_sent", Message = reason });
         }
 
-        /// <summary>Takes every queued request out of the dispatcher's way; caller holds gate.</summary>
-        private List<EffectRequest> Drain() {
+        /// <summary>
+        /// Takes the queued requests (with viewersOnly, the viewers' ones) out of the dispatcher's
+        /// way and returns those not taken before; caller holds gate.
+        /// </summary>
+        private List<EffectRequest> Drain(bool viewersOnly) {
             List<EffectRequest> result = new List<EffectRequest>();
-            try { foreach (PendingRequest item in queue) if (skipped.Add(item.Request.RequestId)) result.Add(item.Request); }
+            try { foreach (PendingRequest item in queue) if ((item.FromViewer || !viewersOnly) && skipped.Add(item.Request.RequestId)) result.Add(item.Request); }
             catch (Exception ex) when (ex is IOException || ex is InvalidDataException) { }
             return result;
         }
@@ -296,11 +304,8 @@ namespace ViewerControl.Core {
         /// stay queued.
         /// </summary>
         public void CancelQueuedViewerRequests() {
-            List<EffectRequest> cancelled = new List<EffectRequest>();
-            lock (gate) {
-                try { foreach (PendingRequest item in queue) if (item.FromViewer && skipped.Add(item.Request.RequestId)) cancelled.Add(item.Request); }
-                catch (Exception ex) when (ex is IOException || ex is InvalidDataException) { }
-            }
+            List<EffectRequest> cancelled;
+            lock (gate) cancelled = Drain(true);
             foreach (EffectRequest request in cancelled) Cancelled(request, "The viewer session ended before this effect was sent.");
         }
 
@@ -316,7 +321,7 @@ namespace ViewerControl.Core {
             requestId = null;
             IGameConnector connector = current;
             ITimedEffectCancellation cancellation = connector as ITimedEffectCancellation;
-            if (connector == null || !enabled || connector.Connection == null || connector.Connection.Phase != ConnectionPhase.Connected) {
+            if (!Connected(connector)) {
                 reason = "The game is not connected."; return false;
             }
             if (cancellation == null) { reason = connector.Descriptor.DisplayName + " cannot end timed effects."; return false; }
