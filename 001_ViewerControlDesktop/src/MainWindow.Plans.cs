@@ -145,74 +145,69 @@ namespace ViewerControl.Desktop
                     }
                 }
                 catch (Exception ex) { error = ex.Message; }
-                if (IsDisposed || closing) return;
-                try
+                Ui(delegate
                 {
-                    BeginInvoke((Action)delegate
+                    planBusy = false;
+                    planPending = null;
+                    bool sameAccount = context == CurrentPageAccountContext();
+                    if (error != null)
                     {
-                        planBusy = false;
-                        planPending = null;
-                        bool sameAccount = context == CurrentPageAccountContext();
-                        if (error != null)
+                        planMessage = (action == "refresh" ? "Your plan could not be checked: " : "The plan page could not be opened: ") + error;
+                        planMessageInk = RalmevelUi.CoralText;
+                    }
+                    else if (action == "refresh")
+                    {
+                        planLastSync = DateTime.UtcNow;
+                        // The plan is what this status reports; another account's status is
+                        // dropped as in PollTikTokStatus.
+                        ApplyTikTokStatus(sameAccount ? status : null);
+                        if (planWaiting != null) PlanWaitTick();
+                        else { planMessage = "Plan status checked with Viewer Link."; planMessageInk = RalmevelUi.Muted; }
+                    }
+                    else if (popup != planPopup || !sameAccount)
+                    {
+                        // The popup closed or the account changed meanwhile: the link is not
+                        // opened.
+                        planMessage = "The streamer account changed. Reopen the plans page before continuing.";
+                        planMessageInk = RalmevelUi.CoralText;
+                    }
+                    else
+                    {
+                        try
                         {
-                            planMessage = (action == "refresh" ? "Your plan could not be checked: " : "The plan page could not be opened: ") + error;
+                            if (planLinkOpener != null) planLinkOpener(url);
+                            else Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+                            // Nothing is bought here: the plan changes once the service's
+                            // status reports it, which the wait below watches for.
+                            planWaiting = action == "checkout" ? tier : action;
+                            planWaitingFrom = PlanWaitKey();
+                            planWaitUntil = DateTime.UtcNow.AddMinutes(15);
+                            planReturnCheck = true;
+                            if (!planTimerWired)
+                            {
+                                planTimerWired = true;
+                                planWaitTimer.Tick += (object s, EventArgs e) => { PlanWaitTick(); };
+                                FormClosed += (object s, FormClosedEventArgs e) => { planWaitTimer.Dispose(); };
+                            }
+                            if (planActivated == null)
+                            {
+                                planActivated = (object s, EventArgs e) => { PlanReturned(); };
+                                Activated += planActivated;
+                            }
+                            planWaitTimer.Start();
+                            planMessage = action == "checkout"
+                                ? "Finish checkout in your browser. Your plan changes here once Viewer Link confirms the payment."
+                                : "Manage your subscription in your browser. Changes show here once Viewer Link confirms them.";
+                            planMessageInk = RalmevelUi.Soft;
+                        }
+                        catch (Exception ex)
+                        {
+                            planMessage = "Your browser could not be opened: " + ex.Message;
                             planMessageInk = RalmevelUi.CoralText;
                         }
-                        else if (action == "refresh")
-                        {
-                            planLastSync = DateTime.UtcNow;
-                            // The plan is what this status reports; another account's status is
-                            // dropped as in PollTikTokStatus.
-                            ApplyTikTokStatus(sameAccount ? status : null);
-                            if (planWaiting != null) PlanWaitTick();
-                            else { planMessage = "Plan status checked with Viewer Link."; planMessageInk = RalmevelUi.Muted; }
-                        }
-                        else if (popup != planPopup || !sameAccount)
-                        {
-                            // The popup closed or the account changed meanwhile: the link is not
-                            // opened.
-                            planMessage = "The streamer account changed. Reopen the plans page before continuing.";
-                            planMessageInk = RalmevelUi.CoralText;
-                        }
-                        else
-                        {
-                            try
-                            {
-                                if (planLinkOpener != null) planLinkOpener(url);
-                                else Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-                                // Nothing is bought here: the plan changes once the service's
-                                // status reports it, which the wait below watches for.
-                                planWaiting = action == "checkout" ? tier : action;
-                                planWaitingFrom = PlanWaitKey();
-                                planWaitUntil = DateTime.UtcNow.AddMinutes(15);
-                                planReturnCheck = true;
-                                if (!planTimerWired)
-                                {
-                                    planTimerWired = true;
-                                    planWaitTimer.Tick += (object s, EventArgs e) => { PlanWaitTick(); };
-                                    FormClosed += (object s, FormClosedEventArgs e) => { planWaitTimer.Dispose(); };
-                                }
-                                if (planActivated == null)
-                                {
-                                    planActivated = (object s, EventArgs e) => { PlanReturned(); };
-                                    Activated += planActivated;
-                                }
-                                planWaitTimer.Start();
-                                planMessage = action == "checkout"
-                                    ? "Finish checkout in your browser. Your plan changes here once Viewer Link confirms the payment."
-                                    : "Manage your subscription in your browser. Changes show here once Viewer Link confirms them.";
-                                planMessageInk = RalmevelUi.Soft;
-                            }
-                            catch (Exception ex)
-                            {
-                                planMessage = "Your browser could not be opened: " + ex.Message;
-                                planMessageInk = RalmevelUi.CoralText;
-                            }
-                        }
-                        if (planPopup != null && !planPopup.IsDisposed) { planPopup.SetBusy(null); ShowPlanState(planPopup); }
-                    });
-                }
-                catch (InvalidOperationException) { }
+                    }
+                    if (planPopup != null && !planPopup.IsDisposed) { planPopup.SetBusy(null); ShowPlanState(planPopup); }
+                });
             });
         }
 
