@@ -196,6 +196,8 @@ namespace ViewerControl.Desktop
                 value.Phase == ConnectionPhase.Connected;
             bool wasConnected = connectionGlow.Connected;
             connectionGlow.Connected = connected;
+            // The dot is green while connected, as its accessible name says, and coral otherwise.
+            connectionGlow.Tone = connected ? RalmevelUi.Green : RalmevelUi.Coral;
             if (connected)
                 launchMessage.Text =
                     "Game connected. Viewer session is starting or running.";
@@ -203,6 +205,11 @@ namespace ViewerControl.Desktop
                 launchMessage.Text =
                     "Game connection stopped. Press Start session to connect again.";
             connection.ForeColor = connected ? Theme.JadeStrong : Theme.RedText;
+            // The session card's shown status follows the same state, in the effect manager
+            // header's words and colours; the card is arranged again to fit the new text.
+            string status = connected ? "Game connected" : core.ConnectionEnabled ? "Waiting for game" : "Connection off";
+            safetyStatus.ForeColor = connected ? RalmevelUi.SelectText : core.ConnectionEnabled ? RalmevelUi.Yellow : RalmevelUi.CoralText;
+            if (safetyStatus.Text != status) { safetyStatus.Text = status; safetyStatus.Parent.PerformLayout(); }
         }
         void CancelDesktopSignIn()
         {

@@ -203,7 +203,7 @@ namespace ViewerLink.WebService
         static (Session, object) EffectMessage(Session session, Req r)
         {
             var request = new JsonObject { ["id"] = r.Id, ["gameId"] = r.GameId, ["effectId"] = r.EffectId, ["parameters"] = r.Parameters.DeepClone(),
-                ["viewer"] = new JsonObject { ["displayName"] = r.Viewer }, ["source"] = "web", ["deliverySource"] = "web",
+                ["viewer"] = new JsonObject { ["displayName"] = r.Viewer }, ["source"] = "authenticated_web", ["deliverySource"] = "web",
                 ["gameSession"] = session.State["session"]?.DeepClone() };
             if (r.CooldownMs != null && r.RetryOf == null) request["cooldownMs"] = r.CooldownMs;
             return (session, new JsonObject { ["type"] = "effect", ["protocolVersion"] = 1, ["request"] = request });
@@ -215,7 +215,7 @@ namespace ViewerLink.WebService
             {
                 id = r.Id, viewer = new { displayName = r.Viewer }, name = r.Name, effectId = r.EffectId, gameId = r.GameId, status = r.Status,
                 created = r.Created, price = r.Price, charged = r.Charged, reserved = r.Reserved, refunded = r.Refunded, quantity = r.Quantity,
-                paymentState = r.Payment, retryable = Retryable(r), retryPending = r.RetryPending, source = "web", deliverySource = "web", giftName = (string)null
+                paymentState = r.Payment, retryable = Retryable(r), retryPending = r.RetryPending, source = "authenticated_web", deliverySource = "web", giftName = (string)null
             }).ToArray();
             return (session, new { type = "snapshot", protocolVersion = 1, session = new { viewerCount = session.Viewers.Count, features = new[] { "refund", "retry" }, requests = rows } });
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
 using System.Windows.Forms;
@@ -48,10 +49,13 @@ namespace ViewerControl.Tests
         [Fact]
         public void TestingAnEffectLocallyReachesTheGameAndTheLiveActivityShowsItsFinalState()
         {
-            using (new WebServiceStandIn(StreamerId))
+            using (WebServiceStandIn service = new WebServiceStandIn(StreamerId))
                 OnWindow(window =>
                 {
                     GoLive(window);
+                    TrackLabel safety = (TrackLabel)Field(window, "safetyStatus");
+                    WaitFor(() => safety.Text == "Game connected");
+                    Assert.Equal(RalmevelUi.Green, ((ConnectionGlow)Field(window, "connectionGlow")).Tone);
                     TestLocally(window, "tp_spawn_keese", 3);
                     WaitFor(() => Row(window, "tp_spawn_keese") != null && Row(window, "tp_spawn_keese").SubItems[5].Text == "COMPLETED");
                     ListViewItem row = Row(window, "tp_spawn_keese");
@@ -64,6 +68,19 @@ namespace ViewerControl.Tests
                     Assert.Contains("Streamer (local test) · ", rows.AccessibleDescription);
                     Assert.Contains(" · Local test · COMPLETED", rows.AccessibleDescription);
                     Assert.Equal("Test sent", Field(window, "ralmevelFlashTitle"));
+
+                    // A viewer's request from the viewer page is a web row, the one the "Viewer page" chip keeps.
+                    using (WebClient viewer = new WebClient { Proxy = null })
+                        viewer.UploadValues(service.Url + "streamer/" + StreamerId + "/redeem", new NameValueCollection { { "viewer", "Zant" }, { "effect", "tp_spawn_keese" }, { "amount", "1" } });
+                    Func<ListViewItem> viewerRow = () => ((Dictionary<string, ListViewItem>)Field(window, "redemptionRows")).Values.SingleOrDefault(x => x.SubItems[1].Text == "Zant");
+                    WaitFor(() => viewerRow() != null && viewerRow().SubItems[5].Text == "COMPLETED");
+                    Assert.Equal("Web", viewerRow().SubItems[4].Text);
+                    ((ChipBar)Field(window, "activitySources")).SelectedIndex = 2;
+                    Assert.StartsWith("Zant · ", rows.AccessibleDescription);
+                    Assert.DoesNotContain("Local test", rows.AccessibleDescription);
+
+                    ((RalmevelButton)Field(window, "webStop")).PerformClick();
+                    WaitFor(() => safety.Text == "Connection off");
                 });
         }
 
