@@ -109,18 +109,36 @@ internal sealed partial class MainWindow : Form {
         RalmevelButton syncKeep = button("Use this PC's settings", delegate { if (webViewer.ProfileSync != null && MessageBox.Show(this, "Replace the saved profile settings with this PC's settings? Changes from your other PC may be overwritten.", "Settings conflict", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes) webViewer.ProfileSync.KeepLocal(); });
         profileCard.AddButtonsWhen(6, delegate { return webViewer.ProfileSync != null && !webViewer.ProfileSync.Ready && !webViewer.ProfileSync.HasConflict; }, syncRetry);
         profileCard.AddButtonsWhen(6, delegate { return webViewer.ProfileSync != null && webViewer.ProfileSync.HasConflict; }, syncReload, syncKeep);
+        // The owner dashboard is asked for once per page, when the account is verified; its
+        // button shows only when the service offers it to this account.
+        Dictionary<string, object> ownerAdmin = null;
+        bool ownerAdminAsked = false;
+        RalmevelButton ownerDashboard = button("Open owner dashboard", delegate {
+            string url;
+            try { url = webViewer.OwnerAdminUrl(ownerAdmin); } catch (InvalidOperationException e) { SetupFeedback(e.Message); return; }
+            SetupLink(url); });
+        ownerDashboard.AccessibleName = "Open owner dashboard";
+        profileCard.AddButtonsWhen(6, delegate { return ownerAdmin != null; }, ownerDashboard);
+        Action ownerAdminCheck = delegate {
+            if (ownerAdminAsked || !signedIn || !webViewer.StreamerAccount.Verified || !OwnsSetupPage(scroll)) return;
+            ownerAdminAsked = true;
+            ThreadPool.QueueUserWorkItem(delegate {
+                Dictionary<string, object> result = null;
+                try { result = webViewer.OwnerAdminAvailability(); if (!true.Equals(result["available"])) result = null; } catch { }
+                Ui(delegate { if (!OwnsSetupPage(scroll)) return; ownerAdmin = result; refreshDesktopSignIn(); }); }); };
         string lastProfileActions = null;
         // This delegate is stored on the window so sign-in and sync events can update this page.
         // It returns early once the page is disposed, because it outlives the controls it
         // captures.
         refreshDesktopSignIn = delegate {
             if (scroll.IsDisposed) return;
+            ownerAdminCheck();
             directLogin.Enabled = directYoutubeLogin.Enabled = directTikTokLogin.Enabled = !desktopSignInBusy;
             loginNotice.Text = desktopSignInNotice;
             syncStatus.Text = webViewer.ProfileSync == null ? "" : webViewer.ProfileSync.Status;
-            // The key combines the three flags that decide which conditional button rows are
+            // The key combines the four flags that decide which conditional button rows are
             // shown. Layout is redone only when the key changes, not on every status text update.
-            string actions = desktopSignInBusy + ":" + (webViewer.ProfileSync != null && !webViewer.ProfileSync.Ready) + ":" + (webViewer.ProfileSync != null && webViewer.ProfileSync.HasConflict);
+            string actions = desktopSignInBusy + ":" + (webViewer.ProfileSync != null && !webViewer.ProfileSync.Ready) + ":" + (webViewer.ProfileSync != null && webViewer.ProfileSync.HasConflict) + ":" + (ownerAdmin != null);
             if (actions != lastProfileActions) {
                 lastProfileActions = actions;
                 profileCard.PerformLayout();

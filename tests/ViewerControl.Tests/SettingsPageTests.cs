@@ -100,6 +100,24 @@ namespace ViewerControl.Tests
             return DesktopSignIn.Poll(pending, CancellationToken.None);
         }
 
+        /// <summary>
+        /// A streamer links Twitch, at the stand-in, to the profile of the id given, as the app's
+        /// link sign-in asks it to (the stand-in binds a new id to the key it first comes with).
+        /// </summary>
+        private static DesktopSignInResult LinkAtStandIn(WebServiceStandIn service, string streamerId, string name)
+        {
+            const string key = "test-key-0123456789abcdefghijklmnopqrstuv";
+            using (var client = new WebClient { Proxy = null })
+            {
+                client.Headers[HttpRequestHeader.Authorization] = "Bearer " + key;
+                client.Headers[HttpRequestHeader.ContentType] = "application/json";
+                var started = Json.Deserialize<Dictionary<string, object>>(client.UploadString(service.Url + "api/v1/desktop-signin/start",
+                    Json.Serialize(new Dictionary<string, object> { { "provider", "twitch" }, { "link", true }, { "streamerId", streamerId } })));
+                Browse((string)started["url"], name);
+            }
+            return new DesktopSignInResult(streamerId, key, Official, null, false);
+        }
+
         /// <summary>This PC signed in to the official service with that account.</summary>
         private static void SaveOfficialAccount(DesktopSignInResult account)
         {
@@ -229,6 +247,34 @@ namespace ViewerControl.Tests
                     Assert.StartsWith("Updates: ", lines[5]);
                     Titled<RalmevelButton>(page, "Copy support report").PerformClick();
                     Assert.Equal("Viewer Link 2.17.86\r\n" + checks.Text, Clipboard.GetText());
+                });
+            }
+        }
+
+        [Fact]
+        public void TheOwnerDashboardIsOfferedToTheOwnerAccountOnly()
+        {
+            const string ownerId = "5d6e7f8a9b0c1d2e3f4a5b6c7d8e9f0a";
+            using (var service = new WebServiceStandIn(ownerId, "--owner " + ownerId))
+            {
+                DesktopSignInResult other = SignInAtStandIn("dusk_guest"), owner = LinkAtStandIn(service, ownerId, "dusk_owner");
+                SaveOfficialAccount(owner);
+                OnWindow(window => {
+                    Connect(window, service, owner);
+                    RalmevelButton open = Named<RalmevelButton>(SettingsPage(window), "Open owner dashboard");
+                    WaitFor(() => open.Visible);
+                    ProcessStartInfo[] opened = ShellStarts.During(open.PerformClick);
+                    Assert.Equal(service.Url + "admin", opened.Single().FileName);
+                });
+                SaveOfficialAccount(other);
+                OnWindow(window => {
+                    Connect(window, service, other);
+                    Panel page = SettingsPage(window);
+                    // The page's account calls have had their answers: the owner's was asked first.
+                    WaitFor(() => Named<CheckBox>(page, "Show my stream in Live Streamers").Enabled);
+                    Stopwatch settled = Stopwatch.StartNew();
+                    WaitFor(() => settled.ElapsedMilliseconds > 1000);
+                    Assert.False(Named<RalmevelButton>(page, "Open owner dashboard").Visible);
                 });
             }
         }
