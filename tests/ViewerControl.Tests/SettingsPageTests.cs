@@ -69,11 +69,11 @@ namespace ViewerControl.Tests
     [Collection("web-viewer.json")]
     public class SettingsPageTests
     {
-        private const string Official = "https://account-service.example/", Game = "twilight_princess_dusklight";
+        private const string Official = "https://account-service.example/", Game = "twilight_princess_dusklight", Key = "test-key-0123456789abcdefghijklmnopqrstuv";
         private static readonly string Base = AppDomain.CurrentDomain.BaseDirectory;
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         /// <summary>An account of the official service, which nothing here reaches.</summary>
-        private static readonly DesktopSignInResult OfficialAccount = new DesktopSignInResult("0123456789abcdef0123456789abcdef", "test-key-0123456789abcdefghijklmnopqrstuv", Official, null, false);
+        private static readonly DesktopSignInResult OfficialAccount = new DesktopSignInResult("0123456789abcdef0123456789abcdef", Key, Official, null, false);
 
         private static Panel SettingsPage(MainWindow window)
         {
@@ -106,16 +106,15 @@ namespace ViewerControl.Tests
         /// </summary>
         private static DesktopSignInResult LinkAtStandIn(WebServiceStandIn service, string streamerId, string name)
         {
-            const string key = "test-key-0123456789abcdefghijklmnopqrstuv";
             using (var client = new WebClient { Proxy = null })
             {
-                client.Headers[HttpRequestHeader.Authorization] = "Bearer " + key;
+                client.Headers[HttpRequestHeader.Authorization] = "Bearer " + Key;
                 client.Headers[HttpRequestHeader.ContentType] = "application/json";
                 var started = Json.Deserialize<Dictionary<string, object>>(client.UploadString(service.Url + "api/v1/desktop-signin/start",
                     Json.Serialize(new Dictionary<string, object> { { "provider", "twitch" }, { "link", true }, { "streamerId", streamerId } })));
                 Browse((string)started["url"], name);
             }
-            return new DesktopSignInResult(streamerId, key, Official, null, false);
+            return new DesktopSignInResult(streamerId, Key, Official, null, false);
         }
 
         /// <summary>This PC signed in to the official service with that account.</summary>
