@@ -310,7 +310,7 @@ namespace ViewerControl.Desktop
             // and a state holding both "COMPLET" and "CANCEL" reads as Done.
             if (value.Contains("COMPLET") || value.Contains("SUCCESS") || value.Contains("FINISH") || value.Contains("DELIVER"))
             { label = "Done"; ink = RalmevelUi.SelectText; fill = RalmevelUi.SelectFill; return; }
-            if (value.Contains("ACTIVE") || value.Contains("RUN") || value.Contains("EXECUT") || value.Contains("START") || value.Contains("ENDING"))
+            if (value.Contains("ACTIVE") || value.Contains("RUN") || value.Contains("EXECUT") || value.Contains("START") || (value.Contains("ENDING") && !value.Contains("PENDING")))
             { label = "Running"; ink = RalmevelUi.Info; fill = RalmevelUi.InfoFill; return; }
             if (value.Contains("QUEUE") || value.Contains("PENDING") || value.Contains("ADMIT") || value.Contains("ACCEPT") || value.Contains("RECEIV") || value.Contains("HELD"))
             { label = "Queued"; ink = RalmevelUi.Yellow; fill = RalmevelUi.YellowChip; return; }
