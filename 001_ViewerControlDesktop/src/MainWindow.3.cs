@@ -402,6 +402,7 @@ namespace ViewerControl.Desktop
                 // Overlay the live availability from the connected game onto
                 // copies of the connector's static catalog.
                 if (rich != null && core.ConnectionEnabled
+                    && connector.Connection != null
                     && connector.Connection.Phase == Contracts.ConnectionPhase.Connected)
                 {
                     Dictionary<string, Contracts.EffectDefinition> live = connector.GetAvailableEffects()
@@ -621,6 +622,7 @@ namespace ViewerControl.Desktop
             Contracts.IGameConnector connector = core.Connector;
             if (!core.ConnectionEnabled
                 || connector == null
+                || connector.Connection == null
                 || connector.Connection.Phase != Contracts.ConnectionPhase.Connected) return;
             Dictionary<string, Contracts.EffectDefinition> available = connector.GetAvailableEffects().ToDictionary(x => x.EffectId);
             bool changed = false;
