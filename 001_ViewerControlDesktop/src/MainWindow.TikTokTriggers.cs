@@ -71,6 +71,7 @@ internal partial class MainWindow
                     }
                     catch (System.IO.IOException) { }
                     catch (ArgumentException) { }
+                    catch (OutOfMemoryException) { }
                 }
                 // BeginInvoke needs a window handle. Without one the new bitmaps would leak, so
                 // they are disposed here.
