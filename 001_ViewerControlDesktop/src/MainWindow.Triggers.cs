@@ -174,7 +174,9 @@ void buildTikTokPane(bool forgetCatalog){
   var replacements=new Dictionary<string,Dictionary<string,object>>(StringComparer.Ordinal); foreach(var state in states){ replacements[Convert.ToString(state["id"])]=this.TikTokTriggerView(state,definitions); }
   var selectedIds=new HashSet<string>(rules.SelectedRows.Cast<DataGridViewRow>().Select(delegate(DataGridViewRow row){ var saved=row.Tag as Dictionary<string,object>; return saved==null?null:Convert.ToString(saved["id"]); }).Where(delegate(string id){ return id!=null; }),StringComparer.Ordinal);
   // Selection is restored by id after the row tags are swapped.
-  rules.ClearSelection(); foreach(DataGridViewRow row in rules.Rows){ var saved=row.Tag as Dictionary<string,object>; if(saved!=null&&replacements.ContainsKey(Convert.ToString(saved["id"]))) row.Tag=replacements[Convert.ToString(saved["id"])]; if(saved!=null&&selectedIds.Contains(Convert.ToString(saved["id"]))) row.Selected=true; } updateDisable(); rules.Invalidate(); };
+  rules.ClearSelection(); foreach(DataGridViewRow row in rules.Rows){ var saved=row.Tag as Dictionary<string,object>; if(saved!=null&&replacements.ContainsKey(Convert.ToString(saved["id"]))){ var patched=replacements[Convert.ToString(saved["id"])]; row.Tag=patched; TikTriggerView patchedView=describe(patched); DataGridViewCell patchedEffect=row.Cells["Effect"]; patchedEffect.Tag=patchedView; patchedEffect.Value=patchedView.Accessible; patchedEffect.ToolTipText=patchedView.Tooltip; row.Cells["Enabled"].Value=patched["enabled"]; } if(saved!=null&&selectedIds.Contains(Convert.ToString(saved["id"]))) row.Selected=true; }
+  int patchedCount=0; int patchedOff=0; foreach(DataGridViewRow row in rules.Rows){ var cellView=row.Cells["Effect"].Tag as TikTriggerView; if(cellView!=null&&row.Tag is Dictionary<string,object>){ patchedCount++; if(!cellView.Enabled) patchedOff++; } } string patchedText=patchedCount==0?"":TikPlural(patchedCount,"trigger","triggers")+(patchedOff>0?" · "+patchedOff+" off":""); if(rulesCount.Text!=patchedText) rulesCount.Text=patchedText;
+  updateDisable(); rules.Invalidate(); };
  // If none of the selected rules is on, the click turns them all on; otherwise it turns off the
  // ones that are on. For example, selecting two on and one off sends only the two on ids with
  // enabled set to false.
@@ -198,7 +200,7 @@ void buildTikTokPane(bool forgetCatalog){
  updateTikTokView=requestTikTok;
  // The catalogue is fetched through the command channel only when the gift list cannot request it
  // itself.
- Func<bool> load=delegate{ submit("status",new Dictionary<string,object>(),renderPage); if(!gifts.RequestCatalog()) requestTikTok("gifts");return true; };
+ Func<bool> load=delegate{ submit("status",new Dictionary<string,object>(),renderPage); if(!gifts.RequestCatalog()) submit("gifts",new Dictionary<string,object>(),renderGifts);return true; };
  Func<string,Dictionary<string,object>,Action<Dictionary<string,object>>,bool> runAction=delegate(string command,Dictionary<string,object> data,Action<Dictionary<string,object>> done){ submit(command,data,done);return true; };
  Func<bool> none=delegate{return false;};
  if(forgetCatalog) gifts.Clear("The saved TikTok triggers this tab would fire: one per gift (the number of diamonds it costs to send) and one per event, each with the effects it fires. Disable them here to fire nothing at all."); else gifts.SetNote("The saved TikTok triggers this tab would fire: one per gift (the number of diamonds it costs to send) and one per event, each with the effects it fires. Disable them here to fire nothing at all.");
