@@ -246,6 +246,10 @@ namespace ViewerControl.Core
                 {
                     failed++;
                 }
+                catch (InvalidDataException)
+                {
+                    failed++;
+                }
                 finally
                 {
                     // Runs on every path, including continue, so no temporary file is left behind
@@ -469,6 +473,10 @@ namespace ViewerControl.Core
                                 failed++;
                             }
                             catch (InvalidOperationException)
+                            {
+                                failed++;
+                            }
+                            catch (InvalidDataException)
                             {
                                 failed++;
                             }
