@@ -1048,7 +1048,7 @@ namespace ViewerControl.Desktop
         {
             IGameConnector connector = core.Connector;
             var effects = new List<object>();
-            bool readyForCatalogue = connector != null && core.ConnectionEnabled && connector.Connection.Phase == ConnectionPhase.Connected;
+            bool readyForCatalogue = connector != null && core.ConnectionEnabled && connector.Connection != null && connector.Connection.Phase == ConnectionPhase.Connected;
             // While not connected, the full catalogue is listed when available, but no effect is
             // marked active.
             var catalog = connector == null ? new EffectDefinition[0] : !readyForCatalogue && connector is IEffectCatalogProvider ? ((IEffectCatalogProvider)connector).GetEffectCatalog() : connector.GetAvailableEffects();
@@ -1063,8 +1063,8 @@ namespace ViewerControl.Desktop
                     durationMs = valid ? StreamerSettings.Duration(effect, parameters) : effect.DurationMs, cooldownMs = preferences == null ? effect.CooldownMs : preferences.CooldownMs, price = preferences == null ? 1 : preferences.Price,
                     enabled = true, amount = valid ? AmountSchema(effect, parameters) : null, isActive = readyForCatalogue && effect.Available && valid && preferences != null && preferences.Enabled, parameters = parameters, queueable = effect.Queueable, stackingBehavior = effect.StackingBehavior });
             }
-            return new { type = "state", protocolVersion = 1, appVersion = "2.17.86", gameId = connector == null ? "" : connector.Descriptor.GameId, gameName = connector == null ? "" : connector.Descriptor.DisplayName, session = connector == null ? "" : connector.Connection.SessionId,
-                connected = connector != null && core.ConnectionEnabled && connector.Connection.Phase == ConnectionPhase.Connected, sessionActive = SessionActive, paused = Paused, sparks = Sparks.Read(), effects = effects };
+            return new { type = "state", protocolVersion = 1, appVersion = "2.17.86", gameId = connector == null ? "" : connector.Descriptor.GameId, gameName = connector == null ? "" : connector.Descriptor.DisplayName, session = connector == null || connector.Connection == null ? "" : connector.Connection.SessionId,
+                connected = connector != null && core.ConnectionEnabled && connector.Connection != null && connector.Connection.Phase == ConnectionPhase.Connected, sessionActive = SessionActive, paused = Paused, sparks = Sparks.Read(), effects = effects };
         }
         private void Handle(string raw)
         {
@@ -1164,7 +1164,7 @@ namespace ViewerControl.Desktop
             Log(Convert.ToString(viewer["displayName"]) + " requested " + req.EffectId + " [" + id2 + "]");
             // Requests are rejected when the game session id differs from the one the viewer saw,
             // or when the effect is disabled.
-            if (!SessionActive || connector == null || Convert.ToString(request["gameSession"]) != connector.Connection.SessionId || !IsEnabled(req.EffectId)) rejection = "No active viewer session, game session changed or effect disabled.";
+            if (!SessionActive || connector == null || connector.Connection == null || Convert.ToString(request["gameSession"]) != connector.Connection.SessionId || !IsEnabled(req.EffectId)) rejection = "No active viewer session, game session changed or effect disabled.";
             if (rejection != null || !core.EnqueueRequest(req, out rejection)) Publish(id2, "REJECTED", rejection, null);
         }
         internal static string ReceivedSource(Dictionary<string, object> request)
