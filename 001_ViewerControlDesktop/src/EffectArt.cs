@@ -77,7 +77,7 @@ namespace ViewerControl.Desktop {
 			return "gift";
 		}
 
-		// Loads and caches the icon for a key; a missing file is cached as null.
+		// Loads and caches the icon for a key; a missing or damaged file is cached as null.
 		internal static Image Get(string name, string id = "", string category = "") {
 			var key = Key(name, id, category);
 			Image image;
@@ -87,6 +87,8 @@ namespace ViewerControl.Desktop {
 				using (var source = Image.FromFile(Path.Combine(folder, key + ".png")))
 					image = new Bitmap(source);
 			} catch (IOException) {
+				image = null;
+			} catch (OutOfMemoryException) {
 				image = null;
 			}
 			images[key] = image;
