@@ -134,5 +134,15 @@ namespace ViewerControl.Tests
                     Assert.Single((Dictionary<string, ListViewItem>)Field(window, "redemptionRows"));
                 });
         }
+
+        [Fact]
+        public void AWaitingRequestReadsQueuedAndAnEndingOneRunning()
+        {
+            string label; System.Drawing.Color ink, fill;
+            DashboardRows.StatusStyle("PENDING", out label, out ink, out fill);
+            Assert.Equal("Queued", label);
+            DashboardRows.StatusStyle("ENDING", out label, out ink, out fill);
+            Assert.Equal("Running", label);
+        }
     }
 }
