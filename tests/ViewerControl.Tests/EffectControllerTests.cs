@@ -165,5 +165,25 @@ namespace ViewerControl.Tests
             Seen(retry, "ACTIVE");
             Assert.False(core.TryRetryLocal(second, out retry, out note));
         }
+
+        [Fact]
+        public void ThePrivacySweepCountsADamagedFileAndStillCleansTheOthers()
+        {
+            string old = Path.Combine(logs, "old"), run = Path.Combine(old, "pending", "0123456789ab"), queue = Path.Combine(run, "000001");
+            Directory.CreateDirectory(queue);
+            File.WriteAllText(Path.Combine(run, ControllerDiagnosticPrivacy.QueueLeaseName), "");
+            File.WriteAllText(Path.Combine(old, "controller-20240101-120000-000.jsonl"), "[1]\n");
+            string log = Path.Combine(old, "controller-20240101-120000-001.jsonl");
+            File.WriteAllText(log, "{\"type\":\"request\",\"value\":{\"effectId\":\"tp_iron_boots\",\"viewer\":{\"displayName\":\"Midna Fan\"}}}\n");
+            File.WriteAllBytes(Path.Combine(queue, "0000000000000001.queue"), new byte[4]);
+            byte[] record = System.Text.Encoding.UTF8.GetBytes("{\"Request\":{\"RequestId\":\"r1\",\"EffectId\":\"tp_iron_boots\",\"Parameters\":{},\"Viewer\":{\"displayName\":\"Midna Fan\"}}}");
+            string queued = Path.Combine(queue, "0000000000000002.queue");
+            File.WriteAllBytes(queued, BitConverter.GetBytes(record.Length).Concat(record).ToArray());
+
+            Assert.Equal(1, ControllerDiagnosticPrivacy.CleanLegacy(old, null, null));
+            Assert.DoesNotContain("Midna", File.ReadAllText(log));
+            Assert.Equal(1, ControllerDiagnosticPrivacy.CleanOrphanedQueues(old, null, null, null));
+            Assert.DoesNotContain("Midna", File.ReadAllText(queued));
+        }
     }
 }
