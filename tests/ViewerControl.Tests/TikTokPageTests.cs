@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Windows.Forms;
@@ -129,6 +132,27 @@ namespace ViewerControl.Tests
                     Assert.StartsWith("4 gifts", info.Text);
                     Assert.Equal(4, gifts.Items.Count);
                 });
+        }
+
+        [Fact]
+        public void ADamagedGiftIconIsSkippedAndTheNextIconStillLoads()
+        {
+            string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tiktok-gift-images");
+            Directory.CreateDirectory(folder);
+            // The catalog lists Rose (5655) before GG (6064), so the damaged icon is read first.
+            string damaged = Path.Combine(folder, "5655.png"), intact = Path.Combine(folder, "6064.png");
+            File.WriteAllText(damaged, "not an image");
+            using (var icon = new Bitmap(8, 8)) icon.Save(intact, ImageFormat.Png);
+            try
+            {
+                using (var service = new WebServiceStandIn(Streamer))
+                    OnWindow(window =>
+                    {
+                        ListBox gifts = Named<ListBox>(TriggersPage(window), "TikTok gift catalog");
+                        WaitFor(() => (int)Call(gifts, "get_LoadedImageCount") == 1);
+                    });
+            }
+            finally { File.Delete(damaged); File.Delete(intact); }
         }
 
         [Fact]
