@@ -1,8 +1,8 @@
 // Kept out of the build (ViewerControl.csproj, README). Repeats of code that is built: the event
-// handlers lifted out of the MainWindow constructor (MainWindow.2.cs builds the same handlers as
-// lambdas; the last three are the plan popup's), moved here unchanged from MainWindow.19.cs and
-// MainWindow.18.cs, and the constructor's first "Open page" handler, which OpenViewerPage
-// (MainWindow.21.cs) replaces.
+// handlers lifted out of the MainWindow constructor (MainWindow.Constructor.cs builds the same handlers as
+// lambdas; the last three are the plan popup's), moved here unchanged from MainWindow.TikTokTypes.cs and
+// MainWindow.SignInAndUpdates.cs, and the constructor's first "Open page" handler, which OpenViewerPage
+// (MainWindow.DashboardLayout.cs) replaces.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,7 +1,7 @@
 // Kept out of the build (ViewerControl.csproj, README): the older Sparks page, moved here
-// unchanged from MainWindow.6.cs. It is built on types and members no file holds (SparksPolicy,
+// unchanged from MainWindow.LiveTimers.cs. It is built on types and members no file holds (SparksPolicy,
 // SparksStepsView, SubscriptionRequired, webViewer.Panels, ...); the page that is built is
-// SparksPage (MainWindow.22.cs, MainWindow.23.cs, MainWindow.SparksPage.cs).
+// SparksPage (MainWindow.TikTokRuleActions.cs, MainWindow.SparksHandlers.cs, MainWindow.SparksPage.cs).
 using System;
 using System.Collections.Generic;
 using System.Drawing;

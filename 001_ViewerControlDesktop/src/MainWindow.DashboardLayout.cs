@@ -56,7 +56,7 @@ internal sealed partial class MainWindow : Form
         }
     }
 
-    // The home page's cards: the constructor (MainWindow.2.cs) builds them, the methods below lay
+    // The home page's cards: the constructor (MainWindow.Constructor.cs) builds them, the methods below lay
     // them out.
     private TableLayoutPanel activityRow;
     private RoundCard dashboard;
