@@ -117,9 +117,9 @@ internal sealed partial class MainWindow : Form
         int sendWidth = Math.Min(170, Math.Max(130, sendEffect.GetPreferredSize(Size.Empty).Width + 8));
         sendEffect.SetBounds(width - 20 - sendWidth, (height - 48) / 2, sendWidth, 48);
         int amountWidth = 148;
-        // The amount box sits left of the send button, separated by TikTokGiftEffectLimit
-        // pixels. That value is used here as a spacing constant.
-        int amountLeft = sendEffect.Left - TikTokGiftEffectLimit - amountWidth;
+        // The amount box sits left of the send button, separated by 12
+        // pixels.
+        int amountLeft = sendEffect.Left - 12 - amountWidth;
         localAmountRow.SetBounds(amountLeft, (height - 40) / 2, amountWidth, 40);
         // The label is hidden when showing it would leave the effect picker less than 220px.
         testLabel.Visible = amountLeft - 14 - (testLabel.Right + 16) >= 220;
@@ -139,7 +139,7 @@ internal sealed partial class MainWindow : Form
     {
         Size tabSize = tabBar.GetPreferredSize(Size.Empty);
         tabBar.SetBounds(18, 16, tabSize.Width, 36);
-        int left = tabBar.Right + TikTokGiftEffectLimit;
+        int left = tabBar.Right + 12;
         lastRequest.SetBounds(left, 16, Math.Max(10, logCard.Width - 18 - left), 36);
         diagnosticsHost.SetBounds(18, 60, Math.Max(20, logCard.Width - 36), Math.Max(20, logCard.Height - 60 - 16));
     }

@@ -544,7 +544,7 @@ namespace ViewerControl.Desktop
             // is shown as "N/A".
             string durationText = duration > 0 ? (duration / 1000.0).ToString("0.###") + "s" : "N/A";
             int pillWidth = RalmevelUi.Width(durationText, pillFont, 0) + 14;
-            int priceRight = row.Right - TikTokGiftEffectLimit;
+            int priceRight = row.Right - 12;
             Rectangle pillRect = new Rectangle(priceRight - pillWidth, row.Y + (row.Height - 22) / 2, pillWidth, 22);
             if (duration > 0)
                 RalmevelUi.Fill(graphics, pillRect, 11, Color.FromArgb(33, RalmevelUi.Yellow));

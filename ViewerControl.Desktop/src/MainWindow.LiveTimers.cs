@@ -128,16 +128,16 @@ namespace ViewerControl.Desktop
             bool compact = rc.Height < 60;
             Rectangle row = new Rectangle(rc.X, rc.Y, rc.Width - 1, Math.Max(20, rc.Height - 8));
             RalmevelUi.Fill(g, row, 12, Color.FromArgb(27, 31, 42));
-            int iconSize = compact ? Math.Max(16, Math.Min(28, row.Height - TikTokGiftEffectLimit)) : 36;
-            Rectangle iconFrame = new Rectangle(row.X + TikTokGiftEffectLimit, compact ? row.Y + (row.Height - iconSize) / 2 : row.Y + TikTokGiftEffectLimit, iconSize, iconSize);
+            int iconSize = compact ? Math.Max(16, Math.Min(28, row.Height - 12)) : 36;
+            Rectangle iconFrame = new Rectangle(row.X + 12, compact ? row.Y + (row.Height - iconSize) / 2 : row.Y + 12, iconSize, iconSize);
             RalmevelUi.Fill(g, iconFrame, 9, RalmevelUi.Inset);
             Image art = null;
             try { art = EffectIconFor(string.IsNullOrEmpty(timer.EffectId) ? timer.Name : timer.EffectId); } catch { }
             if (art != null) { Rectangle iconRect = Rectangle.Inflate(iconFrame, -3, -3); g.DrawImage(EffectArt.Sized(art, iconRect.Width), iconRect); }
-            int textLeft = iconFrame.Right + 10, rightEdge = Math.Max(10, row.Right - TikTokGiftEffectLimit), textWidth = Math.Max(10, rightEdge - textLeft);
+            int textLeft = iconFrame.Right + 10, rightEdge = Math.Max(10, row.Right - 12), textWidth = Math.Max(10, rightEdge - textLeft);
             if (!compact)
             {
-                Rectangle bar = new Rectangle(textLeft, row.Bottom - TikTokGiftEffectLimit - 6, textWidth, 6);
+                Rectangle bar = new Rectangle(textLeft, row.Bottom - 12 - 6, textWidth, 6);
                 RalmevelUi.Fill(g, bar, 3, RalmevelUi.Edge);
                 // The filled part of the bar is at least 3%, so a nearly finished timer still
                 // shows a sliver. For example, 500 of 60000 ms draws 3%, not 0.8%. It is drawn
@@ -151,7 +151,7 @@ namespace ViewerControl.Desktop
             if (compact)
             {
                 int timeWidth = Math.Min(textWidth / 2, RalmevelUi.Width(secs, detailFont, 0) + 2);
-                RalmevelUi.Line(g, secs, detailFont, RalmevelUi.Muted, new Rectangle(row.Right - TikTokGiftEffectLimit - timeWidth, row.Y, timeWidth, row.Height), 0, true, false);
+                RalmevelUi.Line(g, secs, detailFont, RalmevelUi.Muted, new Rectangle(row.Right - 12 - timeWidth, row.Y, timeWidth, row.Height), 0, true, false);
                 RalmevelUi.Line(g, timer.Name, RalmevelUi.FontOf(RalmevelFace.BodyExtra, 13.5F), RalmevelUi.Cream, new Rectangle(textLeft, row.Y, Math.Max(10, textWidth - timeWidth - 8), row.Height), 0, false, false);
             }
             else

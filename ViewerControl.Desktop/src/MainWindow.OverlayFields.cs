@@ -213,8 +213,8 @@ namespace ViewerControl.Desktop
             OverlayGroup("giftBoard")["x"] = preset == "left" ? 3 : preset == "right" ? 97 : 50;
             int board = 0;
             // Goals spread left, middle and right by index on other presets (3, 50, 97; later ones
-            // at 97). On side presets they stack down from 70 by TikTokGiftEffectLimit per goal.
-            foreach (var goal in OverlayDesign.Rows(OverlayDesign.Value(overlayDraft, "goals"))) { goal["x"] = preset == "left" ? 3 : preset == "right" ? 97 : board == 1 ? 50 : (board == 0 ? 3 : 97); goal["y"] = preset == "left" || preset == "right" ? 70 + (board * TikTokGiftEffectLimit) : 90; board++; }
+            // at 97). On side presets they stack down from 70 by 12 percent per goal.
+            foreach (var goal in OverlayDesign.Rows(OverlayDesign.Value(overlayDraft, "goals"))) { goal["x"] = preset == "left" ? 3 : preset == "right" ? 97 : board == 1 ? 50 : (board == 0 ? 3 : 97); goal["y"] = preset == "left" || preset == "right" ? 70 + (board * 12) : 90; board++; }
             // The TikTok profile stacks the lanes in one column, centred unless a side preset is
             // chosen.
             if (overlayProfile == "tiktok") {

@@ -101,7 +101,7 @@ namespace ViewerControl.Desktop
                 WrapContents = false,
                 FlowDirection = FlowDirection.RightToLeft,
                 Margin = Padding.Empty,
-                Padding = new Padding(0, TikTokGiftEffectLimit, 0, 0),
+                Padding = new Padding(0, 12, 0, 0),
                 BackColor = RalmevelUi.Ink,
                 AccessibleName = "Overlay actions"
             };

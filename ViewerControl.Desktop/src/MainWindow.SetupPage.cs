@@ -266,7 +266,7 @@ internal sealed partial class MainWindow : Form {
         directoryRefresh.AccessibleName = "Refresh listing status";
         RalmevelButton directoryOpen = PageKit.Button("Open Live Streamers", RalmevelButton.Kind.Ghost, null);
         directoryOpen.AccessibleName = "Open Live Streamers";
-        directoryCard.AddButtons(TikTokGiftEffectLimit, directorySave, directoryRefresh, directoryOpen);
+        directoryCard.AddButtons(12, directorySave, directoryRefresh, directoryOpen);
         DirectoryListingStatus directoryKnown = null;
         bool directoryBusy = false, directoryVerified = false;
         Action directoryControls = delegate {
@@ -319,10 +319,10 @@ internal sealed partial class MainWindow : Form {
         updatesCard.AddText(updateStatus, 10, true);
         bool showUpdateProgress = false;
         ProgressBar updateProgress = new ProgressBar { Minimum = 0, Maximum = 100, Style = ProgressBarStyle.Marquee, AccessibleName = "Desktop update download progress" };
-        updatesCard.AddFixedWhen(updateProgress, 10, TikTokGiftEffectLimit, delegate { return showUpdateProgress; });
+        updatesCard.AddFixedWhen(updateProgress, 10, 12, delegate { return showUpdateProgress; });
         RalmevelButton updateRetry = PageKit.Button("Check for updates", RalmevelButton.Kind.Ghost, null);
         updateRetry.AccessibleName = "Check for desktop updates";
-        updatesCard.AddButtons(TikTokGiftEffectLimit, updateRetry);
+        updatesCard.AddButtons(12, updateRetry);
         Action updateNotice = delegate {
             if (!OwnsSetupPage(scroll)) return;
             string message = DesktopUpdateMessage;
@@ -372,7 +372,7 @@ internal sealed partial class MainWindow : Form {
         dataCard.AddButtons(0, button("Check connection", RefreshSetupStatus), button("Copy support report", delegate { Clipboard.SetText("Viewer Link 2.17.86\r\n" + setupReport); }), button("Open logs", delegate { ShowPage("logs"); }));
         setupStatus = text(setupReport, RalmevelUi.Body, 13f);
         setupStatus.AccessibleName = "Connection checks";
-        dataCard.AddText(setupStatus, TikTokGiftEffectLimit, true);
+        dataCard.AddText(setupStatus, 12, true);
         dataCard.AddDivider();
         dataCard.AddText(text("Backups contain effect, Sparks and app preferences only: no accounts, tokens, wallets or game paths.", RalmevelUi.Muted, 12.5f), 0, true);
         RalmevelButton restoreBackup = button("Restore settings backup", RestoreSetupBackup);

@@ -403,7 +403,7 @@ namespace ViewerControl.Desktop { internal sealed partial class MainWindow : For
             });
         }
         private void BuildGameOwnerControls(FlowLayoutPanel footer) {
-            RalmevelButton controls = new RalmevelButton("GAME CONTROLS", RalmevelButton.Kind.Ghost, "pad") { AutoSize = true, FaceHeight = 40, Height = 44, IconSize = 18, Margin = new Padding(TikTokGiftEffectLimit, 0, 0, 0), Visible = false, Surface = RalmevelUi.Ink };
+            RalmevelButton controls = new RalmevelButton("GAME CONTROLS", RalmevelButton.Kind.Ghost, "pad") { AutoSize = true, FaceHeight = 40, Height = 44, IconSize = 18, Margin = new Padding(12, 0, 0, 0), Visible = false, Surface = RalmevelUi.Ink };
             ContextMenuStrip menu = new ContextMenuStrip();
             RalmevelUi.StyleMenu(menu);
             Action refresh = delegate {

@@ -165,7 +165,7 @@ internal partial class MainWindow
                 int top = Math.Max(8, area.Height / 2 - 96);
                 RalmevelUi.DrawRalmevel(e.Graphics, lastRules == null ? "waving" : "napping", new Rectangle(area.Width / 2 - 48, top, 96, 96));
                 RalmevelUi.Line(e.Graphics, lastRules == null ? "Loading your triggers…" : "No triggers yet", RalmevelUi.FontOf(RalmevelFace.DisplaySemi, 16f), RalmevelUi.Cream, new Rectangle(0, top + 104, area.Width, 26), 0f, false, true);
-                RalmevelUi.Line(e.Graphics, "Pick a gift or an event on the left, then choose the effects it sends.", RalmevelUi.FontOf(RalmevelFace.BodyBold, 13f), RalmevelUi.Muted, new Rectangle(TikTokGiftEffectLimit, top + 132, Math.Max(10, area.Width - 24), 20), 0f, false, true);
+                RalmevelUi.Line(e.Graphics, "Pick a gift or an event on the left, then choose the effects it sends.", RalmevelUi.FontOf(RalmevelFace.BodyBold, 13f), RalmevelUi.Muted, new Rectangle(12, top + 132, Math.Max(10, area.Width - 24), 20), 0f, false, true);
             };
             // Both the old and new hover rows are repainted. Each index is range-checked because a rebuild
             // may have removed the row it referred to.

@@ -523,7 +523,7 @@ namespace ViewerControl.Desktop {
             }
 
             public void LayoutSaveRow(object sender, LayoutEventArgs e) {
-                save.Location = new Point(0, TikTokGiftEffectLimit); status.SetBounds(save.Right + 16, TikTokGiftEffectLimit, Math.Max(20, saveRow.Width - save.Right - 16), save.Height);
+                save.Location = new Point(0, 12); status.SetBounds(save.Right + 16, 12, Math.Max(20, saveRow.Width - save.Right - 16), save.Height);
             }
 
             public bool HasDraft() {

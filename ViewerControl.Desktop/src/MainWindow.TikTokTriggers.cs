@@ -149,7 +149,7 @@ internal partial class MainWindow
             // A name such as "Rose · 1 coin" splits into a title line and a subtitle. Only the
             // first separator counts.
             string[] parts = (choice.Name ?? "").Split(new[] { " · " }, 2, StringSplitOptions.None);
-            int text = icon.Right + TikTokGiftEffectLimit;
+            int text = icon.Right + 12;
             int badge = 0;
             if (used.Contains(choice.Id))
             {
@@ -257,7 +257,7 @@ internal partial class MainWindow
         public void PaintPlanCard(object s, PaintEventArgs e)
         {
             using (Pen edge = new Pen(RalmevelUi.Edge))
-                e.Graphics.DrawLine(edge, planBadge.Right + TikTokGiftEffectLimit, 18, planBadge.Right + TikTokGiftEffectLimit, planCard.Height - 18);
+                e.Graphics.DrawLine(edge, planBadge.Right + 12, 18, planBadge.Right + 12, planCard.Height - 18);
         }
 
         /// <summary>
@@ -275,7 +275,7 @@ internal partial class MainWindow
             int width = createCard.Width, height = createCard.Height, left = 20, inner = Math.Max(60, width - 40);
             int comboWidth = Math.Min(200, Math.Max(130, inner / 2 - 10));
             kind.SetBounds(left + inner - comboWidth, 14, comboWidth, kind.Height);
-            backToEditor.SetBounds(left + inner - backToEditor.Width, TikTokGiftEffectLimit, backToEditor.Width, backToEditor.Height);
+            backToEditor.SetBounds(left + inner - backToEditor.Width, 12, backToEditor.Width, backToEditor.Height);
             int y = 62;
             // While the trigger editor is open, it takes the whole card. Otherwise the gift
             // chooser layout below is used.
@@ -291,7 +291,7 @@ internal partial class MainWindow
                 note.SetBounds(left, noteTop, inner, 52);
                 giftPreview.SetBounds(left, iconTop, 64, 64);
                 bundleButton.SetBounds(left + inner - bundleButton.Width, iconTop + (64 - bundleButton.Height) / 2, bundleButton.Width, bundleButton.Height);
-                bundleSummary.SetBounds(left + 78, iconTop, Math.Max(20, bundleButton.Left - TikTokGiftEffectLimit - (left + 78)), 64);
+                bundleSummary.SetBounds(left + 78, iconTop, Math.Max(20, bundleButton.Left - 12 - (left + 78)), 64);
                 refresh.SetBounds(left + inner - refresh.Width, y, refresh.Width, refresh.Height);
                 searchField.SetBounds(left, y + 2, Math.Max(40, inner - refresh.Width - 10), 40);
                 y += 50;
@@ -322,11 +322,11 @@ internal partial class MainWindow
         public void LayoutRulesCard(object s, EventArgs e)
         {
             int width = rulesCard.Width, height = rulesCard.Height;
-            remove.SetBounds(width - 16 - remove.Width, TikTokGiftEffectLimit, remove.Width, remove.Height);
-            disable.SetBounds(remove.Left - 8 - disable.Width, TikTokGiftEffectLimit, disable.Width, disable.Height);
-            editTrigger.SetBounds(disable.Left - 8 - editTrigger.Width, TikTokGiftEffectLimit, editTrigger.Width, editTrigger.Height);
-            int titleRight = 18 + RalmevelUi.Width(rulesCard.Heading ?? "", RalmevelUi.FontOf(RalmevelFace.DisplaySemi, 16f), 0.6f) + TikTokGiftEffectLimit;
-            rulesCount.SetBounds(titleRight, 18, Math.Max(10, editTrigger.Left - TikTokGiftEffectLimit - titleRight), 28);
+            remove.SetBounds(width - 16 - remove.Width, 12, remove.Width, remove.Height);
+            disable.SetBounds(remove.Left - 8 - disable.Width, 12, disable.Width, disable.Height);
+            editTrigger.SetBounds(disable.Left - 8 - editTrigger.Width, 12, editTrigger.Width, editTrigger.Height);
+            int titleRight = 18 + RalmevelUi.Width(rulesCard.Heading ?? "", RalmevelUi.FontOf(RalmevelFace.DisplaySemi, 16f), 0.6f) + 12;
+            rulesCount.SetBounds(titleRight, 18, Math.Max(10, editTrigger.Left - 12 - titleRight), 28);
             rules.SetBounds(10, 58, Math.Max(20, width - 20), Math.Max(20, height - 58 - 40));
             status.SetBounds(20, height - 36, Math.Max(20, width - 40), 26);
         }

@@ -185,8 +185,8 @@ namespace ViewerControl.Desktop
         private static int TikChipWidth(TikGiftEffect effect)
         {
             // The chip width is the 31 px icon gutter plus the text width plus
-            // TikTokGiftEffectLimit, capped at 210 px so one long name cannot take the whole line.
-            return Math.Min(210, 31 + RalmevelUi.Width(TikChipText(effect), RalmevelUi.FontOf(RalmevelFace.BodyBold, 12.5f), 0f) + TikTokGiftEffectLimit);
+            // 12 px, capped at 210 px so one long name cannot take the whole line.
+            return Math.Min(210, 31 + RalmevelUi.Width(TikChipText(effect), RalmevelUi.FontOf(RalmevelFace.BodyBold, 12.5f), 0f) + 12);
         }
 
         /// <summary>One reward icon + its name — a chip that fits as many as the card's width holds
@@ -249,10 +249,10 @@ namespace ViewerControl.Desktop
         private static Rectangle TikStateBounds(Rectangle cell, bool on)
         {
             // This must reproduce the pill position that PaintTikTrigger paints: panel X = cell X
-            // + 2.5, width = cell width − 5, a 14 px right inset, and TikTokGiftEffectLimit below
+            // + 2.5, width = cell width − 5, a 14 px right inset, and 12 px below
             // the panel top. If the two drift apart, clicks miss the pill.
             int right = (int)(cell.X + 2.5f + cell.Width - 5f) - 14;
-            int top = (int)(cell.Y + 4.5f) + TikTokGiftEffectLimit;
+            int top = (int)(cell.Y + 4.5f) + 12;
             // The width depends on the word, so "On" and "Off" pills differ in size and the bounds
             // must be taken for the current state.
             int width = TikStateWidth(on);
@@ -316,10 +316,10 @@ namespace ViewerControl.Desktop
             Font timesFont = RalmevelUi.FontOf(RalmevelFace.DisplayBold, 24f);
             int timesWidth = RalmevelUi.Width(view.Times, timesFont, 0f);
             int rightEdge = (int)panel.Right - 14;
-            int textLeft = tileLeft + (int)tileSide + TikTokGiftEffectLimit;
+            int textLeft = tileLeft + (int)tileSide + 12;
             // The pill is painted first because its returned width decides where the title and
             // comment must stop.
-            int statesWidth = PaintTikState(g, rightEdge, (int)panel.Y + TikTokGiftEffectLimit, view.Enabled, pillHot);
+            int statesWidth = PaintTikState(g, rightEdge, (int)panel.Y + 12, view.Enabled, pillHot);
             int metaRight = rightEdge - statesWidth - 14;
 
             int midTop = (int)panel.Y;
@@ -361,7 +361,7 @@ namespace ViewerControl.Desktop
             // width, and the chips run to the right edge.
             int trailWidth = showTrails ? Math.Min(190, Math.Max(110, (rightEdge - textX) / 3)) : 0;
             int rightTrailLeft = rightEdge - trailWidth;
-            int chipsRight = rightEdge - (showTrails ? trailWidth + TikTokGiftEffectLimit : 0);
+            int chipsRight = rightEdge - (showTrails ? trailWidth + 12 : 0);
             int trailTop = midTop + 42;
             Font trailFont = RalmevelUi.FontOf(RalmevelFace.BodyBold, 12f);
             if (!string.IsNullOrEmpty(view.Note))
