@@ -316,7 +316,7 @@ namespace ViewerControl.Desktop
             TabPage tikTok = managerTabs.TabPages[1];
             if (tikTok.Controls.Count == 0)
             {
-                tikTok.Controls.Add(new TikProducts { owner = this }.Build());
+                tikTok.Controls.Add(new TikTokTriggersPage { owner = this }.Build());
             }
             // The page is sized to the tab display area by hand, since a page built late may not
             // have been laid out yet.

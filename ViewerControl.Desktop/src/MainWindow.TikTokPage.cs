@@ -20,7 +20,7 @@ internal partial class MainWindow
     /// <summary>The space between the page's cards.</summary>
     private const int TikTokCardGap = 16;
 
-    private sealed partial class TikProducts
+    private sealed partial class TikTokTriggersPage
     {
         /// <summary>
         /// Builds the TikTok triggers page: the plan card across the top, the create card on the
@@ -363,7 +363,7 @@ internal partial class MainWindow
                 if (key == lastRules) { updateDisable(); return; }
                 lastRules = key;
                 var fresh = ((System.Collections.IEnumerable)data["rules"]).Cast<Dictionary<string, object>>().Where(IsDuskGame).ToList();
-                var painter = new RowPainter { dock = this, idOf = RowId };
+                var painter = new RowPainter { triggersPage = this, idOf = RowId };
                 // Redraw in place while the trigger list is the same.
                 bool samePage = fresh.Count == rules.Rows.Count;
                 for (int i = 0; samePage && i < fresh.Count; i++) samePage = painter.idOf(rules.Rows[i]) == Convert.ToString(fresh[i]["id"]);
@@ -373,7 +373,7 @@ internal partial class MainWindow
                 else
                 {
                     var keepSelection = new HashSet<string>(rules.SelectedRows.Cast<DataGridViewRow>().Select(painter.idOf).Where(IsNotNull));
-                    var current = new CurrentRowMatch { painter = painter, dock = this, currentId = rules.CurrentRow == null ? null : painter.idOf(rules.CurrentRow) };
+                    var current = new CurrentRowMatch { painter = painter, triggersPage = this, currentId = rules.CurrentRow == null ? null : painter.idOf(rules.CurrentRow) };
                     int firstVisible = rules.Rows.Count > 0 ? Math.Max(0, rules.FirstDisplayedScrollingRowIndex) : 0;
                     rules.Rows.Clear();
                     foreach (Dictionary<string, object> r in fresh) painter.Paint(rules.Rows[rules.Rows.Add()], r);
@@ -420,7 +420,7 @@ internal partial class MainWindow
                 if (busy || (statusRead && statusPending)) return;
                 if (statusRead) statusPending = true;
                 else { busy = true; statusGeneration++; updateDisable(); }
-                var request = new CommandRequest { dock = this, statusRead = statusRead, generation = statusGeneration, requestContext = owner.CurrentPageAccountContext(), command = command, data = data ?? new Dictionary<string, object>(), done = done };
+                var request = new CommandRequest { triggersPage = this, statusRead = statusRead, generation = statusGeneration, requestContext = owner.CurrentPageAccountContext(), command = command, data = data ?? new Dictionary<string, object>(), done = done };
                 ThreadPool.QueueUserWorkItem(request.Run);
             };
             report = text => { status.ForeColor = RalmevelUi.SelectText; status.Text = text; };

@@ -8,7 +8,7 @@ using System.Windows.Forms;
 namespace ViewerControl.Desktop {
     internal sealed partial class MainWindow : Form {
         // The TikTok rule list: the event and test controls and the handlers behind them. Status, enabling and removal run on one worker at a time, so two requests cannot reorder each other.
-        private sealed partial class TikProducts {
+        private sealed partial class TikTokTriggersPage {
             public void StopChoosingGift(object s, EventArgs e) {
                 choosingGift = false;
                 updateBundle();
@@ -79,7 +79,7 @@ namespace ViewerControl.Desktop {
             }
 
             public void RunBatch(List<KeyValuePair<string, Dictionary<string, object>>> steps, Action<int, string> finished) {
-                var batch = new BatchRequest { dock = this, steps = steps, finished = finished };
+                var batch = new BatchRequest { triggersPage = this, steps = steps, finished = finished };
                 // The request is built before the busy check but only queued when nothing else
                 // runs and there is at least one step.
                 if (busy || steps.Count == 0) { return; }
@@ -272,7 +272,7 @@ namespace ViewerControl.Desktop {
             }
 
             internal sealed class GiftMatch {
-                public TikProducts dock;
+                public TikTokTriggersPage triggersPage;
                 public string giftKey;
 
                 public bool Matches(Dictionary<string, object> gift) {
@@ -281,11 +281,11 @@ namespace ViewerControl.Desktop {
             }
 
             internal sealed class RowPainter {
-                public TikProducts dock;
+                public TikTokTriggersPage triggersPage;
                 public Func<DataGridViewRow, string> idOf;
 
                 public void Paint(DataGridViewRow row, Dictionary<string, object> rule) {
-                    TikTriggerView view = dock.describe(rule);
+                    TikTriggerView view = triggersPage.describe(rule);
                     bool several = view.Effects.Count > 1;
                     row.Tag = rule;
                     row.Cells["Trigger"].Value = view.EventName;
@@ -309,7 +309,7 @@ namespace ViewerControl.Desktop {
 
             internal sealed class CurrentRowMatch {
                 public RowPainter painter;
-                public TikProducts dock;
+                public TikTokTriggersPage triggersPage;
                 public string currentId;
 
                 public bool Matches(DataGridViewRow row) {
@@ -319,7 +319,7 @@ namespace ViewerControl.Desktop {
 
             // One request and its answer. A status read keeps the page locked until its own answer arrives; any other request frees the worker when it lands.
             internal sealed class CommandRequest {
-                public TikProducts dock;
+                public TikTokTriggersPage triggersPage;
                 public bool statusRead;
                 public int generation;
                 public string requestContext;
@@ -328,19 +328,19 @@ namespace ViewerControl.Desktop {
                 public Action<Dictionary<string, object>> done;
 
                 public void Run(object state) {
-                    var answer = new CommandAnswer { request = this, dock = dock };
-                    try { answer.result = dock.owner.webViewer.TikTokCommand(command, data); }
+                    var answer = new CommandAnswer { request = this, triggersPage = triggersPage };
+                    try { answer.result = triggersPage.owner.webViewer.TikTokCommand(command, data); }
                     catch (Exception ex) { answer.error = ex.Message; }
                     // A page closed while the worker ran gets no answer; BeginInvoke can still
                     // throw if the handle goes away in between, which is caught and ignored.
-                    if (dock.page.IsDisposed) { return; }
-                    try { dock.page.BeginInvoke(new Action(answer.Apply)); }
+                    if (triggersPage.page.IsDisposed) { return; }
+                    try { triggersPage.page.BeginInvoke(new Action(answer.Apply)); }
                     catch (InvalidOperationException) { }
                 }
 
                 internal sealed class CommandAnswer {
                     public CommandRequest request;
-                    public TikProducts dock;
+                    public TikTokTriggersPage triggersPage;
                     public Dictionary<string, object> result;
                     public string error;
 
@@ -348,62 +348,62 @@ namespace ViewerControl.Desktop {
                         if (request.statusRead) {
                             // Cleared first, even when the answer is then discarded, so the next
                             // timer tick can send a fresh status read.
-                            dock.statusPending = false;
+                            triggersPage.statusPending = false;
                             // A status read started before a later batch or status request is
                             // stale: the generation bump in RunBatch makes it drop here, and while
                             // a batch runs its answer is ignored so it cannot overwrite the
                             // batch's result.
-                            if (request.generation != dock.statusGeneration || dock.busy) { return; }
-                        } else { dock.busy = false; }
+                            if (request.generation != triggersPage.statusGeneration || triggersPage.busy) { return; }
+                        } else { triggersPage.busy = false; }
                         // An answer taken under a different account than the page now shows is
                         // dropped and the plan forgotten, so triggers from the old account are
                         // never shown or edited under the new one.
-                        if (request.requestContext == null || request.requestContext != dock.owner.CurrentPageAccountContext()) {
-                            dock.owner.ApplyTikTokStatus(null); dock.status.ForeColor = RalmevelUi.CoralText; dock.status.Text = "Account changed. Reopen the effect manager to refresh your triggers."; dock.planKnown = false; dock.allowedKinds.Clear(); dock.updateKind(); dock.updateDisable(); return;
+                        if (request.requestContext == null || request.requestContext != triggersPage.owner.CurrentPageAccountContext()) {
+                            triggersPage.owner.ApplyTikTokStatus(null); triggersPage.status.ForeColor = RalmevelUi.CoralText; triggersPage.status.Text = "Account changed. Reopen the effect manager to refresh your triggers."; triggersPage.planKnown = false; triggersPage.allowedKinds.Clear(); triggersPage.updateKind(); triggersPage.updateDisable(); return;
                         }
                         if (error != null) {
-                            if (dock.status.Text != error) { dock.status.ForeColor = RalmevelUi.CoralText; dock.status.Text = error; }
-                            if (dock.note.Text != error) { dock.note.ForeColor = RalmevelUi.CoralText; dock.note.Text = error; }
+                            if (triggersPage.status.Text != error) { triggersPage.status.ForeColor = RalmevelUi.CoralText; triggersPage.status.Text = error; }
+                            if (triggersPage.note.Text != error) { triggersPage.note.ForeColor = RalmevelUi.CoralText; triggersPage.note.Text = error; }
                             if (request.statusRead) {
-                                if (dock.planKnown) { dock.planKnown = false; dock.allowedKinds.Clear(); dock.updateKind(); }
-                                if (dock.planText.Text != "Plan unavailable. Active event permissions must be verified before saving.") { dock.planText.Text = "Plan unavailable. Active event permissions must be verified before saving."; }
-                                dock.planBadge.Set("", 0);
+                                if (triggersPage.planKnown) { triggersPage.planKnown = false; triggersPage.allowedKinds.Clear(); triggersPage.updateKind(); }
+                                if (triggersPage.planText.Text != "Plan unavailable. Active event permissions must be verified before saving.") { triggersPage.planText.Text = "Plan unavailable. Active event permissions must be verified before saving."; }
+                                triggersPage.planBadge.Set("", 0);
                             }
                         } else if (request.done != null) {
                             request.done(result);
                         }
-                        if (!request.statusRead) { dock.updateDisable(); }
+                        if (!request.statusRead) { triggersPage.updateDisable(); }
                     }
                 }
             }
 
             internal sealed class BatchRequest {
-                public TikProducts dock;
+                public TikTokTriggersPage triggersPage;
                 public string requestContext;
                 public List<KeyValuePair<string, Dictionary<string, object>>> steps;
                 public Action<int, string> finished;
 
                 public void Run(object state) {
-                    var answer = new BatchAnswer { batch = this, dock = dock };
+                    var answer = new BatchAnswer { batch = this, triggersPage = triggersPage };
                     foreach (var step in steps) {
                         try {
                             // Checked before every step, so an account switch halfway through a
                             // batch stops the remaining steps and the count shows how many ran.
-                            if (requestContext == null || requestContext != dock.owner.CurrentPageAccountContext()) { throw new InvalidOperationException("Account changed. Reopen the effect manager."); }
-                            answer.last = dock.owner.webViewer.TikTokCommand(step.Key, step.Value); answer.completed++;
+                            if (requestContext == null || requestContext != triggersPage.owner.CurrentPageAccountContext()) { throw new InvalidOperationException("Account changed. Reopen the effect manager."); }
+                            answer.last = triggersPage.owner.webViewer.TikTokCommand(step.Key, step.Value); answer.completed++;
                         }
                         catch (Exception ex) { answer.error = ex.Message; break; }
                     }
                     // A page closed while the worker ran gets no answer; BeginInvoke can still
                     // throw if the handle goes away in between, which is caught and ignored.
-                    if (dock.page.IsDisposed) { return; }
-                    try { dock.page.BeginInvoke(new Action(answer.Apply)); }
+                    if (triggersPage.page.IsDisposed) { return; }
+                    try { triggersPage.page.BeginInvoke(new Action(answer.Apply)); }
                     catch (InvalidOperationException) { }
                 }
 
                 internal sealed class BatchAnswer {
                     public BatchRequest batch;
-                    public TikProducts dock;
+                    public TikTokTriggersPage triggersPage;
                     public Dictionary<string, object> last;
                     public string error;
                     public int completed;
@@ -411,14 +411,14 @@ namespace ViewerControl.Desktop {
                     public void Apply() {
                         // A batch always holds the worker, so it is freed first, even when the
                         // account check below bails out.
-                        dock.busy = false;
-                        if (batch.requestContext == null || batch.requestContext != dock.owner.CurrentPageAccountContext()) {
-                            dock.owner.ApplyTikTokStatus(null); dock.report("Account changed. Reopen the effect manager to refresh your triggers."); dock.updateDisable(); return;
+                        triggersPage.busy = false;
+                        if (batch.requestContext == null || batch.requestContext != triggersPage.owner.CurrentPageAccountContext()) {
+                            triggersPage.owner.ApplyTikTokStatus(null); triggersPage.report("Account changed. Reopen the effect manager to refresh your triggers."); triggersPage.updateDisable(); return;
                         }
                         // Only the last successful answer is shown, since each step's answer
                         // carries the whole current status.
-                        if (last != null) { dock.showStatus(last); }
-                        batch.finished(completed, error); dock.updateDisable();
+                        if (last != null) { triggersPage.showStatus(last); }
+                        batch.finished(completed, error); triggersPage.updateDisable();
                     }
                 }
             }

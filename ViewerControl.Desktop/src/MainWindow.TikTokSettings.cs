@@ -1,5 +1,5 @@
 // Kept out of the build (ViewerControl.csproj, README): the older TikTok triggers page, moved here
-// unchanged from MainWindow.TikTokHelpers.cs. The built page is TikProducts.Build (MainWindow.TikTokPage.cs).
+// unchanged from MainWindow.TikTokHelpers.cs. The built page is TikTokTriggersPage.Build (MainWindow.TikTokPage.cs).
 using System;
 using System.Collections.Generic;
 using System.Drawing;

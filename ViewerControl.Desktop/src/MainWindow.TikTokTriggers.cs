@@ -185,7 +185,7 @@ internal partial class MainWindow
         }
     }
 
-    private sealed partial class TikProducts
+    private sealed partial class TikTokTriggersPage
     {
         public Panel page;
         public RoundCard planCard;
