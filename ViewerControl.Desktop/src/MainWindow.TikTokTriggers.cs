@@ -340,48 +340,48 @@ internal partial class MainWindow
         /// Builds the display text for one saved trigger record. A "kind" key must be present.
         /// "gameId" is read without a check. Other fields fall back to defaults when missing.
         /// </summary>
-        public TikTriggerView DescribeTrigger(Dictionary<string, object> r)
+        public TikTriggerView DescribeTrigger(Dictionary<string, object> rule)
         {
             TikTriggerView view = new TikTriggerView();
-            string k = Convert.ToString(r["kind"]);
-            bool gift = k == "gift";
-            object giftKey0;
-            string giftKey = r.TryGetValue("giftId", out giftKey0) ? Convert.ToString(giftKey0) : "";
+            string triggerKind = Convert.ToString(rule["kind"]);
+            bool isGift = triggerKind == "gift";
+            object rawGiftId;
+            string giftKey = rule.TryGetValue("giftId", out rawGiftId) ? Convert.ToString(rawGiftId) : "";
             // A gift that is not in the catalog is shown as "Gift #id" instead of by name.
-            Dictionary<string, object> gift0 = gift ? catalog.FirstOrDefault(x => Convert.ToString(x["id"]) == giftKey) : null;
-            view.Kind = Array.IndexOf(TikTokTriggerKinds, k) >= 0 ? k : "unknown";
-            view.EventName = gift ? (gift0 == null ? "Gift #" + giftKey : Convert.ToString(gift0["name"])) : (k == "likes" ? "LIVE likes" : TikTokTriggerName(k));
-            view.Effects = ReadTikTokEffects(r);
-            string name = r.ContainsKey("triggerName") ? Convert.ToString(r["triggerName"]) : "";
+            Dictionary<string, object> catalogGift = isGift ? catalog.FirstOrDefault(x => Convert.ToString(x["id"]) == giftKey) : null;
+            view.Kind = Array.IndexOf(TikTokTriggerKinds, triggerKind) >= 0 ? triggerKind : "unknown";
+            view.EventName = isGift ? (catalogGift == null ? "Gift #" + giftKey : Convert.ToString(catalogGift["name"])) : (triggerKind == "likes" ? "LIVE likes" : TikTokTriggerName(triggerKind));
+            view.Effects = ReadTikTokEffects(rule);
+            string name = rule.ContainsKey("triggerName") ? Convert.ToString(rule["triggerName"]) : "";
             int threshold = 0;
-            object t0;
+            object rawThreshold;
             // A missing or unparsable threshold counts as 0 instead of failing the whole
             // description.
-            if (r.TryGetValue("threshold", out t0)) { try { threshold = Convert.ToInt32(t0); } catch (FormatException) { } catch (InvalidCastException) { } catch (OverflowException) { } }
-            string comment = r.ContainsKey("commentText") ? Convert.ToString(r["commentText"]) : "";
+            if (rule.TryGetValue("threshold", out rawThreshold)) { try { threshold = Convert.ToInt32(rawThreshold); } catch (FormatException) { } catch (InvalidCastException) { } catch (OverflowException) { } }
+            string comment = rule.ContainsKey("commentText") ? Convert.ToString(rule["commentText"]) : "";
             view.Title = string.IsNullOrWhiteSpace(name) ? view.EventName : name.Trim();
-            view.Trigger = gift ? view.EventName + " × " + threshold.ToString("N0", CultureInfo.InvariantCulture)
-                : k == "likes" ? TikPlural(threshold, "like", "likes")
-                : k == "follow" ? TikPlural(threshold, "follow", "follows")
-                : k == "share" ? TikPlural(threshold, "share", "shares")
-                : k == "join" ? TikPlural(threshold, "join", "joins")
-                : k == "comment" ? "“" + comment + "” × " + threshold.ToString("N0", CultureInfo.InvariantCulture)
+            view.Trigger = isGift ? view.EventName + " × " + threshold.ToString("N0", CultureInfo.InvariantCulture)
+                : triggerKind == "likes" ? TikPlural(threshold, "like", "likes")
+                : triggerKind == "follow" ? TikPlural(threshold, "follow", "follows")
+                : triggerKind == "share" ? TikPlural(threshold, "share", "shares")
+                : triggerKind == "join" ? TikPlural(threshold, "join", "joins")
+                : triggerKind == "comment" ? "“" + comment + "” × " + threshold.ToString("N0", CultureInfo.InvariantCulture)
                 : view.EventName + " × " + threshold;
             view.Times = "×" + threshold.ToString("N0", CultureInfo.InvariantCulture);
-            view.Comment = k == "comment" ? "“" + comment + "”" : "";
-            if (r.ContainsKey("countMode") && Convert.ToString(r["countMode"]) == "individual") { view.Trigger += " · each viewer"; view.EachViewer = true; }
+            view.Comment = triggerKind == "comment" ? "“" + comment + "”" : "";
+            if (rule.ContainsKey("countMode") && Convert.ToString(rule["countMode"]) == "individual") { view.Trigger += " · each viewer"; view.EachViewer = true; }
             view.Count = TikPlural(view.Effects.Count, "effect", "effects");
-            view.Enabled = TikFlag(r, "enabled");
-            view.Note = r.ContainsKey("planDisabledReason") ? Convert.ToString(r["planDisabledReason"]) : "";
+            view.Enabled = TikFlag(rule, "enabled");
+            view.Note = rule.ContainsKey("planDisabledReason") ? Convert.ToString(rule["planDisabledReason"]) : "";
             // A reason given by the plan takes priority. The Ultimate note is added only for
             // enabled triggers over the per-trigger effect limit.
             if (string.IsNullOrEmpty(view.Note) && view.Enabled && view.Effects.Count > owner.tikTokEffectsPerTrigger)
                 view.Note = "More than one effect needs Ultimate. Trim it or switch it off.";
-            view.Game = Convert.ToString(r["gameId"]);
+            view.Game = Convert.ToString(rule["gameId"]);
             // A trigger saved under a different game than the current one is flagged, and its
             // tooltip asks the user to switch it off.
             view.OtherGame = view.Game != game;
-            view.Art = gift ? owner.GiftThumb(giftKey) : null;
+            view.Art = isGift ? owner.GiftThumb(giftKey) : null;
             view.Details = string.Join("\n", view.Effects.Select((x, i) => (i + 1) + ". " + x.Description));
             view.Accessible = view.Title + ". " + view.Trigger + " → " + view.Count + ": " + string.Join(", ", view.Effects.Select(x => x.Description)) + ". " + (view.Enabled ? "On" : "Off") + (string.IsNullOrEmpty(view.Note) ? "" : ". " + view.Note);
             view.Tooltip = view.Title + "\n" + view.Trigger + " → " + view.Count + "\n\n" + view.Details
