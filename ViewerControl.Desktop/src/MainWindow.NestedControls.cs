@@ -187,7 +187,7 @@ namespace ViewerControl.Desktop
             }
         }
 
-        private sealed class TikSteadyCombo : FlatCombo
+        private sealed class DarkThemedCombo : FlatCombo
         {
             [System.Runtime.InteropServices.DllImport("uxtheme.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
             private static extern int SetWindowTheme(IntPtr window, string application, string idList);

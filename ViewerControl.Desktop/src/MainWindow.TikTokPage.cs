@@ -53,7 +53,7 @@ internal partial class MainWindow
             planCard.Paint += PaintPlanCard;
 
             createCard = new RoundCard { Dock = DockStyle.Fill, Margin = new Padding(0, 0, TikTokCardGap, 0), Heading = "Create a trigger" };
-            kind = new TikSteadyCombo { DropDownStyle = ComboBoxStyle.DropDownList, AccessibleName = "TikTok trigger type" };
+            kind = new DarkThemedCombo { DropDownStyle = ComboBoxStyle.DropDownList, AccessibleName = "TikTok trigger type" };
             foreach (string value in TikTokTriggerKinds) kind.Items.Add(new TikChoice { Id = value, Name = TikTokTriggerName(value) });
             kind.SelectedIndex = 0;
             PageKit.Combo(kind);

@@ -82,7 +82,7 @@ namespace ViewerControl.Desktop {
             var allowedKinds = new HashSet<string>(StringComparer.Ordinal);
 
             PageKit.Caption("Event");
-            var kind = new TikSteadyCombo { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260, AccessibleName = "TikTok trigger type" };
+            var kind = new DarkThemedCombo { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260, AccessibleName = "TikTok trigger type" };
             foreach (var value in TikTokTriggerKinds) kind.Items.Add(new TikChoice { Id = value, Name = TikTokTriggerName(value) });
             // Index 0 is selected before any plan is known. The kind handler accepts any kind
             // until planKnown is set.

@@ -202,7 +202,7 @@ internal partial class MainWindow
         public int statusGeneration;
         public int hoverRow, hoverPill;
         public HashSet<string> allowedKinds;
-        public TikSteadyCombo kind;
+        public DarkThemedCombo kind;
         public Func<string> selectedKind;
         public RalmevelButton refresh;
         public TextBox search;

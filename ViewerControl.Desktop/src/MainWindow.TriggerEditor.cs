@@ -165,7 +165,7 @@ namespace ViewerControl.Desktop
             // How points accumulate toward the threshold.
             var tikUnits = isGift ? "gifts" : triggerKind == "likes" ? "likes" : triggerKind == "follow" ? "follows"
                 : triggerKind == "share" ? "shares" : triggerKind == "join" ? "joins" : isComment ? "comments" : "events";
-            var countMode = new TikSteadyCombo
+            var countMode = new DarkThemedCombo
             {
                 AccessibleName = "Trigger count mode",
                 DropDownStyle = ComboBoxStyle.DropDownList,
