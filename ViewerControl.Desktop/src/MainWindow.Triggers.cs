@@ -183,7 +183,7 @@ void buildTikTokPane(bool forgetCatalog){
  disable.Click+=delegate{ List<Dictionary<string,object>> rows=selectedRules(); if(rows.Count==0) return; bool enable=!rows.Any(delegate(Dictionary<string,object> r){return TikFlag(r,"enabled");}); List<Dictionary<string,object>> targets=rows.Where(delegate(Dictionary<string,object> r){ bool current=TikFlag(r,"enabled"); return enable?!current:current; }).ToList(); if(targets.Count==0) return; submit("setAll",new Dictionary<string,object>{{"ids",targets.Select(delegate(Dictionary<string,object> r){return Convert.ToInt64(r["id"]);}).ToArray()},{"enabled",enable}},delegate(Dictionary<string,object> response){ // A response arriving after a page transition must not reach a form whose selection it no longer models.
    // The reply is applied only while the account context matches and the selection still has the
    // same size it had when the command was sent.
-   if(this.CurrentPageAccountContext()!=this.KindualServerContext()||rules.SelectedRows.Count!=rows.Count) return;
+   if(this.CurrentPageAccountContext()!=this.SubmittedAccountContext()||rules.SelectedRows.Count!=rows.Count) return;
    var ids=((System.Collections.IEnumerable)response["ids"]).Cast<object>().Select(delegate(object id){ return Convert.ToString(id); }).ToArray();
    // In-place patching is used only if the server echoed exactly as many ids as were sent and each
    // of them is still a row. Otherwise the list is rebuilt from a fresh status read.
@@ -191,7 +191,7 @@ void buildTikTokPane(bool forgetCatalog){
    if(everyRowRendered) applyBulk((List<Dictionary<string,object>>)response["rules"]); else{ lastRules=null; updateTikTokView("status"); } });
  };
  remove.Click+=delegate{ List<Dictionary<string,object>> rows=selectedRules(); if(rows.Count==0||MessageBox.Show(this,rows.Count==1?"Remove this trigger and its effects?":"Remove "+rows.Count+" triggers and their effects?","TikTok triggers",MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)!=DialogResult.Yes) return; submit("removeMany",new Dictionary<string,object>{{"ids",rows.Select(delegate(Dictionary<string,object> r){return Convert.ToInt64(r["id"]);}).ToArray()}},delegate(Dictionary<string,object> response){ // Removal changes the visible list's shape: rebuild rather than patch in place.
-   if(this.CurrentPageAccountContext()==this.KindualServerContext()) lastRules=null; updateTikTokView("status"); });
+   if(this.CurrentPageAccountContext()==this.SubmittedAccountContext()) lastRules=null; updateTikTokView("status"); });
  };
  editTrigger.Click+=delegate{ List<Dictionary<string,object>> rows=selectedRules(); if(rows.Count==1) openEditor(rows[0]); };
  // Enter edits a single selected row, and Space toggles every selected row.
