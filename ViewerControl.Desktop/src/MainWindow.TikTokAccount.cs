@@ -443,7 +443,7 @@ namespace ViewerControl.Desktop { internal sealed partial class MainWindow : For
                         // The method is found by name on the runtime connector type. Arm takes one
                         // argument that carries its message back through args[0], which is shown
                         // when it returns false.
-                        try { var method_info = connector.GetType().GetMethod(method); if (method_info == null) throw new InvalidOperationException("Owner control is unavailable in this connector."); object[] args = method == "Arm" ? new object[] { null } : new object[0]; object output = method_info.Invoke(connector, args); response.Text = output is bool && !(bool)output ? (method == "Arm" ? Convert.ToString(args[0]) : "Connect the game before requesting resume.") : "Owner control requested. Check the game's status for acknowledgment."; } catch (Exception exc) { response.Text = exc.GetBaseException().Message; }
+                        try { var methodInfo = connector.GetType().GetMethod(method); if (methodInfo == null) throw new InvalidOperationException("Owner control is unavailable in this connector."); object[] args = method == "Arm" ? new object[] { null } : new object[0]; object output = methodInfo.Invoke(connector, args); response.Text = output is bool && !(bool)output ? (method == "Arm" ? Convert.ToString(args[0]) : "Connect the game before requesting resume.") : "Owner control requested. Check the game's status for acknowledgment."; } catch (Exception exc) { response.Text = exc.GetBaseException().Message; }
                     };
                 }
                 menu.Show(controls, 0, controls.Height);
