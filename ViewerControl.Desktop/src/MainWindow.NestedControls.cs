@@ -27,13 +27,13 @@ namespace ViewerControl.Desktop
                 count = PageKit.Text("", RalmevelUi.Muted, 12.5f);
                 count.TextAlign = ContentAlignment.MiddleRight;
                 count.AccessibleName = "TikTok effect list count";
-                cats = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Visible = false };
-                cats.Items.Add("All");
+                categories = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Visible = false };
+                categories.Items.Add("All");
                 // Categories are listed without duplicates and sorted case-insensitively after the
                 // fixed "All" entry.
-                foreach (string category in all.Select(CategoryOf).Distinct().OrderBy(x => x, StringComparer.OrdinalIgnoreCase)) cats.Items.Add(category);
-                cats.SelectedIndex = 0;
-                chips = new CategoryChips(cats);
+                foreach (string category in all.Select(CategoryOf).Distinct().OrderBy(x => x, StringComparer.OrdinalIgnoreCase)) categories.Items.Add(category);
+                categories.SelectedIndex = 0;
+                chips = new CategoryChips(categories);
                 chips.AccessibleName = "TikTok effect category";
                 list = new ListBox { IntegralHeight = false, DrawMode = DrawMode.OwnerDrawFixed, ItemHeight = 46,
                     BorderStyle = BorderStyle.None, BackColor = RalmevelUi.Card, ForeColor = RalmevelUi.Cream,
@@ -61,7 +61,7 @@ namespace ViewerControl.Desktop
                     RalmevelUi.Line(e.Graphics, CategoryOf(effect), RalmevelUi.FontOf(RalmevelFace.BodySemi, 11.5f), RalmevelUi.Muted,
                         new Rectangle(e.Bounds.X + 50, e.Bounds.Y + 24, Math.Max(10, e.Bounds.Width - 60), 16));
                 };
-                Panel.Controls.AddRange(new Control[] { searchField, count, chips, list, cats });
+                Panel.Controls.AddRange(new Control[] { searchField, count, chips, list, categories });
                 Panel.Layout += (s, e) =>
                 {
                     int w = Panel.Width, h = Panel.Height, status = 90;
@@ -71,7 +71,7 @@ namespace ViewerControl.Desktop
                     count.SetBounds(w - 16 - status, 16, status, 40);
                     // The chips only appear when there are at least two real categories besides
                     // "All". Without them the list moves up to take their space.
-                    bool chip = cats.Items.Count > 2;
+                    bool chip = categories.Items.Count > 2;
                     chips.Visible = chip;
                     if (chip) chips.SetBounds(16, 60, w - 24, 48);
                     int top = chip ? 114 : 60;
@@ -99,7 +99,7 @@ namespace ViewerControl.Desktop
                 };
                 drop.Closed += (s, e) => { if (owner != null) { owner.Open = false; owner.Invalidate(); } };
                 search.TextChanged += (s, e) => Filter();
-                cats.SelectedIndexChanged += (s, e) => Filter();
+                categories.SelectedIndexChanged += (s, e) => Filter();
                 list.MouseUp += (s, e) => { if (e.Button == MouseButtons.Left && list.IndexFromPoint(e.Location) >= 0) Choose(); };
                 list.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) { Choose(); e.Handled = true; } };
                 search.KeyDown += (s, e) =>
@@ -121,7 +121,7 @@ namespace ViewerControl.Desktop
             {
                 // All tokens must match.
                 string[] words = search.Text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-                string wanted = cats.SelectedIndex > 0 ? Convert.ToString(cats.SelectedItem) : null;
+                string wanted = categories.SelectedIndex > 0 ? Convert.ToString(categories.SelectedItem) : null;
                 // Hold the visible list still while the rows are replaced.
                 list.BeginUpdate();
                 list.Items.Clear();

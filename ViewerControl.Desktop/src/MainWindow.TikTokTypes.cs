@@ -243,7 +243,7 @@ namespace ViewerControl.Desktop
       private readonly ToolStripDropDown drop;
       private readonly ToolStripControlHost host;
       private readonly TextBox search;
-      private readonly ComboBox cats;
+      private readonly ComboBox categories;
       private readonly CategoryChips chips;
       private readonly ListBox list;
       private readonly Label count;
