@@ -14,26 +14,26 @@ namespace ViewerControl.Desktop
     {
         private sealed partial class SparksPage
         {
-            public void aim(object s, EventArgs e)
+            public void OnSaveClick(object s, EventArgs e)
             {
                 try
                 {
                     // Custom flags decide whether the spinner values or the preferred values are
                     // saved.
-                    int a = customAmount ? (int)amount.Value : preferredAmount;
-                    int b = customInterval ? (int)interval.Value : preferredInterval;
+                    int sparksAmount = customAmount ? (int)amount.Value : preferredAmount;
+                    int intervalMinutes = customInterval ? (int)interval.Value : preferredInterval;
                     form.webViewer.Sparks.Save(new SparksPreferences
                     {
-                        StartingSparks = a,
+                        StartingSparks = sparksAmount,
                         RefillEnabled = enabled.Checked,
-                        RefillAmount = a,
-                        IntervalMinutes = b,
+                        RefillAmount = sparksAmount,
+                        IntervalMinutes = intervalMinutes,
                         Mode = "add"
                     });
                     // These run only if Save did not throw, so a failed save leaves the
                     // preferences untouched.
-                    preferredAmount = a;
-                    preferredInterval = b;
+                    preferredAmount = sparksAmount;
+                    preferredInterval = intervalMinutes;
                     // Re-read after saving so the policy key matches what storage actually holds.
                     saved = form.webViewer.Sparks.Read();
                     savedPolicyKey = SparksPolicyKey(saved);
@@ -49,32 +49,32 @@ namespace ViewerControl.Desktop
                 }
             }
 
-            public void ain(object s, EventArgs e)
+            public void OnPageResize(object s, EventArgs e)
             {
                 if (page.IsDisposed) return;
                 // The root height is clamped to 660–740. For example, a client height of 800 with
                 // 40 of vertical padding gives 760, which becomes 740.
-                int a = Math.Max(660, Math.Min(740, page.ClientSize.Height - page.Padding.Vertical));
-                if (root.Height != a) root.Height = a;
+                int rootHeight = Math.Max(660, Math.Min(740, page.ClientSize.Height - page.Padding.Vertical));
+                if (root.Height != rootHeight) root.Height = rootHeight;
                 // Below 900 px of usable width, the right column collapses to 0 and is hidden. At
                 // 900 or more it is 330 wide.
-                float b = page.ClientSize.Width - page.Padding.Horizontal < 900 ? 0 : 330;
+                float rightWidth = page.ClientSize.Width - page.Padding.Horizontal < 900 ? 0 : 330;
                 // Column visibility and the left margin are only touched when the width actually
                 // changes, so ordinary resizes do not force a relayout.
-                if (body.ColumnStyles[1].Width != b)
+                if (body.ColumnStyles[1].Width != rightWidth)
                 {
-                    body.ColumnStyles[1].Width = b;
-                    right.Visible = b > 0;
-                    left.Margin = new Padding(0, 0, b > 0 ? 16 : 0, 0);
+                    body.ColumnStyles[1].Width = rightWidth;
+                    right.Visible = rightWidth > 0;
+                    left.Margin = new Padding(0, 0, rightWidth > 0 ? 16 : 0, 0);
                 }
             }
 
-            public void aio()
+            public void ReloadSaved()
             {
-                SparksPreferences a = form.webViewer.Sparks.Read();
+                SparksPreferences stored = form.webViewer.Sparks.Read();
                 // If the stored settings have the same policy key as the last known saved ones,
                 // nothing changed elsewhere.
-                if (SparksPolicyKey(a) == savedPolicyKey) return;
+                if (SparksPolicyKey(stored) == savedPolicyKey) return;
                 // With a draft open, saved and savedPolicyKey stay stale on purpose. Later checks
                 // keep warning until the user saves or the draft is cleared.
                 if (sparksDraft())
@@ -83,16 +83,16 @@ namespace ViewerControl.Desktop
                     status.Text = "Saved settings changed on another PC. Your draft is kept; save to replace them.";
                     return;
                 }
-                saved = a;
-                savedPolicyKey = SparksPolicyKey(a);
-                preferredAmount = a.StartingSparks;
-                preferredInterval = a.IntervalMinutes;
+                saved = stored;
+                savedPolicyKey = SparksPolicyKey(stored);
+                preferredAmount = stored.StartingSparks;
+                preferredInterval = stored.IntervalMinutes;
                 // The custom flags are cleared so the stored values, not the spinners, count as
                 // the current choice.
                 customAmount = customInterval = false;
                 planKey = null;
                 amount.Value = Fit(amount, preferredAmount);
-                enabled.Checked = a.RefillEnabled;
+                enabled.Checked = stored.RefillEnabled;
                 interval.Value = Fit(interval, preferredInterval);
                 status.Text = "Saved account settings loaded.";
                 status.ForeColor = RalmevelUi.Muted;

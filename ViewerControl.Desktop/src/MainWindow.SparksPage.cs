@@ -109,7 +109,7 @@ namespace ViewerControl.Desktop
             view.refillCard.Controls.Add(view.refillHelp);
             view.refillCard.Layout += view.LayoutRefillCard;
 
-            // The right column (hidden below 900 pixels, see ain) tells what the plan allows.
+            // The right column (hidden below 900 pixels, see OnPageResize) tells what the plan allows.
             view.right = new Panel { Dock = DockStyle.Fill, BackColor = RalmevelUi.Ink, Margin = Padding.Empty, Padding = Padding.Empty };
             view.body.Controls.Add(view.right, 1, 0);
             OverlayCard planCard = new OverlayCard { Dock = DockStyle.Top, Height = 228, Padding = new Padding(18, 14, 18, 10), AccessibleName = "What your plan allows" };
@@ -132,7 +132,7 @@ namespace ViewerControl.Desktop
             Theme.Lock(view.status);
             view.saveRow.Controls.AddRange(new Control[] { view.save, view.status });
             view.saveRow.Layout += view.LayoutSaveRow;
-            view.save.Click += view.aim;
+            view.save.Click += view.OnSaveClick;
             view.root.Controls.Add(view.saveRow, 0, 2);
 
             view.refresh = view.RefreshView;
@@ -141,21 +141,21 @@ namespace ViewerControl.Desktop
             view.amount.ValueChanged += view.OnValueChanged;
             view.interval.ValueChanged += view.OnIntervalValueChanged;
             view.enabled.CheckedChanged += view.OnSettingChanged;
-            view.page.Resize += view.ain;
+            view.page.Resize += view.OnPageResize;
 
             // The status poll, the settings sync and the update check reach the page through
             // these; they are cleared with the page so no caller touches disposed controls.
             sparksPage = view.page;
             sparksPlanChanged = view.SyncPlan;
-            sparksCloudChanged = view.aio;
-            sparksReload = () => { view.aio(); view.SyncPlan(); };
+            sparksCloudChanged = view.ReloadSaved;
+            sparksReload = () => { view.ReloadSaved(); view.SyncPlan(); };
             sparksHasDraft = view.HasDraft;
             view.page.Disposed += (object s, EventArgs e) => { sparksPlanChanged = null; sparksReload = null; sparksCloudChanged = null; sparksHasDraft = null; };
             // The plan limits apply before the page is first shown.
             view.SyncPlan();
             view.page.Controls.Add(view.root);
             Controls.Add(view.page);
-            view.ain(null, EventArgs.Empty);
+            view.OnPageResize(null, EventArgs.Empty);
             view.page.BringToFront();
             SyncNav();
         }
