@@ -239,20 +239,18 @@ namespace ViewerControl.Desktop {
     /// whoever calls it.
     /// </summary>
     public int PreferredHeightFor(int width) {
-      int a, b, c, d, e;
-      return Measure(width, out a, out b, out c, out d, out e);
+      return Measure(width, out _, out _, out _, out _, out _);
     }
 
     /// <summary>The card's uncompact height at the given width, whatever Compact is set to right now.</summary>
     public int ExpandedHeightFor(int width) {
-      int a, b, c, d, e;
-      return Measure(width, false, out a, out b, out c, out d, out e);
+      return Measure(width, false, out _, out _, out _, out _, out _);
     }
 
     protected override void OnLayout(LayoutEventArgs e) {
       base.OnLayout(e);
-      int a, b, c, d, buttonTop;
-      Measure(Width, out a, out b, out c, out d, out buttonTop);
+      int buttonTop;
+      Measure(Width, out _, out _, out _, out _, out buttonTop);
       // The button is not moved when hidden, so it keeps its last bounds.
       if (buttonTop < 0) return;
       // A two-line wrap shifts the button, and the same measure places it,
@@ -278,8 +276,8 @@ namespace ViewerControl.Desktop {
       RalmevelUi.Stroke(g, new RectangleF(0.5f, 0.5f, Width - 1, Height - 1), 11.5f, RalmevelUi.StatusLine, 1f);
       g.Restore(ds);
 
-      int titleTop, detailTop, statusTop, barTop, buttonTag;
-      Measure(Width, out titleTop, out detailTop, out statusTop, out barTop, out buttonTag);
+      int titleTop, detailTop, statusTop, barTop;
+      Measure(Width, out titleTop, out detailTop, out statusTop, out barTop, out _);
       // The same padded width, with the same 10px floor, is used for the detail wrap.
       int inner = Math.Max(10, Width - Pad * 2);
 
@@ -289,13 +287,13 @@ namespace ViewerControl.Desktop {
         new Rectangle(Pad, Pad, dismissible ? Math.Max(10, inner - 24) : inner, 16), 0.6f, false, false);
 
       if (dismissible) {
-        var aa = CloseBox;
+        var closeBox = CloseBox;
         var cs = g.Save();
         RalmevelUi.Smooth(g);
-        if (closeHot) RalmevelUi.Fill(g, aa, 6f, RalmevelUi.ButtonHover);
+        if (closeHot) RalmevelUi.Fill(g, closeBox, 6f, RalmevelUi.ButtonHover);
         // Muted while idle, Cream once hovered.
         using (var pen = new Pen(closeHot ? RalmevelUi.Cream : RalmevelUi.Muted, 1.6f)) {
-          int cx = aa.X + aa.Width / 2, cy = aa.Y + aa.Height / 2;
+          int cx = closeBox.X + closeBox.Width / 2, cy = closeBox.Y + closeBox.Height / 2;
           g.DrawLine(pen, cx - 4, cy - 4, cx + 4, cy + 4);
           g.DrawLine(pen, cx + 4, cy - 4, cx - 4, cy + 4);
         }
