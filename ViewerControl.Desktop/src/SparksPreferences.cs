@@ -24,23 +24,23 @@ public sealed class SparksSettings {
  /// 50, the refill copies it, and the interval is clamped, so 5 becomes 15 and 200 becomes 120.
  /// Mode is always reset to "add".
  /// </summary>
- public SparksSettings(string path){file=path;if(File.Exists(file)){var v=new JavaScriptSerializer().Deserialize<SparksPreferences>(File.ReadAllText(file));if(v==null)throw new InvalidDataException("Missing Sparks settings.");v.StartingSparks=v.StartingSparks>=MinimumAmount&&v.StartingSparks<=MaximumAmount?v.StartingSparks:MinimumAmount;v.RefillAmount=v.StartingSparks;v.IntervalMinutes=Math.Max(MinimumInterval,Math.Min(MaximumInterval,v.IntervalMinutes));v.Mode="add";value=v;}}
+ public SparksSettings(string path){file=path;if(File.Exists(file)){var loaded=new JavaScriptSerializer().Deserialize<SparksPreferences>(File.ReadAllText(file));if(loaded==null)throw new InvalidDataException("Missing Sparks settings.");loaded.StartingSparks=loaded.StartingSparks>=MinimumAmount&&loaded.StartingSparks<=MaximumAmount?loaded.StartingSparks:MinimumAmount;loaded.RefillAmount=loaded.StartingSparks;loaded.IntervalMinutes=Math.Max(MinimumInterval,Math.Min(MaximumInterval,loaded.IntervalMinutes));loaded.Mode="add";value=loaded;}}
  /// <summary>
  /// Starting and refill amounts must be equal, within 50–300, and the mode must be "add".
  /// </summary>
- internal static void Validate(SparksPreferences v){if(v==null||v.StartingSparks<MinimumAmount||v.StartingSparks>MaximumAmount||v.RefillAmount!=v.StartingSparks||v.IntervalMinutes<MinimumInterval||v.IntervalMinutes>MaximumInterval||v.Mode!="add")throw new ArgumentException("Use one amount of 50–300 Sparks for starting claims and additive refills, with an interval of 15–120 minutes.");}
- private static SparksPreferences Copy(SparksPreferences v){return new SparksPreferences{StartingSparks=v.StartingSparks,RefillEnabled=v.RefillEnabled,RefillAmount=v.RefillAmount,IntervalMinutes=v.IntervalMinutes,Mode=v.Mode};}
+ internal static void Validate(SparksPreferences preferences){if(preferences==null||preferences.StartingSparks<MinimumAmount||preferences.StartingSparks>MaximumAmount||preferences.RefillAmount!=preferences.StartingSparks||preferences.IntervalMinutes<MinimumInterval||preferences.IntervalMinutes>MaximumInterval||preferences.Mode!="add")throw new ArgumentException("Use one amount of 50–300 Sparks for starting claims and additive refills, with an interval of 15–120 minutes.");}
+ private static SparksPreferences Copy(SparksPreferences preferences){return new SparksPreferences{StartingSparks=preferences.StartingSparks,RefillEnabled=preferences.RefillEnabled,RefillAmount=preferences.RefillAmount,IntervalMinutes=preferences.IntervalMinutes,Mode=preferences.Mode};}
  public SparksPreferences Read(){lock(gate)return Copy(value);} internal string RestoreContent(SparksPreferences next){Validate(next);return new JavaScriptSerializer().Serialize(Copy(next));} internal void AcceptRestore(SparksPreferences next){lock(gate)value=Copy(next);}
  /// <summary>
  /// SyncGate is held across BeforeSave, the write and Changed, so concurrent saves run one at a
  /// time. Changed fires only after a successful write.
  /// </summary>
- public void Save(SparksPreferences v){lock(SyncGate){if(BeforeSave!=null)BeforeSave();ReplaceSnapshot(v);var c=Changed;if(c!=null)c();}}
- internal void ReplaceSnapshot(SparksPreferences v){
-  if(v==null)throw new ArgumentException("Missing Sparks settings.");var c=Copy(v);Validate(c);
+ public void Save(SparksPreferences preferences){lock(SyncGate){if(BeforeSave!=null)BeforeSave();ReplaceSnapshot(preferences);var handler=Changed;if(handler!=null)handler();}}
+ internal void ReplaceSnapshot(SparksPreferences preferences){
+  if(preferences==null)throw new ArgumentException("Missing Sparks settings.");var copy=Copy(preferences);Validate(copy);
   // The value is replaced only after the temp file has been swapped in. If any file step throws,
   // memory still matches the old file.
-  lock(gate){Directory.CreateDirectory(Path.GetDirectoryName(file));File.WriteAllText(file+".tmp",new JavaScriptSerializer().Serialize(c));if(File.Exists(file))File.Replace(file+".tmp",file,null);else File.Move(file+".tmp",file);value=c;}}
+  lock(gate){Directory.CreateDirectory(Path.GetDirectoryName(file));File.WriteAllText(file+".tmp",new JavaScriptSerializer().Serialize(copy));if(File.Exists(file))File.Replace(file+".tmp",file,null);else File.Move(file+".tmp",file);value=copy;}}
 }
 public sealed class EffectPreferences { public int Price { get; set; } public int CooldownMs { get; set; } public bool Enabled { get; set; } public Dictionary<string,object> Parameters { get; set; } }
 public sealed class EffectProfile { public int Schema { get; set; } public string GameId { get; set; } public Dictionary<string,EffectPreferences> Effects { get; set; } }
@@ -68,7 +68,7 @@ public sealed class StreamerSettings {
  public EffectPreferences Read(string game,EffectDefinition effect){
   // Missing entries default to enabled, price 1 and the definition's cooldown. Each parameter that
   // is absent or fails its schema takes the default. The result is always a fresh object.
-  lock(gate){EffectPreferences v;entries.TryGetValue(Key(game,effect.EffectId),out v);var p=new EffectPreferences{Enabled=v==null||v.Enabled,Price=v==null?1:Math.Max(1,v.Price),CooldownMs=v==null?effect.CooldownMs:v.CooldownMs,Parameters=new Dictionary<string,object>()};foreach(var field in ParameterSchemaReader.Read((Dictionary<string,object>)effect.ParameterSchema)){object raw=null;if(v!=null&&v.Parameters!=null)v.Parameters.TryGetValue(field.Name,out raw);if(!Valid(field,raw))raw=field.Type=="integer"?(object)field.DefaultInteger:field.DefaultChoice;p.Parameters[field.Name]=raw;}NormalizeTinyArmy(Key(game,effect.EffectId),p);return p;}
+  lock(gate){EffectPreferences stored;entries.TryGetValue(Key(game,effect.EffectId),out stored);var result=new EffectPreferences{Enabled=stored==null||stored.Enabled,Price=stored==null?1:Math.Max(1,stored.Price),CooldownMs=stored==null?effect.CooldownMs:stored.CooldownMs,Parameters=new Dictionary<string,object>()};foreach(var field in ParameterSchemaReader.Read((Dictionary<string,object>)effect.ParameterSchema)){object raw=null;if(stored!=null&&stored.Parameters!=null)stored.Parameters.TryGetValue(field.Name,out raw);if(!Valid(field,raw))raw=field.Type=="integer"?(object)field.DefaultInteger:field.DefaultChoice;result.Parameters[field.Name]=raw;}NormalizeTinyArmy(Key(game,effect.EffectId),result);return result;}
  }
  private static bool Valid(ParameterField field,object value){
   if(field.Type=="integer")return value is int&&(int)value>=field.Minimum&&(int)value<=field.Maximum&&(int)value%field.MultipleOf==0;
@@ -122,7 +122,7 @@ public sealed class StreamerSettings {
  /// becomes 0. Entries that are null or missing from the catalog are dropped. Invalid parameters
  /// take their schema default.
  /// </summary>
- internal static Dictionary<string,EffectPreferences> NormalizeLegacySnapshot(Dictionary<string,EffectPreferences> source,Dictionary<string,EffectDefinition> catalog){var next=new Dictionary<string,EffectPreferences>();foreach(var kv in source){EffectDefinition e;if(kv.Value==null||!catalog.TryGetValue(kv.Key,out e))continue;var v=kv.Value;var p=new EffectPreferences{Price=Math.Max(1,Math.Min(MaximumPrice,v.Price)),CooldownMs=Math.Max(0,Math.Min(86400000,v.CooldownMs)),Enabled=v.Enabled,Parameters=new Dictionary<string,object>()};foreach(var field in ParameterSchemaReader.Read((Dictionary<string,object>)e.ParameterSchema)){object raw=null;if(v.Parameters!=null)v.Parameters.TryGetValue(field.Name,out raw);p.Parameters[field.Name]=Valid(field,raw)?raw:field.Type=="integer"?(object)field.DefaultInteger:field.DefaultChoice;}next[kv.Key]=p;}NormalizeTinyArmySnapshot(next);return next;}
+ internal static Dictionary<string,EffectPreferences> NormalizeLegacySnapshot(Dictionary<string,EffectPreferences> source,Dictionary<string,EffectDefinition> catalog){var next=new Dictionary<string,EffectPreferences>();foreach(var kv in source){EffectDefinition e;if(kv.Value==null||!catalog.TryGetValue(kv.Key,out e))continue;var legacy=kv.Value;var result=new EffectPreferences{Price=Math.Max(1,Math.Min(MaximumPrice,legacy.Price)),CooldownMs=Math.Max(0,Math.Min(86400000,legacy.CooldownMs)),Enabled=legacy.Enabled,Parameters=new Dictionary<string,object>()};foreach(var field in ParameterSchemaReader.Read((Dictionary<string,object>)e.ParameterSchema)){object raw=null;if(legacy.Parameters!=null)legacy.Parameters.TryGetValue(field.Name,out raw);result.Parameters[field.Name]=Valid(field,raw)?raw:field.Type=="integer"?(object)field.DefaultInteger:field.DefaultChoice;}next[kv.Key]=result;}NormalizeTinyArmySnapshot(next);return next;}
  /// <summary>
  /// This patches the raw JSON tree rather than reserializing entries, so fields this class does not
  /// model survive in the file. It throws if the Tiny Army entry or its Parameters have disappeared
@@ -134,10 +134,10 @@ public sealed class StreamerSettings {
    var root=serializer.Deserialize<Dictionary<string,object>>(File.ReadAllText(file));
    object raw;if(root==null||!root.TryGetValue("twilight_princess_dusklight/tp_tiny_army",out raw))throw new InvalidDataException("Tiny Army settings changed before migration.");
    var effect=raw as Dictionary<string,object>;if(effect==null||!effect.TryGetValue("Parameters",out raw))throw new InvalidDataException("Tiny Army parameters changed before migration.");
-   var p=raw as Dictionary<string,object>;if(p==null)throw new InvalidDataException("Invalid Tiny Army parameters.");
+   var parameters=raw as Dictionary<string,object>;if(parameters==null)throw new InvalidDataException("Invalid Tiny Army parameters.");
    // If the file already holds amount 1, the flag is cleared without rewriting the file.
-   if(p.TryGetValue("amount",out raw)&&object.Equals(raw,1)){pendingTinyArmyMigration=false;return;}
-   p["amount"]=1;
+   if(parameters.TryGetValue("amount",out raw)&&object.Equals(raw,1)){pendingTinyArmyMigration=false;return;}
+   parameters["amount"]=1;
    Directory.CreateDirectory(Path.GetDirectoryName(file));var tmp=file+".tmp";File.WriteAllText(tmp,serializer.Serialize(root));
    if(File.Exists(file))File.Replace(tmp,file,null);else File.Move(tmp,file);
    pendingTinyArmyMigration=false;
@@ -173,6 +173,6 @@ public sealed class StreamerSettings {
  /// present wins. Second-based values are multiplied by 1000 in a checked context, so 3,000,000
  /// seconds throws OverflowException rather than wrapping.
  /// </summary>
- public static int Duration(EffectDefinition effect,Dictionary<string,object> parameters){object v;if(parameters.TryGetValue("duration_seconds",out v))return checked(Convert.ToInt32(v)*1000);if(parameters.TryGetValue("duration_ms",out v))return Convert.ToInt32(v);if(parameters.TryGetValue("duration",out v))return checked(Convert.ToInt32(v)*1000);return effect.DurationMs;}
+ public static int Duration(EffectDefinition effect,Dictionary<string,object> parameters){object raw;if(parameters.TryGetValue("duration_seconds",out raw))return checked(Convert.ToInt32(raw)*1000);if(parameters.TryGetValue("duration_ms",out raw))return Convert.ToInt32(raw);if(parameters.TryGetValue("duration",out raw))return checked(Convert.ToInt32(raw)*1000);return effect.DurationMs;}
 }
 }
