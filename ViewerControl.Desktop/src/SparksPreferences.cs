@@ -68,7 +68,7 @@ public sealed class StreamerSettings {
  public EffectPreferences Read(string game,EffectDefinition effect){
   // Missing entries default to enabled, price 1 and the definition's cooldown. Each parameter that
   // is absent or fails its schema takes the default. The result is always a fresh object.
-  lock(gate){EffectPreferences stored;entries.TryGetValue(Key(game,effect.EffectId),out stored);var result=new EffectPreferences{Enabled=stored==null||stored.Enabled,Price=stored==null?1:Math.Max(1,stored.Price),CooldownMs=stored==null?effect.CooldownMs:stored.CooldownMs,Parameters=new Dictionary<string,object>()};foreach(var field in ParameterSchemaReader.Read((Dictionary<string,object>)effect.ParameterSchema)){object raw=null;if(stored!=null&&stored.Parameters!=null)stored.Parameters.TryGetValue(field.Name,out raw);if(!Valid(field,raw))raw=field.Type=="integer"?(object)field.DefaultInteger:field.DefaultChoice;result.Parameters[field.Name]=raw;}NormalizeTinyArmy(Key(game,effect.EffectId),result);return result;}
+  lock(gate){EffectPreferences stored;entries.TryGetValue(Key(game,effect.EffectId),out stored);var result=new EffectPreferences{Enabled=stored==null||stored.Enabled,Price=stored==null?1:Math.Max(1,stored.Price),CooldownMs=stored==null?effect.CooldownMs:stored.CooldownMs,Parameters=new Dictionary<string,object>()};foreach(var field in ParameterSchemaReader.Read(effect.ParameterSchema)){object raw=null;if(stored!=null&&stored.Parameters!=null)stored.Parameters.TryGetValue(field.Name,out raw);if(!Valid(field,raw))raw=field.Type=="integer"?(object)field.DefaultInteger:field.DefaultChoice;result.Parameters[field.Name]=raw;}NormalizeTinyArmy(Key(game,effect.EffectId),result);return result;}
  }
  private static bool Valid(ParameterField field,object value){
   if(field.Type=="integer")return value is int&&(int)value>=field.Minimum&&(int)value<=field.Maximum&&(int)value%field.MultipleOf==0;
@@ -78,7 +78,7 @@ public sealed class StreamerSettings {
   if(value==null)throw new InvalidDataException("Missing effect settings.");
   if(value.Price<MinimumPrice||value.Price>MaximumPrice)throw new InvalidDataException("Price must be a whole number from 1 to 1,000,000.");
   if(value.CooldownMs<0||value.CooldownMs>86400000)throw new InvalidDataException("Cooldown is outside the supported range.");
-  var fields=ParameterSchemaReader.Read((Dictionary<string,object>)effect.ParameterSchema);
+  var fields=ParameterSchemaReader.Read(effect.ParameterSchema);
   // The count must equal the schema's field count, so extra unknown parameters are rejected as
   // well as missing ones.
   if(value.Parameters==null||value.Parameters.Count!=fields.Count||fields.Any(f=>!value.Parameters.ContainsKey(f.Name)||!Valid(f,value.Parameters[f.Name])))throw new InvalidDataException("Effect parameters must match the game's supported limits.");
@@ -122,7 +122,7 @@ public sealed class StreamerSettings {
  /// becomes 0. Entries that are null or missing from the catalog are dropped. Invalid parameters
  /// take their schema default.
  /// </summary>
- internal static Dictionary<string,EffectPreferences> NormalizeLegacySnapshot(Dictionary<string,EffectPreferences> source,Dictionary<string,EffectDefinition> catalog){var next=new Dictionary<string,EffectPreferences>();foreach(var kv in source){EffectDefinition e;if(kv.Value==null||!catalog.TryGetValue(kv.Key,out e))continue;var legacy=kv.Value;var result=new EffectPreferences{Price=Math.Max(1,Math.Min(MaximumPrice,legacy.Price)),CooldownMs=Math.Max(0,Math.Min(86400000,legacy.CooldownMs)),Enabled=legacy.Enabled,Parameters=new Dictionary<string,object>()};foreach(var field in ParameterSchemaReader.Read((Dictionary<string,object>)e.ParameterSchema)){object raw=null;if(legacy.Parameters!=null)legacy.Parameters.TryGetValue(field.Name,out raw);result.Parameters[field.Name]=Valid(field,raw)?raw:field.Type=="integer"?(object)field.DefaultInteger:field.DefaultChoice;}next[kv.Key]=result;}NormalizeTinyArmySnapshot(next);return next;}
+ internal static Dictionary<string,EffectPreferences> NormalizeLegacySnapshot(Dictionary<string,EffectPreferences> source,Dictionary<string,EffectDefinition> catalog){var next=new Dictionary<string,EffectPreferences>();foreach(var kv in source){EffectDefinition e;if(kv.Value==null||!catalog.TryGetValue(kv.Key,out e))continue;var legacy=kv.Value;var result=new EffectPreferences{Price=Math.Max(1,Math.Min(MaximumPrice,legacy.Price)),CooldownMs=Math.Max(0,Math.Min(86400000,legacy.CooldownMs)),Enabled=legacy.Enabled,Parameters=new Dictionary<string,object>()};foreach(var field in ParameterSchemaReader.Read(e.ParameterSchema)){object raw=null;if(legacy.Parameters!=null)legacy.Parameters.TryGetValue(field.Name,out raw);result.Parameters[field.Name]=Valid(field,raw)?raw:field.Type=="integer"?(object)field.DefaultInteger:field.DefaultChoice;}next[kv.Key]=result;}NormalizeTinyArmySnapshot(next);return next;}
  /// <summary>
  /// This patches the raw JSON tree rather than reserializing entries, so fields this class does not
  /// model survive in the file. It throws if the Tiny Army entry or its Parameters have disappeared
