@@ -91,10 +91,10 @@ namespace ViewerControl.Desktop
             int speakH = Math.Max(40, labelY - 10);
             // The mascot is at most 92 px and shrinks to fit a shorter speech area. Its x of -4
             // pulls it slightly past the left edge.
-            int logmarkSize = Math.Min(92, speakH);
-            RalmevelUi.DrawRalmevel(g, mood, new Rectangle(-4, Math.Max(0, (speakH - logmarkSize) / 2), logmarkSize, logmarkSize));
+            int logomarkSize = Math.Min(92, speakH);
+            RalmevelUi.DrawRalmevel(g, mood, new Rectangle(-4, Math.Max(0, (speakH - logomarkSize) / 2), logomarkSize, logomarkSize));
 
-            int leftEdge = logmarkSize + 4;
+            int leftEdge = logomarkSize + 4;
             int titleWidth = Math.Max(60, w - leftEdge);
             Font titleFont = RalmevelUi.FontOf(RalmevelFace.BodyExtra, 14f);
             Font detailFont = RalmevelUi.FontOf(RalmevelFace.BodySemi, 12f);
