@@ -179,8 +179,8 @@ namespace ViewerControl.Desktop
             // At the default width, 236 - 1 - 32 = 203. The 1 keeps children off the edge line
             // drawn at Width - 1.
             int inner = Width - 1 - Gutter * 2;
-            // 116 = PlanTop 70 + PlanHeight 34 + 12.
-            int y = 116;                                       // below the badge (70..104) and a 12 gap
+            // The page list starts 12 below the plan badge: PlanTop 70 + PlanHeight 34 + 12 = 116.
+            int y = PlanTop + PlanHeight + 12;                 // below the badge (70..104) and a 12 gap
             // Rows are 40 high on a 44 pitch, leaving a 4 gap.
             foreach (NavItem item in items) { item.SetBounds(Gutter, y, inner, 40); y += 44; }
             // The Upgrade action sits 8 dp beneath the page list.
