@@ -206,7 +206,7 @@ namespace ViewerControl.Desktop
         {
             // These steps must match the y advances in OnPaint: top pad 22, name 32, tagline 30,
             // price 48, billing line 27, divider 9, and 24 more when there is an "Includes" line.
-            int height = 22 + 32 + 30 + 48 + 27 + 9 + (Offer.Includes != null ? 24 : 0);
+            int height = Pad + 32 + 30 + 48 + 27 + 9 + (Offer.Includes != null ? 24 : 0);
             foreach (var lines in FeatureLines(width))
             {
                 // Each feature counts as at least one line, even if wrapping returns none, plus an
