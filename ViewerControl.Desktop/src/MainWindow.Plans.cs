@@ -22,7 +22,7 @@ namespace ViewerControl.Desktop
             popup.Requested += (string action, string tier) => { PlanRequest(popup, action, tier); };
             // Only close if this popup is still the current one. A replaced popup's close event is
             // ignored.
-            popup.Dismissed += (object s, EventArgs e) => { if ((object)planPopup == (object)popup) ClosePlanPopup(); };
+            popup.Dismissed += (object s, EventArgs e) => { if (planPopup == popup) ClosePlanPopup(); };
             planPopup = popup;
             // Every billing request of this popup is scoped to the account it was opened for.
             planPopupContext = CurrentPageAccountContext();
