@@ -67,10 +67,8 @@ namespace ViewerControl.Desktop
             view.amountChips = new List<SparksChip>();
             foreach (int value in new int[] { 50, 100, 150, 200, 250, 300 })
             {
-                // Each chip handler holds its own copy of the value.
-                int v = value;
-                SparksChip chip = new SparksChip(v.ToString(), v) { AccessibleName = "Set " + v + " Sparks per claim" };
-                chip.Click += (object s, EventArgs e) => { view.amount.Value = Fit(view.amount, v); };
+                SparksChip chip = new SparksChip(value.ToString(), value) { AccessibleName = "Set " + value + " Sparks per claim" };
+                chip.Click += (object s, EventArgs e) => { view.amount.Value = Fit(view.amount, value); };
                 view.amountChips.Add(chip);
             }
             view.lockStrip = new SparksLockStrip();
@@ -97,9 +95,8 @@ namespace ViewerControl.Desktop
             view.presets = new List<SparksChip>();
             foreach (int value in new int[] { 15, 30, 45, 60, 90, 120 })
             {
-                int m = value;
-                SparksChip preset = new SparksChip(m == 60 ? "1 hr" : m == 90 ? "1.5 hr" : m == 120 ? "2 hr" : m + " min", m) { AccessibleName = "Refill every " + m + " minutes" };
-                preset.Click += (object s, EventArgs e) => { view.interval.Value = Fit(view.interval, m); };
+                SparksChip preset = new SparksChip(value == 60 ? "1 hr" : value == 90 ? "1.5 hr" : value == 120 ? "2 hr" : value + " min", value) { AccessibleName = "Refill every " + value + " minutes" };
+                preset.Click += (object s, EventArgs e) => { view.interval.Value = Fit(view.interval, value); };
                 view.presets.Add(preset);
             }
             view.refillHelp = PageKit.Text("", RalmevelUi.Muted, 12.5F);

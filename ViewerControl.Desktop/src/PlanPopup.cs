@@ -69,12 +69,11 @@ namespace ViewerControl.Desktop {
 			cards = PlanOffer.All().Select(offer => new PlanCard(offer)).ToArray();
 			foreach (var card in cards) {
 				// The card's action id is forwarded together with its tier.
-				var target = card;
 				// The handler reads the card's Tag when clicked, so an action set later by
 				// card.Apply is the one raised. A null or empty Tag raises nothing.
 				card.Action.Click += (s, e) => {
-					var action = target.Action.Tag as string;
-					if (!string.IsNullOrEmpty(action)) Raise(action, target.Offer.Tier);
+					var action = card.Action.Tag as string;
+					if (!string.IsNullOrEmpty(action)) Raise(action, card.Offer.Tier);
 				};
 				body.Controls.Add(card);
 			}
