@@ -1116,23 +1116,23 @@ namespace ViewerControl.Desktop
                 return;
             }
             if ((string)message["type"] != "effect" || endRequested) return;
-            var request = (Dictionary<string, object>)message["request"]; string id2 = (string)request["id"];
+            var request = (Dictionary<string, object>)message["request"]; string requestId = (string)request["id"];
             object stored;
             // Once persisted, replay the same result after a crash/restart instead of requeueing the action.
             try
             {
                 // A request that already has a receipt gets its saved outcome sent again and is
                 // never queued a second time.
-                if (TryOutcome(id2, out stored)) { outgoing.Enqueue(stored); return; }
+                if (TryOutcome(requestId, out stored)) { outgoing.Enqueue(stored); return; }
                 lock (sessionGate)
                 {
                     // The UNKNOWN receipt is saved before the game is told anything, so a crash
                     // can never lead to a replay.
-                    receipts.Save(id2, new Dictionary<string, object> { { "run", receiptRun }, { "session", receiptSession }, { "outcome", Result(id2, "UNKNOWN",
+                    receipts.Save(requestId, new Dictionary<string, object> { { "run", receiptRun }, { "session", receiptSession }, { "outcome", Result(requestId, "UNKNOWN",
                         "Receipt saved; game admission has not been confirmed. This request will not be replayed.", null) } });
                     // Receipt and queue are written under sessionGate, so Start cannot swap the
                     // session in between.
-                    sessionRequests.Enqueue(id2);
+                    sessionRequests.Enqueue(requestId);
                 }
             }
             catch (System.IO.InvalidDataException)
@@ -1157,15 +1157,15 @@ namespace ViewerControl.Desktop
             var viewer = (Dictionary<string, object>)request["viewer"];
             string source = ReceivedSource(request);
             string deliverySource = ReceivedDeliverySource(request);
-            var req = new EffectRequest { RequestId = id2, GameId = (string)request["gameId"], EffectId = (string)request["effectId"],
+            var req = new EffectRequest { RequestId = requestId, GameId = (string)request["gameId"], EffectId = (string)request["effectId"],
                 Parameters = (Dictionary<string, object>)request["parameters"], Viewer = viewer, Source = source,
                 DeliverySource = deliverySource, Timestamp = DateTime.UtcNow.ToString("o"), TargetPlayer = "host",
                 ViewerCooldownMs = request.ContainsKey("cooldownMs") ? (int?)Convert.ToInt32(request["cooldownMs"]) : null };
-            Log(Convert.ToString(viewer["displayName"]) + " requested " + req.EffectId + " [" + id2 + "]");
+            Log(Convert.ToString(viewer["displayName"]) + " requested " + req.EffectId + " [" + requestId + "]");
             // Requests are rejected when the game session id differs from the one the viewer saw,
             // or when the effect is disabled.
             if (!SessionActive || connector == null || connector.Connection == null || Convert.ToString(request["gameSession"]) != connector.Connection.SessionId || !IsEnabled(req.EffectId)) rejection = "No active viewer session, game session changed or effect disabled.";
-            if (rejection != null || !core.EnqueueRequest(req, out rejection)) Publish(id2, "REJECTED", rejection, null);
+            if (rejection != null || !core.EnqueueRequest(req, out rejection)) Publish(requestId, "REJECTED", rejection, null);
         }
         internal static string ReceivedSource(Dictionary<string, object> request)
         {
