@@ -99,16 +99,16 @@ namespace ViewerControl.Desktop
                 if (dashboardRows != null) { dashboardRows.GameName = "this game"; dashboardRows.Invalidate(); }
                 return;
             }
-            GameDescriptor d = selected.Descriptor;
-            string key = RalmevelUi.CoverKey(d.GameId, d.DisplayName);
+            GameDescriptor descriptor = selected.Descriptor;
+            string key = RalmevelUi.CoverKey(descriptor.GameId, descriptor.DisplayName);
             // The footnote names the connector behind this game.
-            string impl = !string.IsNullOrWhiteSpace(d.Implementation)
-                ? d.Implementation
+            string connectorNote = !string.IsNullOrWhiteSpace(descriptor.Implementation)
+                ? descriptor.Implementation
                 : "Connector · "
                   + (selected.Type == null ? "connector" : selected.Type.Assembly.GetName().Name)
                   + ".dll";
-            string title = RalmevelUi.ShortName(key, d.DisplayName);
-            gameCard.SetGame(d.DisplayName, impl, RalmevelUi.Cover(key), RalmevelUi.Backdrop(key), title);
+            string title = RalmevelUi.ShortName(key, descriptor.DisplayName);
+            gameCard.SetGame(descriptor.DisplayName, connectorNote, RalmevelUi.Cover(key), RalmevelUi.Backdrop(key), title);
             gameCard.SetCount(allEffects.Count > 0
                 ? allEffects.Count + (allEffects.Count == 1 ? " effect" : " effects") : null);
             if (dashboardRows != null) { dashboardRows.GameName = title; dashboardRows.Invalidate(); }
@@ -144,11 +144,11 @@ namespace ViewerControl.Desktop
             {
                 ConnectorEntry entry = games.Items[i] as ConnectorEntry;
                 if (entry == null || entry.Descriptor == null) continue;
-                GameDescriptor d = entry.Descriptor;
-                string key = RalmevelUi.CoverKey(d.GameId, d.DisplayName);
+                GameDescriptor descriptor = entry.Descriptor;
+                string key = RalmevelUi.CoverKey(descriptor.GameId, descriptor.DisplayName);
                 choices.Add(new GameChoice { Index = i,
-                    Title = d.DisplayName ?? d.GameId,
-                    Short = RalmevelUi.ShortName(key, d.DisplayName),
+                    Title = descriptor.DisplayName ?? descriptor.GameId,
+                    Short = RalmevelUi.ShortName(key, descriptor.DisplayName),
                     Key = key, Current = i == games.SelectedIndex });
             }
             // The page behind is captured as the overlay's backdrop. A zero-sized control or a
@@ -341,13 +341,13 @@ namespace ViewerControl.Desktop
                     Dictionary<string, object> entry = file as Dictionary<string, object>;
                     // List entries that are not dictionaries are skipped silently.
                     if (entry == null) continue;
-                    object eid, ename, eamount;
-                    entry.TryGetValue("effectId", out eid);
-                    entry.TryGetValue("effectName", out ename);
-                    entry.TryGetValue("amount", out eamount);
-                    list.Add(new TikGiftEffect { Id = Convert.ToString(eid),
-                        Name = string.IsNullOrEmpty(Convert.ToString(ename)) ? Convert.ToString(eid) : Convert.ToString(ename),
-                        Amount = eamount != null ? (int?)Convert.ToInt32(eamount) : null });
+                    object effectId, effectName, amount;
+                    entry.TryGetValue("effectId", out effectId);
+                    entry.TryGetValue("effectName", out effectName);
+                    entry.TryGetValue("amount", out amount);
+                    list.Add(new TikGiftEffect { Id = Convert.ToString(effectId),
+                        Name = string.IsNullOrEmpty(Convert.ToString(effectName)) ? Convert.ToString(effectId) : Convert.ToString(effectName),
+                        Amount = amount != null ? (int?)Convert.ToInt32(amount) : null });
                 }
             }
             // The rule's own single-effect fields are only read when the list gave no entries.
@@ -430,8 +430,8 @@ namespace ViewerControl.Desktop
                         TextRenderer.DrawText(e.Graphics, "‹  All categories", picker.Font, new Rectangle(e.Bounds.X + 10, e.Bounds.Y, Math.Max(1, e.Bounds.Width - 10), e.Bounds.Height), highlighted ? RalmevelUi.SelectText : RalmevelUi.GreenHover, flags);
                         return;
                     }
-                    Image gicon = EffectArt.Get(group.FirstName, group.FirstId, group.Category, 32);
-                    if (gicon != null) e.Graphics.DrawImage(gicon, new Rectangle(e.Bounds.X + 2, e.Bounds.Y + 2, 32, 32));
+                    Image groupIcon = EffectArt.Get(group.FirstName, group.FirstId, group.Category, 32);
+                    if (groupIcon != null) e.Graphics.DrawImage(groupIcon, new Rectangle(e.Bounds.X + 2, e.Bounds.Y + 2, 32, 32));
                     string tail = group.Count == 1 ? "1 effect  ›" : group.Count + " effects  ›";
                     Font arrowFont = RalmevelUi.FontOf(RalmevelFace.BodySemi, 12f);
                     // The count column is measured first, so the category name ellipsizes instead
