@@ -98,31 +98,31 @@ namespace ViewerControl.Desktop {
                 title.SetBounds(contentLeft, 22, Math.Max(10, x - contentLeft), 44);
                 logSubtitle.SetBounds(contentLeft, 68, Math.Max(10, x - contentLeft - 8), 20);
                 logStatus.SetBounds(contentLeft, 92, wide, 18);
-                int fy = 120;
-                logModes.SetBounds(contentLeft, fy, logModes.PreferredWidth, 40);
-                int sx = logModes.Right + 12, lw = logLevels.PreferredWidth, fw = logFollow.PreferredWidth;
+                int modeRowTop = 120;
+                logModes.SetBounds(contentLeft, modeRowTop, logModes.PreferredWidth, 40);
+                int searchLeft = logModes.Right + 12, levelsWidth = logLevels.PreferredWidth, followWidth = logFollow.PreferredWidth;
                 // The search, level and auto-scroll controls share the mode row only if search can
                 // still get at least 220 px. Otherwise levels and auto-scroll drop to a second row
                 // 52 px lower, and search takes the rest of the first row with at least 160 px.
-                // For example, with sx=300, lw=400, fw=150 and contentRight=1200:
-                // 300+220+12+400+16+150 = 1098, which fits, so sw = min(320,
-                // 1200-300-12-400-16-150) = 320.
-                bool same = sx + 220 + 12 + lw + 16 + fw <= contentRight;
-                int sw = same ? Math.Min(320, contentRight - sx - 12 - lw - 16 - fw) : Math.Max(160, contentRight - sx);
-                searchField.SetBounds(sx, fy, sw, 40);
-                int fy2 = same ? fy + 2 : fy + 52;
-                int fx = same ? searchField.Right + 12 : contentLeft;
-                logLevels.SetBounds(fx, fy2, lw, 36);
-                logFollow.SetBounds(contentRight - fw, fy2, fw, 36);
-                int cy = (same ? fy + 40 : fy2 + 36) + 16;
+                // For example, with searchLeft=300, levelsWidth=400, followWidth=150 and
+                // contentRight=1200: 300+220+12+400+16+150 = 1098, which fits, so
+                // searchWidth = min(320, 1200-300-12-400-16-150) = 320.
+                bool same = searchLeft + 220 + 12 + levelsWidth + 16 + followWidth <= contentRight;
+                int searchWidth = same ? Math.Min(320, contentRight - searchLeft - 12 - levelsWidth - 16 - followWidth) : Math.Max(160, contentRight - searchLeft);
+                searchField.SetBounds(searchLeft, modeRowTop, searchWidth, 40);
+                int levelsTop = same ? modeRowTop + 2 : modeRowTop + 52;
+                int levelsLeft = same ? searchField.Right + 12 : contentLeft;
+                logLevels.SetBounds(levelsLeft, levelsTop, levelsWidth, 36);
+                logFollow.SetBounds(contentRight - followWidth, levelsTop, followWidth, 36);
+                int cardsTop = (same ? modeRowTop + 40 : levelsTop + 36) + 16;
                 // The list and detail cards fill the height down to a 26 px bottom margin, and are
                 // never shorter than 80 px.
-                int ch = Math.Max(80, page.Height - 26 - cy);
+                int cardsHeight = Math.Max(80, page.Height - 26 - cardsTop);
                 bool showDetail = logModes.SelectedIndex == 0;
                 int detailW = showDetail ? 360 : 0;
                 logDetailCard.Visible = showDetail;
-                logListCard.SetBounds(contentLeft, cy, Math.Max(100, wide - (showDetail ? detailW + 16 : 0)), ch);
-                if (showDetail) logDetailCard.SetBounds(contentRight - detailW, cy, detailW, ch);
+                logListCard.SetBounds(contentLeft, cardsTop, Math.Max(100, wide - (showDetail ? detailW + 16 : 0)), cardsHeight);
+                if (showDetail) logDetailCard.SetBounds(contentRight - detailW, cardsTop, detailW, cardsHeight);
             };
 
             copyAll.Click += delegate { CopyAllLogs(); };
