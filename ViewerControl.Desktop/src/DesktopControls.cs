@@ -167,18 +167,18 @@ namespace ViewerControl.Desktop
             var art = Icon == null ? null : Icon(effect);
             // The icon is capped at 34 pixels but shrinks to leave 6 pixels above and below on a
             // short field.
-            int ix = 8, isz = Math.Min(34, Height - 12);
-            if (art != null) g.DrawImage(EffectArt.Sized(art, isz), new Rectangle(ix, (Height - isz) / 2, isz, isz));
+            int iconX = 8, iconSize = Math.Min(34, Height - 12);
+            if (art != null) g.DrawImage(EffectArt.Sized(art, iconSize), new Rectangle(iconX, (Height - iconSize) / 2, iconSize, iconSize));
             else
             {
                 // No icon: an empty rounded well in its place.
-                var well = new RectangleF(ix, (Height - isz) / 2f, isz, isz);
+                var well = new RectangleF(iconX, (Height - iconSize) / 2f, iconSize, iconSize);
                 var ws = g.Save();
                 RalmevelUi.Smooth(g);
                 RalmevelUi.Fill(g, well, 8, RalmevelUi.InsetAlt);
                 g.Restore(ws);
             }
-            int textX = ix + isz + 10;
+            int textX = iconX + iconSize + 10;
 
             int tw = Math.Max(10, textW - textX);
             // The category gets its own line only when the field is at least 46 pixels tall;
@@ -452,32 +452,32 @@ namespace ViewerControl.Desktop
                 var pillFont = RalmevelUi.FontOf(RalmevelFace.BodyExtra, 12.5f);
                 // The 38 pixels of padding hold the dot and its margins: the dot starts at 13, the
                 // text at 27, with 6 left on the right.
-                int pw = RalmevelUi.Width(pill, pillFont, 0) + 38;
-                var pr = new Rectangle(Width - pw, 8, pw, 30);
+                int pillWidth = RalmevelUi.Width(pill, pillFont, 0) + 38;
+                var pillRect = new Rectangle(Width - pillWidth, 8, pillWidth, 30);
                 var state = g.Save();
                 RalmevelUi.Smooth(g);
-                RalmevelUi.Fill(g, pr, 15, pillFill);
+                RalmevelUi.Fill(g, pillRect, 15, pillFill);
                 using (var dot = new SolidBrush(pillInk))
-                    g.FillEllipse(dot, pr.X + 13, pr.Y + 11, 8, 8);
+                    g.FillEllipse(dot, pillRect.X + 13, pillRect.Y + 11, 8, 8);
                 g.Restore(state);
-                RalmevelUi.Line(g, pill, pillFont, pillInk, new Rectangle(pr.X + 27, pr.Y, pr.Width - 33, pr.Height));
+                RalmevelUi.Line(g, pill, pillFont, pillInk, new Rectangle(pillRect.X + 27, pillRect.Y, pillRect.Width - 33, pillRect.Height));
                 // The title's right edge stops 16 pixels before the pill so long titles do not run
                 // under it.
-                right = pr.X - 16;
+                right = pillRect.X - 16;
             }
-            int tx = 0;
+            int textLeft = 0;
             if (showCover)
             {
                 PaintCover(g);
                 // The indent is the cover's height, not its width, because the tilted sleeve plus
                 // its badge reach well past 46 pixels; 66 leaves the title clear of the badge.
-                tx = CoverHeight; // the bounding box of the rotated cover sets the indent
+                textLeft = CoverHeight; // the bounding box of the rotated cover sets the indent
             }
             RalmevelUi.Line(g, title, RalmevelUi.FontOf(RalmevelFace.DisplayBold, 30), RalmevelUi.Cream,
-                new Rectangle(tx, 0, Math.Max(10, right - tx), 44));
+                new Rectangle(textLeft, 0, Math.Max(10, right - textLeft), 44));
             if (!String.IsNullOrEmpty(subtitle))
                 RalmevelUi.Line(g, subtitle, RalmevelUi.FontOf(RalmevelFace.BodyBold, 14), RalmevelUi.Muted,
-                    new Rectangle(tx, CoverWidth, Math.Max(10, right - tx), 22));
+                    new Rectangle(textLeft, CoverWidth, Math.Max(10, right - textLeft), 22));
         }
     }
 }
