@@ -73,7 +73,7 @@ internal sealed partial class MainWindow : Form
                     var ms=value*scale;
                     // One invalid target throws before SaveBatch, so the batch is all or nothing.
                     if(ms!=decimal.Truncate(ms) || ms<duration.Minimum || ms>duration.Maximum || ms%duration.MultipleOf!=0)
-                        throw new InvalidDataException(item.DisplayName+": timer must be "+((decimal)duration.Minimum/scale).ToString("0.###")+"–"+((decimal)duration.Maximum/scale).ToString("0.###")+" seconds in "+((decimal)duration.MultipleOf/scale).ToString("0.###")+"-second increments. No selected timers were changed.");
+                        throw new InvalidDataException(item.DisplayName+": timer must be "+(duration.Minimum/scale).ToString("0.###")+"–"+(duration.Maximum/scale).ToString("0.###")+" seconds in "+(duration.MultipleOf/scale).ToString("0.###")+"-second increments. No selected timers were changed.");
                     var result=webViewer.Settings.Read(selectedGameId,item);
                     result.Parameters[duration.Name]=(int)ms;
                     updates.Add(item.EffectId,result);
@@ -139,9 +139,9 @@ internal sealed partial class MainWindow : Form
             // column's text either way and is skipped.
             row.CreateCells(managerGrid);
             var values=new object[]{effect.DisplayName,settings.Price,
-                authoredDuration>0?((decimal)authoredDuration/1000m).ToString("0.###"):"N/A",
+                authoredDuration>0?(authoredDuration/1000m).ToString("0.###"):"N/A",
                 settings.Parameters.ContainsKey("amount")?Convert.ToString(settings.Parameters["amount"]):"N/A","TEST",
-                settings.Enabled,((decimal)settings.CooldownMs/1000m).ToString("0.###")};
+                settings.Enabled,(settings.CooldownMs/1000m).ToString("0.###")};
             for(int i=0;i<values.Length;i++) if(!(row.Cells[i] is DataGridViewButtonCell)) row.Cells[i].Value=values[i];
             row.Tag=effect;
             row.Cells[0].ToolTipText=effect.Description;
@@ -195,10 +195,10 @@ internal sealed partial class MainWindow : Form
                 var result=settings.Read(gameId,effect);
                 var synced=StreamerSettings.Duration(effect,result.Parameters);
                 SetSyncedManagerCell(row,"price",result.Price);
-                SetSyncedManagerCell(row,"duration",synced>0?((decimal)synced/1000m).ToString("0.###"):"N/A");
+                SetSyncedManagerCell(row,"duration",synced>0?(synced/1000m).ToString("0.###"):"N/A");
                 SetSyncedManagerCell(row,"amount",result.Parameters.ContainsKey("amount") ? Convert.ToString(result.Parameters["amount"]) : "N/A");
                 SetSyncedManagerCell(row,"enabled",result.Enabled);
-                SetSyncedManagerCell(row,"cooldown",((decimal)result.CooldownMs/1000m).ToString("0.###"));
+                SetSyncedManagerCell(row,"cooldown",(result.CooldownMs/1000m).ToString("0.###"));
             }
             if(active)
             {
@@ -306,8 +306,8 @@ internal sealed partial class MainWindow : Form
             var after=changes[effect.EffectId];
             var duration=StreamerSettings.Duration(effect,after.Parameters);
             grid.Rows.Add(effect.DisplayName,before.Price,after.Price,
-                duration>0?((decimal)duration/1000m).ToString("0.###"):"N/A",
-                ((decimal)after.CooldownMs/1000m).ToString("0.###"),after.Enabled?"Yes":"No");
+                duration>0?(duration/1000m).ToString("0.###"):"N/A",
+                (after.CooldownMs/1000m).ToString("0.###"),after.Enabled?"Yes":"No");
         }
     }
     private void ApplyManagerChanges(Dictionary<string,EffectPreferences> changes)
