@@ -61,12 +61,10 @@ namespace ViewerControl.Desktop
                 string[] lanes = tiktok ? new[] { "instant", "timed", "tiktok" } : new[] { "instant", "timed" };
                 foreach (string lane in lanes)
                 {
-                    // Copied so each lambda keeps its own lane.
-                    string key = lane;
                     OverlayLaneHeading(flow, lane == "instant" ? "Effect alerts" : lane == "timed" ? "Active timers" : "TikTok gift alerts",
                         lane == "instant" ? RalmevelUi.Green : lane == "timed" ? RalmevelUi.Yellow : Color.FromArgb(37, 244, 238));
-                    OverlayCheck(flow, "Show " + (lane == "instant" ? "single effects" : lane == "timed" ? "timed effects" : "TikTok alerts"), () => OverlayGroup(key), "enabled");
-                    OverlayPosition(flow, () => OverlayGroup(key));
+                    OverlayCheck(flow, "Show " + (lane == "instant" ? "single effects" : lane == "timed" ? "timed effects" : "TikTok alerts"), () => OverlayGroup(lane), "enabled");
+                    OverlayPosition(flow, () => OverlayGroup(lane));
                 }
             }
             else if (overlaySection == "Appearance")
@@ -120,10 +118,9 @@ namespace ViewerControl.Desktop
                 string[] kinds = { "likes", "gifts", "follows" };
                 foreach (string kind in kinds)
                 {
-                    string type = kind;
                     // First throws when goals has no row of this kind; the closure looks it up
                     // again on every call, so it follows a replaced goals list.
-                    Func<Dictionary<string, object>> goal = () => OverlayDesign.Rows(OverlayDesign.Value(overlayDraft, "goals")).First(g => OverlayDesign.Text(g, "kind", "") == type);
+                    Func<Dictionary<string, object>> goal = () => OverlayDesign.Rows(OverlayDesign.Value(overlayDraft, "goals")).First(g => OverlayDesign.Text(g, "kind", "") == kind);
                     OverlayLaneHeading(flow, kind == "likes" ? "Like goal" : kind == "gifts" ? "Gift goal" : "Follow goal",
                         kind == "likes" ? Color.FromArgb(254, 44, 85) : RalmevelUi.Green);
                     OverlayCheck(flow, "Show " + kind + " goal", goal, "enabled");
@@ -146,8 +143,8 @@ namespace ViewerControl.Desktop
                     {
                         // Runs only after the user confirms, since the reset clears the received
                         // count.
-                        if (MessageBox.Show(this, "Reset the received " + type + " count for this goal?", "Reset goal", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
-                            RunOverlayAction("goals/reset", new Dictionary<string, object> { { "kind", type } });
+                        if (MessageBox.Show(this, "Reset the received " + kind + " count for this goal?", "Reset goal", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                            RunOverlayAction("goals/reset", new Dictionary<string, object> { { "kind", kind } });
                     };
                     flow.Controls.Add(reset);
                     overlayResetButtons.Add(reset);

@@ -244,9 +244,8 @@ namespace ViewerControl.Desktop
             List<UnderlineTab> headers = new List<UnderlineTab>();
             foreach (TabPage page in tabs.TabPages)
             {
-                TabPage target = page;
                 UnderlineTab header = new UnderlineTab { Text = page.Text, AccessibleName = page.Text };
-                header.Click += (s, e) => { tabs.SelectedTab = target; };
+                header.Click += (s, e) => { tabs.SelectedTab = page; };
                 headers.Add(header);
                 bar.Controls.Add(header);
             }
