@@ -239,8 +239,7 @@ namespace ViewerControl.Desktop
             bool noRequest = state.Length == 0
                 || state.StartsWith("No effect requested", StringComparison.OrdinalIgnoreCase);
             lastRequest.Text = "LAST REQUEST · " + (noRequest ? "NONE YET" : state.ToUpperInvariant());
-            Color stateTone = requestState.ForeColor;
-            int tone = stateTone.ToArgb();
+            int tone = requestState.ForeColor.ToArgb();
             // The request colour is copied only when it is a real status tone. Default ink colours
             // and ControlText fall back to the muted colour.
             lastRequest.ForeColor = !noRequest && tone != Theme.Ink2.ToArgb() && tone != Theme.Ink.ToArgb()
