@@ -30,7 +30,7 @@ namespace ViewerControl.Desktop
     private void CopyRequestId(object s, EventArgs e) { SyncLastRequest(); }
     private void CopyResponse(object s, EventArgs e) { SyncLastRequest(); }
     private void DashboardSelectionChanged(object s, EventArgs e) { endAllTimed.Enabled = cancelTimed.Enabled; }
-    private void CleanupTeleports(object s, EventArgs e)
+    private void ClearSpawns(object s, EventArgs e)
     {
       string requestId;
       string error;
