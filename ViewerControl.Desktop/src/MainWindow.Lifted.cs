@@ -18,7 +18,7 @@ namespace ViewerControl.Desktop
 {
   internal sealed partial class MainWindow : Form
   {
-    // From MainWindow.19.cs, lines 16-332 of the first commit.
+    // Moved here from MainWindow.TikTokTypes.cs; the constructor builds the same handlers as lambdas.
     private void FilterActivity(object s, EventArgs e) { dashboardRows.SourceFilter = activitySources.SelectedIndex; dashboardRows.RefreshRows(); }
 
     private void PickerDropped(object s, EventArgs e) { OpenEffectPicker(); }
@@ -337,11 +337,11 @@ namespace ViewerControl.Desktop
     private void PlanWaitFormClosed(object s, FormClosedEventArgs e) { planWaitTimer.Dispose(); }
     private void PlanActivated(object s, EventArgs e) { PlanReturned(); }
 
-    // From MainWindow.18.cs, lines 757-758 of the first commit.
+    // Moved here from MainWindow.SignInAndUpdates.cs.
         private void OpenGamePickerClick(object s, EventArgs e) { OpenGamePicker(); }
         private void OpenGamePickerFromCardClick(object s, EventArgs e) { OpenGamePicker(); }
 
-    // From the constructor in MainWindow.2.cs, lines 525-530 of the first commit.
+    // From the constructor in MainWindow.Constructor.cs.
     // public MainWindow() {
             openPage.Click += delegate {
                 if (!string.IsNullOrEmpty(webViewer.ViewerUrl))
