@@ -335,9 +335,9 @@ namespace ViewerControl.Desktop
             if (rule.TryGetValue("effects", out effects) && effects is System.Collections.IEnumerable
                 && !(effects is string))
             {
-                foreach (object file in (System.Collections.IEnumerable)effects)
+                foreach (object item in (System.Collections.IEnumerable)effects)
                 {
-                    Dictionary<string, object> entry = file as Dictionary<string, object>;
+                    Dictionary<string, object> entry = item as Dictionary<string, object>;
                     // List entries that are not dictionaries are skipped silently.
                     if (entry == null) continue;
                     object effectId, effectName, amount;
