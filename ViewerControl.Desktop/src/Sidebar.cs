@@ -220,9 +220,9 @@ namespace ViewerControl.Desktop
             }
             // Tools sit just above the cards, but never above the Upgrade action.
             {
-                // nav repeats the Upgrade bottom: 3 items give 116 + 132 + 8 + 44 = 300. toolY
+                // nav repeats the Upgrade bottom: 3 items give 116 (PlanTop + PlanHeight + 12) + 132 + 8 + 44 = 300. toolY
                 // undoes the trailing 10 and leaves 12 above the top card.
-                int nav = 116 + items.Count * 44 + 8 + 44, toolY = bottom + 10 - 12;
+                int nav = PlanTop + PlanHeight + 12 + items.Count * 44 + 8 + 44, toolY = bottom + 10 - 12;
                 int rows = 0;
                 foreach (Control c in Tools.Controls) if (c.Visible) { c.Width = inner; rows += c.Height + c.Margin.Vertical; }
                 // The clamp keeps the group at least 12 below Upgrade even if that reaches into
