@@ -1064,7 +1064,7 @@ namespace ViewerControl.Desktop
                     enabled = true, amount = valid ? AmountSchema(effect, parameters) : null, isActive = readyForCatalogue && effect.Available && valid && preferences != null && preferences.Enabled, parameters = parameters, queueable = effect.Queueable, stackingBehavior = effect.StackingBehavior });
             }
             return new { type = "state", protocolVersion = 1, appVersion = "2.17.86", gameId = connector == null ? "" : connector.Descriptor.GameId, gameName = connector == null ? "" : connector.Descriptor.DisplayName, session = connector == null || connector.Connection == null ? "" : connector.Connection.SessionId,
-                connected = connector != null && core.ConnectionEnabled && connector.Connection != null && connector.Connection.Phase == ConnectionPhase.Connected, sessionActive = SessionActive, paused = Paused, sparks = Sparks.Read(), effects = effects };
+                connected = readyForCatalogue, sessionActive = SessionActive, paused = Paused, sparks = Sparks.Read(), effects = effects };
         }
         private void Handle(string raw)
         {
