@@ -24,6 +24,9 @@ namespace ViewerLink.WebService
     {
         readonly Dictionary<string, Ticket> tickets = new();
 
+        // Every TikTok trigger kind a rule may have.
+        static readonly string[] Kinds = { "gift", "likes", "follow", "share", "join", "comment" };
+
         // The plans as the app shows them (PlanCard): Free has 5 gift triggers, one effect each,
         // and Sparks fixed at 50 per claim every 2 hours; Pro 10 gift and likes triggers and custom
         // Sparks; Ultimate unlimited triggers of every kind with up to 12 effects. The stand-in
@@ -31,9 +34,8 @@ namespace ViewerLink.WebService
         // sets another plan (Program.cs).
         static readonly Plan[] Plans = {
             new("free", "Free", 5, new[] { "gift" }, 1, false), new("pro", "Pro", 10, new[] { "gift", "likes" }, 1, true),
-            new("ultimate", "Ultimate", null, new[] { "gift", "likes", "follow", "share", "join", "comment" }, 12, true) };
+            new("ultimate", "Ultimate", null, Kinds, 12, true) };
         static readonly Gift[] Gifts = { new("5655", "Rose", 1), new("6064", "GG", 1), new("5827", "Ice Cream Cone", 1), new("5269", "TikTok", 1) };
-        static readonly string[] Kinds = { "gift", "likes", "follow", "share", "join", "comment" };
 
         string NewTicket(Streamer s, string kind, int minutes)
         {
