@@ -626,9 +626,9 @@ namespace ViewerControl.Desktop
                 // stopping the session.
                 bool lostEstablishedConnection = e.Phase != ConnectionPhase.Connected && System.Threading.Volatile.Read(ref establishedSessionGeneration) == generation;
                 Ui(delegate {
-                    // These three guards discard stale events: from a replaced connector, from a
-                    // game that is no longer selected, or from an older session generation.
-                    if (!ReferenceEquals(owner, core.Connector))
+                    // These three guards discard stale events: from a replaced or cleared connector,
+                    // from a game that is no longer selected, or from an older session generation.
+                    if (owner == null || !ReferenceEquals(owner, core.Connector))
                     {
                         return;
                     }

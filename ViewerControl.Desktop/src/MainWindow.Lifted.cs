@@ -144,9 +144,9 @@ namespace ViewerControl.Desktop
       var lostEstablishedConnection = snapshot.Phase != ConnectionPhase.Connected
         && System.Threading.Volatile.Read(ref establishedSessionGeneration) == generation;
       Ui(delegate {
-        // A report is ignored when the connector was swapped, another game was selected, or a new
-        // session began while the report waited on the UI thread.
-        if (!ReferenceEquals(owner, core.Connector) || gameId != selectedGameId || generation != sessionGeneration) return;
+        // A report is ignored when the connector was swapped or cleared, another game was selected,
+        // or a new session began while the report waited on the UI thread.
+        if (owner == null || !ReferenceEquals(owner, core.Connector) || gameId != selectedGameId || generation != sessionGeneration) return;
         // Only the connector the running session was started with may stop it; a report from a
         // connector selected after start only refreshes the display.
         if (lostEstablishedConnection && sessionRequested && ReferenceEquals(owner, sessionConnector))
