@@ -271,9 +271,9 @@ namespace ViewerControl.Desktop
             Action update = () =>
             {
                 // Posting the refresh lets the current ValueChanged or CheckedChanged handler
-                // finish before the chips and help text redraw. Before the page is assigned there
-                // is no form to post to, so the refresh runs at once.
-                if (sparksPage != null) sparksPage.ParentForm.BeginInvoke(refresh); else refresh();
+                // finish before the chips and help text redraw. Before the page is on the form
+                // there is no form to post to, so the refresh runs at once.
+                if (sparksPage != null && sparksPage.ParentForm != null) sparksPage.ParentForm.BeginInvoke(refresh); else refresh();
             };
             enabled.CheckedChanged += (object s, EventArgs e) => { if (sparksPage != null) sparksPage.ParentForm.BeginInvoke(refresh); };
             amount.ValueChanged += (object s, EventArgs e) =>
