@@ -146,7 +146,7 @@ namespace ViewerControl.Desktop {
                     listHeight = height - block - 14 - listY;
                 }
                 refresh.Bounds = new Rectangle(18, searchY, width2 - 4, TikControlHeight(refresh, 34));
-                search.Bounds = new Rectangle(22 + width2, searchY, width - 2 * width2 - 24, TikControlHeight(search, 34));
+                search.Bounds = new Rectangle(22 + width2, searchY, width - width2 - 42, TikControlHeight(search, 34));
                 giftInfo.Bounds = new Rectangle(44, infoY, width - 88, TikHintHeight(giftInfo, width - 88, 18));
                 gifts.Bounds = new Rectangle(20, listY, width - 40, listHeight);
                 backToEditor.Visible = false;
