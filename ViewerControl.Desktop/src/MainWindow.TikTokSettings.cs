@@ -215,9 +215,9 @@ namespace ViewerControl.Desktop {
                 rulesCount.Bounds = new Rectangle(28, 54, width - 220, 26);
                 editTrigger.Bounds = new Rectangle(width - 268, 50, 76, 34);
                 disable.Bounds = new Rectangle(width - 184, 50, disable.Width, 34);
-                // Below 520 px the Remove width is derived from the card width, up to the 76 px
-                // left between its start and the card's edge.
-                remove.Bounds = new Rectangle(width - 90, 50, width >= 520 ? 76 : Math.Min(76, width - 56), 34);
+                // The Remove width is derived from the card width, up to the 76 px left between
+                // its start and the card's edge.
+                remove.Bounds = new Rectangle(width - 90, 50, Math.Min(76, width - 56), 34);
                 rules.Bounds = new Rectangle(20, 100, width - 40, height - 158);
                 status.Bounds = new Rectangle(28, height - 40, width - 56, 24);
             };
